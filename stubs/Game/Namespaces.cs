@@ -1,0 +1,2 @@
+namespace Splatform { internal class _N {} }
+namespace SoftReferenceableAssets { internal class _N {} }

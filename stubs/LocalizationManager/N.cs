@@ -1,0 +1,1 @@
+namespace LocalizationManager { internal class _N {} }

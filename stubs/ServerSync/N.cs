@@ -1,0 +1,1 @@
+namespace ServerSync { internal class _N {} }
