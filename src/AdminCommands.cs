@@ -242,7 +242,7 @@ namespace ReignOfKings
             {
                 q.Message("$rok_status_claim", KingServer.ClaimantName);
             }
-            if (RealmServer.Phase != DuelPhase.Idle)
+            if (RealmServer.Phase != DuelPhase.None)
             {
                 q.Message("$rok_status_duel",
                     RealmServer.ChallengerName,

@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace ReignOfKings
 {
+    internal delegate void Notify(string key, params string[] args);
+
     /// <summary>
     /// <c>rokcastleplace [force]</c> or <c>rokcastleplace &lt;x&gt; &lt;z&gt; [force]</c> - the operator command
     /// that places the castle location. Posted to the server, where admin status is checked.

@@ -2,6 +2,7 @@ using System;
 using BepInEx;
 using HarmonyLib;
 using LocationManager;
+using Range = LocationManager.Range;
 using SoftReferenceableAssets;
 using UnityEngine;
 

@@ -5,6 +5,8 @@ using BepInEx.Configuration;
 
 namespace ReignOfKings
 {
+    internal enum DropCategory { None = -1, Trees, Rocks, Creatures, Pickables }
+
     /// <summary>
     /// Loads drop bonus decree charters from one .cfg file per charter; server only, reloaded
     /// lazily whenever the list is read.

@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace ReignOfKings
 {
+    internal enum KingDeathMode { None, PlayerOnly, Any }
+
     internal static class KingRules
     {
         internal static float ClaimSeconds =>
@@ -366,7 +368,7 @@ namespace ReignOfKings
 
             // Leaving means leaving the castle area, not moving away
             // from the throne.
-            if (KingRules.LeaveArea && RealmServer.Phase == RealmPhase.None &&
+            if (KingRules.LeaveArea && RealmServer.Phase == DuelPhase.None &&
                 CastleState.HasCastle && !CastleState.IsInRealm(kingPlayer.Position))
             {
                 if (_outsideSince < 0f)

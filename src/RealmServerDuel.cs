@@ -1,8 +1,11 @@
 using System.Collections.Generic;
-using ReignOfKings.Localization;
 using UnityEngine;
 
 namespace ReignOfKings;
+
+internal enum DuelPhase { None, Pending, Active }
+
+internal enum RealmOp { Info, Challenge, PayFee, StartRevolt, Vote, DuelDeath }
 
 internal static partial class RealmServer
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ReignOfKings.Localization;
 using UnityEngine;
 
 namespace ReignOfKings;

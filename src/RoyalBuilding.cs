@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace ReignOfKings
 {
+    internal enum RoyalBuilders { King, Guild }
+
     /// <summary>
     /// Royal lands: a ring around the castle where only the King (and optionally the King's guild) may build.
     /// Pieces placed there are marked royal and keep their vanilla health and damage modifiers.

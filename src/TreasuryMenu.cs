@@ -360,7 +360,7 @@ namespace ReignOfKings
         {
             RoKUi.AddHeader(content, RoKUi.L("$rok_treasury_tax_header"));
 
-            _taxCurrent = RoKUi.AddLine(content);
+            _taxCurrent = RoKUi.AddLine(content, "");
 
             RectTransform row = RoKUi.AddRow(content, 44f);
             RoKUi.AddButton(row, "-5", 56f, () => ChangeTax(-5), 40f);

@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace ReignOfKings
 {
+    internal enum TreasuryOp { Open, SetTax, Withdraw, Deposit, Bonus, BlessingOptions, Abdicate, HuntPrizes, HuntLaunch, DecreeDrop, DecreeOptions, DecreeTimed }
+
     // Server side of the royal treasury.
     internal static class TreasuryServer
     {

@@ -125,7 +125,7 @@ namespace ReignOfKings
 
     internal static class WebhookEvents
     {
-        internal static void Announce(string key, string[] args)
+        internal static void Announce(string key, params string[] args)
         {
             if (!RoKNet.IsServer || !WebhookRules.Enabled) return;
 

@@ -350,3 +350,17 @@ namespace UnityEngine.Audio
         public bool GetFloat(string n, out float v) => _floats.TryGetValue(n, out v);
     }
 }
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(System.Type type)
+        {
+            var so = (ScriptableObject)System.Activator.CreateInstance(type, true);
+            Engine.Assets.Add(so);
+            return so;
+        }
+    }
+}

@@ -1,2 +1,0 @@
-namespace Splatform { internal class _N {} }
-namespace SoftReferenceableAssets { internal class _N {} }
