@@ -153,6 +153,21 @@ public static partial class Host
 
     static partial void ShutdownNet();
 
+    /// <summary>Called by the network side when the world is up on a host or a joined client (not on a dedicated
+    /// server): the player area spawns the local player there.</summary>
+    public static void SpawnLocalPlayer() => SpawnPlayer();
+    static partial void SpawnPlayer();
+
+    /// <summary>Called by ZNetScene.Awake: each area adds the prefabs the jobs need (items, trees, rocks, pickables, a
+    /// creature, pieces, Vendor_BlackForest, the player).</summary>
+    public static void CollectPrefabs(List<GameObject> prefabs)
+    {
+        AddPlayerPrefabs(prefabs);
+        AddWorldPrefabs(prefabs);
+    }
+    static partial void AddPlayerPrefabs(List<GameObject> prefabs);
+    static partial void AddWorldPrefabs(List<GameObject> prefabs);
+
     /// <summary>Runs frames for the given seconds (tests and `wait`).</summary>
     public static void RunFrames(float seconds)
     {
