@@ -96,17 +96,39 @@ public static partial class Host
     /// <summary>Boots the game: plug-ins first (as BepInEx does before the game's scene), then the game's objects.</summary>
     public static void Start()
     {
+        StartPlugins();
+        StartGame();
+    }
+
+    public static void StartPlugins()
+    {
         Application.isBatchMode = Dedicated;
         Directory.CreateDirectory(Root);
         InstallPlugins();
         Paths.SetRoot(Root);
         Chainloader.Start();
-        var main = new GameObject("_GameMain");
-        BootUI(main);
-        BootPlayer(main);
-        BootWorld(main);
-        BootNet(main);
+    }
+
+    private static GameObject _main;
+
+    /// <summary>The game's scene: its objects wake in this order, then the network starts the world.</summary>
+    public static void StartGame()
+    {
+        _main = new GameObject("_GameMain");
+        BootUI(_main);
+        BootPlayer(_main);
+        BootWorld(_main);
+        BootNet(_main);
         Engine.Frame();
+    }
+
+    /// <summary>Ends the world (ZNet.Shutdown) and destroys the game's objects; the plug-ins stay loaded.</summary>
+    public static void StopGame()
+    {
+        ShutdownNet();
+        foreach (var go in UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.transform.parent == null && g.GetComponent<BaseUnityPlugin>() == null))
+            UnityEngine.Object.DestroyImmediate(go);
+        Commands.Clear();
     }
 
     static partial void BootUI(GameObject main);
