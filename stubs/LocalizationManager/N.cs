@@ -1,1 +1,0 @@
-namespace LocalizationManager { internal class _N {} }
