@@ -80,9 +80,10 @@ namespace BepInEx.Bootstrap
             Log.LogMessage("Chainloader startup complete");
         }
 
-        /// <summary>Forgets the loaded plug-ins (for in-process tests that start from a fresh world).</summary>
+        /// <summary>Destroys the plug-ins and forgets them (for in-process tests that start from a fresh world).</summary>
         public static void Reset()
         {
+            if (ManagerObject) UnityEngine.Object.Destroy(ManagerObject);
             PluginInfos.Clear();
             ManagerObject = null;
         }
