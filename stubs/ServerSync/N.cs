@@ -1,1 +1,0 @@
-namespace ServerSync { internal class _N {} }
