@@ -376,6 +376,31 @@ public partial class ZDOMan
         return true;
     }
 
+    /// <summary>Server: the persistent objects written to the world's file (at shutdown).</summary>
+    internal void Save(string path)
+    {
+        var pkg = new ZPackage();
+        var keep = m_objectsByID.Values.Where(z => z.Persistent).ToList();
+        pkg.Write(keep.Count);
+        foreach (var zdo in keep) zdo.Serialize(pkg);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllBytes(path + ".new", pkg.GetArray());
+        File.Move(path + ".new", path, true);
+    }
+
+    /// <summary>Server: the saved objects back, owned by this session.</summary>
+    internal void Load(string path)
+    {
+        if (!File.Exists(path)) return;
+        var pkg = new ZPackage(File.ReadAllBytes(path));
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var zdo = ZDO.Deserialize(pkg);
+            zdo.SetOwner(m_sessionID);
+            m_objectsByID[zdo.m_uid] = zdo;
+        }
+    }
+
     internal void AddPeer(ZNetPeer peer)
     {
         peer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);

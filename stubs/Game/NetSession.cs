@@ -201,6 +201,7 @@ public partial class ZNet : MonoBehaviour
     public ZRpc GetServerRPC() => m_isServer ? null : m_peers.FirstOrDefault(p => p.m_server)?.m_rpc;
     public List<PlayerInfo> GetPlayerList() => m_players;
     private static string AdminListPath => Path.Combine(Host.Root, "adminlist.txt");
+    private static string WorldObjectsPath => Path.Combine(Host.Root, "worlds", "World.zdos");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -210,8 +211,9 @@ public partial class ZNet : MonoBehaviour
         m_isDedicated = Host.Dedicated;
         s_uid = 0;
         while (s_uid == 0) s_uid = (long)(new System.Random().NextDouble() * long.MaxValue);
-        m_world = m_isServer ? new World(Host.Dedicated ? "Dedicated" : "World", Host.Seed) : null;
+        m_world = m_isServer ? new World("World", Host.Seed) : null;
         new ZDOMan(s_uid);
+        if (m_isServer) ZDOMan.instance.Load(WorldObjectsPath);
         new ZRoutedRpc(m_isServer);
         if (m_isServer)
         {
@@ -479,7 +481,8 @@ public partial class ZNet : MonoBehaviour
         if (m_isServer && !m_shutdown) SendPlayerList();
     }
 
-    /// <summary>The session ends: connections and the listener close (clients see the server go).</summary>
+    /// <summary>The session ends: connections and the listener close (clients see the server go); a server saves its
+    /// persistent objects in &lt;root&gt;/worlds/World.zdos, loaded again when it starts.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown()
     {
@@ -488,6 +491,7 @@ public partial class ZNet : MonoBehaviour
         foreach (var peer in m_peers) peer.m_socket.Close();
         m_peers.Clear();
         m_listener?.Stop();
+        if (m_isServer) ZDOMan.instance?.Save(WorldObjectsPath);
     }
 }
 
