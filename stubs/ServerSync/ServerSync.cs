@@ -1,7 +1,7 @@
 // Small working replacement of the ServerSync library: the server's values of synced config entries reach each client
 // when it connects and whenever they change; while the server's locking entry is on, a client's own edits of them are
-// put back to the server's values. Unsynced entries stay each player's own. Server values are not written to a
-// client's config file.
+// put back to the server's values. Unsynced entries stay each player's own. Server values are applied without
+// saving, so a client's config file keeps its own values.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,9 @@ namespace ServerSync
                 var pkg = Package();
                 foreach (var peer in net.GetPeers()) peer.m_rpc.Invoke(RpcName, pkg);
             }
-            else if (m_serverLocked && entry != m_lock && m_serverValues.TryGetValue(entry, out var value)) Apply(entry, value);
+            // Put back after the local set (and its save) is done, so the file keeps the player's own value.
+            else if (m_serverLocked && entry != m_lock && m_serverValues.TryGetValue(entry, out var value))
+                Engine.RunOnMainThread(() => Apply(entry, value));
         }
 
         private ZPackage Package()
