@@ -19,6 +19,7 @@ public partial class ZSocket
     private readonly NetworkStream m_stream;
     private readonly string m_hostName;
     private volatile bool m_connected = true;
+    internal bool m_closed;
 
     private ZSocket(TcpClient client, string hostName)
     {
@@ -49,8 +50,10 @@ public partial class ZSocket
         catch (Exception) { Close(); }
     }
 
+    /// <summary>Closed from this side: packages still queued for the main thread are dropped.</summary>
     public void Close()
     {
+        m_closed = true;
         m_connected = false;
         try { m_client.Close(); } catch (Exception) { }
     }
@@ -133,7 +136,7 @@ public partial class ZRpc
     /// <summary>A package from the other side (main thread).</summary>
     internal void Receive(ZPackage pkg)
     {
-        if (m_functions.TryGetValue(pkg.ReadInt(), out var f)) f.Call(this, pkg);
+        if (!m_socket.m_closed && m_functions.TryGetValue(pkg.ReadInt(), out var f)) f.Call(this, pkg);
     }
 }
 
