@@ -565,7 +565,9 @@ public partial class ZNetScene : MonoBehaviour
             var prefab = GetPrefab(zdo.GetPrefab());
             if (prefab == null || prefab.GetComponent<ZNetView>() == null) continue;
             ZNetView.m_initZDO = zdo;
-            Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+            var go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+            // An inactive copy has not woken: its view takes the ZDO now, so it is not made twice.
+            if (ZNetView.m_initZDO != null) go.GetComponent<ZNetView>().GetZDO();
             ZNetView.m_initZDO = null;
         }
     }
