@@ -481,7 +481,8 @@ public partial class ZNet : MonoBehaviour
         Debug.Log((m_isServer ? "Disconnected: " + peer.m_playerName : "Disconnected from server") + " (" + peer.m_socket.GetHostName() + ")");
         peer.m_socket.Close();
         ZDOMan.instance?.RemovePeer(peer, m_isServer);
-        if (m_isServer && !m_shutdown) SendPlayerList();
+        if (!m_isServer) m_players.Clear();
+        else if (!m_shutdown) SendPlayerList();
     }
 
     /// <summary>The session ends: connections and the listener close (clients see the server go); a server saves its
