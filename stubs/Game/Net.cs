@@ -706,6 +706,9 @@ namespace Splatform
             return i > 0 && i < text.Length - 1;
         }
 
+        /// <summary>An id as written, or a bare one taken as a Steam id.</summary>
+        internal static PlatformUserID FromId(string id) => TryParse(id, out var p) ? p : new PlatformUserID(new Platform("Steam"), id);
+
         public bool IsValid => !string.IsNullOrEmpty(m_userID);
         public bool Equals(PlatformUserID other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is PlatformUserID o && Equals(o);
@@ -724,8 +727,7 @@ namespace Splatform
     /// <summary>The player running this process: Host.PlayerId and Host.PlayerName.</summary>
     public sealed class LocalUser : IUser
     {
-        public PlatformUserID PlatformUserID =>
-            PlatformUserID.TryParse(Host.PlayerId, out var id) ? id : new PlatformUserID(new Platform("Steam"), Host.PlayerId);
+        public PlatformUserID PlatformUserID => PlatformUserID.FromId(Host.PlayerId);
         public string DisplayName => Host.PlayerName;
     }
 

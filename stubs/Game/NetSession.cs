@@ -372,12 +372,7 @@ public partial class ZNet : MonoBehaviour
         if (m_isServer) return;
         var players = new List<PlayerInfo>();
         for (int n = pkg.ReadInt(); n > 0; n--)
-        {
-            var info = new PlayerInfo { m_name = pkg.ReadString(), m_characterID = pkg.ReadZDOID(), m_position = pkg.ReadVector3() };
-            PlatformUserID.TryParse(pkg.ReadString(), out info.m_userInfo.m_id);
-            info.m_userInfo.m_displayName = info.m_name;
-            players.Add(info);
-        }
+            players.Add(Info(pkg.ReadString(), pkg.ReadString(), pkg.ReadZDOID(), pkg.ReadVector3()));
         m_players = players;
     }
 
@@ -393,7 +388,7 @@ public partial class ZNet : MonoBehaviour
     private static PlayerInfo Info(string name, string id, ZDOID character, Vector3 pos)
     {
         var info = new PlayerInfo { m_name = name, m_characterID = character, m_position = pos };
-        if (!PlatformUserID.TryParse(id, out info.m_userInfo.m_id)) info.m_userInfo.m_id = new PlatformUserID(new Platform("Steam"), id);
+        info.m_userInfo.m_id = PlatformUserID.FromId(id);
         info.m_userInfo.m_displayName = name;
         return info;
     }
@@ -412,9 +407,9 @@ public partial class ZNet : MonoBehaviour
         foreach (var p in players)
         {
             pkg.Write(p.m_name);
+            pkg.Write(p.m_userInfo.m_id.ToString());
             pkg.Write(p.m_characterID);
             pkg.Write(p.m_position);
-            pkg.Write(p.m_userInfo.m_id.ToString());
         }
         foreach (var peer in m_peers.Where(p => p.IsReady())) peer.m_rpc.Invoke("PlayerList", pkg);
     }
@@ -423,8 +418,9 @@ public partial class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetOtherPublicPlayers(List<PlayerInfo> playerList)
     {
+        var self = PlatformManager.DistributionPlatform.LocalUser.PlatformUserID;
         foreach (var p in m_players)
-            if (p.m_userInfo.m_id.ToString() != Host.PlayerId) playerList.Add(p);
+            if (p.m_userInfo.m_id != self) playerList.Add(p);
     }
 
     private void Update()
