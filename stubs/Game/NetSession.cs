@@ -212,8 +212,7 @@ public partial class ZNet : MonoBehaviour
         instance = this;
         m_isServer = Host.Server;
         m_isDedicated = Host.Dedicated;
-        s_uid = 0;
-        while (s_uid == 0) s_uid = (long)(new System.Random().NextDouble() * long.MaxValue);
+        s_uid = System.Random.Shared.NextInt64(1, long.MaxValue);
         m_world = m_isServer ? new World("World", Host.Seed) : null;
         new ZDOMan(s_uid);
         if (m_isServer) ZDOMan.instance.Load(WorldObjectsPath);
