@@ -407,13 +407,13 @@ public partial class ZDOMan
         peer.m_rpc.Register<ZPackage>("DestroyZDO", RPC_DestroyZDO);
     }
 
-    /// <summary>A peer gone: the server drops its non-persistent objects and takes over the others.</summary>
+    /// <summary>A peer gone: the server drops its character and non-persistent objects and takes over the others.</summary>
     internal void RemovePeer(ZNetPeer peer, bool server)
     {
         m_sent.Remove(peer);
         if (!server || peer.m_uid == 0) return;
         foreach (var zdo in m_objectsByID.Values.Where(z => z.GetOwner() == peer.m_uid).ToList())
-            if (zdo.Persistent) zdo.SetOwner(m_sessionID);
+            if (zdo.Persistent && zdo.m_uid != peer.m_characterID) zdo.SetOwner(m_sessionID);
             else DestroyZDO(zdo);
     }
 
