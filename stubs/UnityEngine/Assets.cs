@@ -76,6 +76,7 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
+        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
@@ -119,6 +120,7 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get; set; }
+        public bool enableInstancing { get; set; }
         public string[] shaderKeywords { get; set; } = Array.Empty<string>();
         public bool HasProperty(string n) => _props.ContainsKey(n);
         public Color GetColor(string n) => _props.TryGetValue(n, out var v) ? (Color)v : Color.white;
