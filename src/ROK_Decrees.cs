@@ -355,7 +355,7 @@ internal static class DecreeClient
 		// Forced PvP outranks the peace, so the flag is left alone while it is set.
 		if (PeaceActive && player != null && !KingClient.PvPForced && player.IsPVPEnabled())
 		{
-			player.SetPVP(value: false);
+			player.SetPVP(enabled: false);
 		}
 		// Called every tick since the mist object can be replaced; ApplyMist does nothing unless
 		// the instance or the wanted state changed.
