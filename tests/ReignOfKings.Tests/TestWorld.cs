@@ -40,7 +40,7 @@ internal static class TestWorld
             var dir = Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "plugins", name)).FullName;
             File.Copy(asm.Location, Path.Combine(dir, name + ".dll"), true);
         }
-        Console.SetOut(Output);
+        System.Console.SetOut(Output);
         Host.StartPlugins();
         _plugins = true;
     }
