@@ -379,7 +379,8 @@ namespace UnityEngine
                     cc = (Component)Activator.CreateInstance(st.GetType(), true);
                     CopyFields(st, cc, typeof(Component));
                     var nt = (Transform)cc;
-                    nt.m_children.Clear();
+                    // The copy gets its own child list; the template keeps its children.
+                    typeof(Transform).GetField(nameof(Transform.m_children), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(nt, new List<Transform>());
                     nt.m_parent = parent;
                     parent?.m_children.Add(nt);
                 }
