@@ -13,7 +13,6 @@ public static partial class Host
 {
     static partial void BootUI(GameObject main)
     {
-        _ = Localization.instance;
         var gui = new GameObject("GUI", typeof(RectTransform));
         var rect = (RectTransform)gui.transform;
         rect.anchorMin = Vector2.zero;
@@ -135,13 +134,12 @@ public static partial class Host
             var hover = player.m_hovering != null ? player.m_hovering.GetComponentInParent<Hoverable>() : null;
             if (hover != null) o.AppendLine("hover " + UIParts.Plain(hover.GetHoverText()).Replace("\n", " | "));
         }
-        // A bar drawn by IMGUI: a track and a fill over it at the same place and height.
+        // A bar drawn by IMGUI: a track, then a fill over it at the same place and height.
         var drawn = GUI.Drawn;
-        for (int i = 0, done = 0; i < drawn.Count && done == 0; i++)
-            for (int j = i + 1; j < drawn.Count && done == 0; j++)
-                if (drawn[j].rect.x == drawn[i].rect.x && drawn[j].rect.y == drawn[i].rect.y && drawn[j].rect.height == drawn[i].rect.height
-                    && drawn[i].rect.width > 0f && (done = 1) > 0)
-                    o.AppendLine($"bar {100f * drawn[j].rect.width / drawn[i].rect.width:0}%");
+        var bar = Enumerable.Range(0, drawn.Count).SelectMany(i => Enumerable.Range(i + 1, drawn.Count - i - 1)
+            .Where(j => drawn[j].rect.x == drawn[i].rect.x && drawn[j].rect.y == drawn[i].rect.y && drawn[j].rect.height == drawn[i].rect.height && drawn[i].rect.width > 0f)
+            .Select(j => drawn[j].rect.width / drawn[i].rect.width)).Take(1).ToList();
+        if (bar.Count > 0) o.AppendLine($"bar {100f * bar[0]:0}%");
         o.AppendLine("cursor " + (ZCursor.LockState == CursorLockMode.None ? "free" : "locked"));
         foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.transform.parent == null && c.isActiveAndEnabled))
             foreach (Transform window in canvas.transform)

@@ -139,35 +139,25 @@ public partial class Chat : Terminal
     }
 }
 
-/// <summary>Translations by word: `$word` in a text is replaced by its translation, `$1`.. by arguments.</summary>
+/// <summary>Translations by word: `$word` in a text is replaced by its translation, `$1`.. by arguments. The words
+/// live in m_words (filled by AddWord, Localization.BepInExHelper.cs); the game's own words the plug-in uses are here.</summary>
 public partial class Localization
 {
-    private static Localization s_instance;
-    public static Localization instance => s_instance ??= new Localization();
-
     private static readonly Regex _word = new Regex(@"\$([A-Za-z0-9_]+)");
 
-    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>
+    public Localization()
     {
-        ["KEY_Use"] = "E",
-        ["piece_use"] = "Use",
-        ["piece_toofar"] = "Too far",
-        ["msg_nobuildzone"] = "You can't build here",
-        ["biome_meadows"] = "Meadows",
-        ["biome_swamp"] = "Swamp",
-        ["biome_mountain"] = "Mountain",
-        ["biome_blackforest"] = "Black Forest",
-        ["biome_plains"] = "Plains",
-        ["biome_ashlands"] = "Ashlands",
-        ["biome_deepnorth"] = "Deep North",
-        ["biome_ocean"] = "Ocean",
-        ["biome_mistlands"] = "Mistlands",
-    };
-
-    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
+        foreach (var (k, v) in new[]
+        {
+            ("KEY_Use", "E"), ("piece_use", "Use"), ("piece_toofar", "Too far"), ("msg_nobuildzone", "You can't build here"),
+            ("biome_meadows", "Meadows"), ("biome_swamp", "Swamp"), ("biome_mountain", "Mountain"), ("biome_blackforest", "Black Forest"),
+            ("biome_plains", "Plains"), ("biome_ashlands", "Ashlands"), ("biome_deepnorth", "Deep North"), ("biome_ocean", "Ocean"),
+            ("biome_mistlands", "Mistlands"),
+        }) AddWord(k, v);
+    }
 
     public string Localize(string text) =>
-        string.IsNullOrEmpty(text) ? text : _word.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
+        string.IsNullOrEmpty(text) ? text : _word.Replace(text, m => m_words.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
 
     public string Localize(string text, params string[] words)
     {
