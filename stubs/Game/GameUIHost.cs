@@ -47,7 +47,7 @@ public static partial class Host
     private static void ToggleInventory()
     {
         var gui = InventoryGui.instance;
-        if (gui == null || Player.m_localPlayer == null) { System.Console.WriteLine("no inventory screen"); return; }
+        if (gui == null || Player.m_localPlayer == null) { System.Console.WriteLine(gui == null ? "no inventory screen" : "no player"); return; }
         if (InventoryGui.IsVisible()) gui.Hide(); else gui.Show(null);
         System.Console.WriteLine("inventory " + (InventoryGui.IsVisible() ? "open" : "closed"));
     }

@@ -1,6 +1,7 @@
 // Stand-in for the game's console, chat (both terminals with a command registry) and localization.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Splatform;
@@ -47,10 +48,12 @@ public partial class Terminal : MonoBehaviour
     private static bool s_terminalInitialized;
     public readonly List<string> m_chatBuffer = new List<string>();
     public GameObject m_chatWindow;
+    public TMPro.TMP_Text m_output;
 
     protected virtual void Awake()
     {
         m_chatWindow = UIParts.Rect(GetType().Name + "Window", transform, true).gameObject;
+        m_output = UIParts.Text("Output", m_chatWindow.transform, "");
         m_chatWindow.SetActive(false);
         if (s_terminalInitialized) return;
         s_terminalInitialized = true;
@@ -86,6 +89,7 @@ public partial class Terminal : MonoBehaviour
     public void AddString(string text)
     {
         m_chatBuffer.Add(text);
+        if (m_output != null) m_output.text = string.Join("\n", m_chatBuffer.Skip(Math.Max(0, m_chatBuffer.Count - 10)));
         System.Console.WriteLine((this is Chat ? "[Chat] " : "") + UIParts.Plain(text));
     }
 
