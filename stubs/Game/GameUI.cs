@@ -281,6 +281,7 @@ public partial class UnifiedPopup : MonoBehaviour
         _panel = null;
         if (_stack.Count == 0) return;
         var popup = _stack.Peek();
+        transform.SetAsLastSibling();
         _panel = UIParts.Rect("Popup", transform, true).gameObject;
         UIParts.Text("Header", _panel.transform, popup.m_header);
         UIParts.Text("Text", _panel.transform, popup.m_text);
