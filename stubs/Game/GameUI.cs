@@ -106,7 +106,7 @@ public partial class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_inventoryRoot.activeSelf;
 
-    public void Show(Container container, int activeGroup = 1)
+    public void Show(Container container)
     {
         if (Player.m_localPlayer == null) return;
         m_currentContainer = container;
@@ -306,10 +306,7 @@ public partial class UITooltip : MonoBehaviour
 }
 
 /// <summary>Gamepad key hints on the game's buttons.</summary>
-public partial class UIGamePad : MonoBehaviour
-{
-    public KeyCode m_keyCode;
-}
+public partial class UIGamePad : MonoBehaviour { }
 
 /// <summary>Turns its object to face the camera each frame.</summary>
 public partial class Billboard : MonoBehaviour
