@@ -132,7 +132,8 @@ public static partial class Host
                 o.AppendLine("status " + UIParts.Plain(Localization.instance.Localize(se.m_name)) + (icon.Length > 0 ? " (" + icon + ")" : ""));
             }
             var hover = player.m_hovering != null ? player.m_hovering.GetComponentInParent<Hoverable>() : null;
-            if (hover != null) o.AppendLine("hover " + UIParts.Plain(hover.GetHoverText()).Replace("\n", " | "));
+            string hoverText = hover != null ? UIParts.Plain(hover.GetHoverText()).Trim() : "";
+            if (hoverText.Length > 0) o.AppendLine("hover " + hoverText.Replace("\n", " | "));
         }
         // A bar drawn by IMGUI: a track, then a fill over it at the same place and height.
         var drawn = GUI.Drawn;
