@@ -142,7 +142,7 @@ namespace ReignOfKings
                 return;
             }
 
-            ZoneSystem.ZoneLocation location = zoneSystem.GetLocation("RDR_Location_ReignOfKings");
+            ZoneSystem.ZoneLocation location = zoneSystem.GetLocation("QUALETRO_Location_ReignOfKings");
             if (location == null || !location.m_prefab.IsValid)
             {
                 reply("$rok_cmd_missing");
