@@ -64,7 +64,7 @@ public partial class WorldGenerator
     {
         float dist = Mathf.Sqrt(wx * wx + wz * wz);
         float land = Fbm(wx, wz, 1800f, 1) - 0.38f;
-        if (dist < 2500f) land += 0.2f * (1f - dist / 2500f);
+        if (dist < 2500f) land += 0.15f * (1f - dist / 2500f);
         if (dist > 9000f) land -= (dist - 9000f) / 1000f * 0.5f;
         return land;
     }
@@ -84,8 +84,8 @@ public partial class WorldGenerator
         float land = Land(wx, wy);
         if (land < 0f) return Heightmap.Biome.Ocean;
         float dist = Mathf.Sqrt(wx * wx + wy * wy) + (Fbm(wx, wy, 700f, 3) - 0.5f) * 1000f;
-        if (land * 220f > 70f && dist > 1000f) return Heightmap.Biome.Mountain;
-        if (dist < 1300f) return Heightmap.Biome.Meadows;
+        if (dist < 1600f) return Heightmap.Biome.Meadows;
+        if (land > 0.4f) return Heightmap.Biome.Mountain;
         float edge = 7500f + Fbm(wx, wy, 900f, 4) * 1000f;
         if (wy > edge) return Heightmap.Biome.DeepNorth;
         if (wy < -edge) return Heightmap.Biome.AshLands;
@@ -108,10 +108,10 @@ public partial class WorldGenerator
     }
 
     /// <summary>Forest density 0..1 (black forest thick, meadows in patches, plains sparse).</summary>
-    public float GetForestFactor(float wx, float wy)
+    public float GetForestFactor(float wx, float wy, Heightmap.Biome biome)
     {
         float f = Fbm(wx, wy, 150f, 9);
-        switch (GetBiome(wx, wy))
+        switch (biome)
         {
             case Heightmap.Biome.BlackForest: return Mathf.Clamp01(f * 1.6f);
             case Heightmap.Biome.Meadows: return Mathf.Clamp01((f - 0.55f) * 3f);

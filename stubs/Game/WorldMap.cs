@@ -42,6 +42,7 @@ public partial class Minimap : MonoBehaviour
     public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
     public List<PinData> m_pins = new List<PinData>();
     private bool[] m_explored;
+    private Task<(Color32[] map, Color32[] forest)> m_generating;
 
     private static string MapDataPath => Path.Combine(Host.Root, "worlds", "map_" + Host.PlayerId + ".bin");
 
@@ -63,40 +64,50 @@ public partial class Minimap : MonoBehaviour
 
     private void Update()
     {
-        if (!m_hasGenerated && WorldGenerator.instance != null)
+        if (!m_hasGenerated && m_generating == null && WorldGenerator.instance != null) m_generating = GenerateWorldMap(WorldGenerator.instance);
+        if (!m_hasGenerated && m_generating != null && m_generating.IsCompleted)
         {
-            GenerateWorldMap();
+            m_mapTexture.SetPixels32(m_generating.Result.map);
+            m_forestMaskTexture.SetPixels32(m_generating.Result.forest);
+            m_mapTexture.Apply();
+            m_forestMaskTexture.Apply();
             m_hasGenerated = true;
             LoadMapData();
         }
         if (m_hasGenerated && Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
     }
 
-    /// <summary>Paints every pixel by its biome and height, and the forest mask (red: forest density).</summary>
-    private void GenerateWorldMap()
+    /// <summary>Paints the map by biome and height, and the forest mask (red: forest density), in 2x2 pixel blocks
+    /// on a worker thread.</summary>
+    private Task<(Color32[] map, Color32[] forest)> GenerateWorldMap(WorldGenerator gen)
     {
-        var gen = WorldGenerator.instance;
         int size = m_textureSize;
-        var map = new Color32[size * size];
-        var forest = new Color32[size * size];
-        Parallel.For(0, size, y =>
+        float pixel = m_pixelSize;
+        return Task.Run(() =>
         {
-            for (int x = 0; x < size; x++)
+            var map = new Color32[size * size];
+            var forest = new Color32[size * size];
+            Parallel.For(0, size / 2, by =>
             {
-                float wx = (x - size / 2) * m_pixelSize, wz = (y - size / 2) * m_pixelSize;
-                float h = gen.GetHeight(wx, wz) - ZoneSystem.WaterLevel;
-                var biome = gen.GetBiome(wx, wz);
-                Color c = BiomeColor(biome);
-                c = biome == Heightmap.Biome.Ocean ? Color.Lerp(c, new Color(0.05f, 0.12f, 0.3f), Mathf.Clamp01(-h / 40f)) : c * Mathf.Lerp(0.85f, 1.1f, Mathf.Clamp01(h / 120f));
-                c.a = 1f;
-                map[y * size + x] = c;
-                forest[y * size + x] = new Color(gen.GetForestFactor(wx, wz), 0f, 0f, 1f);
-            }
+                for (int bx = 0; bx < size / 2; bx++)
+                {
+                    float wx = (bx * 2 + 1 - size / 2) * pixel, wz = (by * 2 + 1 - size / 2) * pixel;
+                    float h = gen.GetHeight(wx, wz) - ZoneSystem.WaterLevel;
+                    var biome = gen.GetBiome(wx, wz);
+                    Color c = BiomeColor(biome);
+                    c = biome == Heightmap.Biome.Ocean ? Color.Lerp(c, new Color(0.05f, 0.12f, 0.3f), Mathf.Clamp01(-h / 40f)) : c * Mathf.Lerp(0.85f, 1.1f, Mathf.Clamp01(h / 120f));
+                    c.a = 1f;
+                    Color32 f = new Color(gen.GetForestFactor(wx, wz, biome), 0f, 0f, 1f);
+                    for (int i = 0; i < 4; i++)
+                    {
+                        int at = (by * 2 + i / 2) * size + bx * 2 + i % 2;
+                        map[at] = c;
+                        forest[at] = f;
+                    }
+                }
+            });
+            return (map, forest);
         });
-        m_mapTexture.SetPixels32(map);
-        m_forestMaskTexture.SetPixels32(forest);
-        m_mapTexture.Apply();
-        m_forestMaskTexture.Apply();
     }
 
     private static Color BiomeColor(Heightmap.Biome b)
