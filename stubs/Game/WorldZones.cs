@@ -186,7 +186,7 @@ public partial class ZoneSystem : MonoBehaviour
             float dist = Mathf.Sqrt(Mathf.Lerp(min * min, max * max, (float)rnd.NextDouble()));
             var p = new Vector3(Mathf.Cos(angle) * dist, 0f, Mathf.Sin(angle) * dist);
             var zone = GetZone(p);
-            if (m_locationInstances.ContainsKey(zone)) continue;
+            if (m_locationInstances.ContainsKey(zone) || IsZoneGenerated(zone)) continue;
             var c = GetZonePos(zone);
             p.x = Mathf.Clamp(p.x, c.x - c_ZoneSize / 2f + margin, c.x + c_ZoneSize / 2f - margin);
             p.z = Mathf.Clamp(p.z, c.z - c_ZoneSize / 2f + margin, c.z + c_ZoneSize / 2f - margin);
@@ -299,20 +299,18 @@ public partial class ZoneSystem : MonoBehaviour
     /// gone (a world saved without its objects).</summary>
     private void CreateZone(Vector2s zone)
     {
-        bool fresh = m_generatedZones.Add(zone);
-        if (fresh) m_dirty = true;
-        if (!m_locationInstances.TryGetValue(zone, out var li) || !m_checkedZones.Add(zone)) return;
-        if (li.m_placed && ProxyExists(li)) return;
+        if (m_generatedZones.Add(zone)) m_dirty = true;
+        if (!m_locationInstances.TryGetValue(zone, out var li)) return;
+        if (li.m_placed && (!m_checkedZones.Add(zone) || ProxyExists(li))) return;
         var rot = li.m_location.m_randomRotation ? Quaternion.Euler(0f, (li.m_position.GetHashCode() & 15) * 22.5f, 0f) : Quaternion.identity;
         SpawnLocation(li.m_location, li.m_position.GetHashCode(), li.m_position, rot, SpawnMode.Full, new List<GameObject>(), false);
-        if (!li.m_placed)
-        {
-            li.m_placed = true;
-            m_locationInstances[zone] = li;
-            RebuildCaches();
-            m_dirty = true;
-            SendLocationIcons(0L);
-        }
+        m_checkedZones.Add(zone);
+        if (li.m_placed) return;
+        li.m_placed = true;
+        m_locationInstances[zone] = li;
+        RebuildCaches();
+        m_dirty = true;
+        SendLocationIcons(0L);
     }
 
     private bool ProxyExists(LocationInstance li)
