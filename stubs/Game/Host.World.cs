@@ -10,7 +10,7 @@ using UnityEngine;
 
 public static partial class Host
 {
-    private static GameObject s_proxyPrefab, s_vendorPrefab;
+    private static GameObject s_proxyPrefab, s_vendorPrefab, s_firePitPrefab;
     private static readonly Dictionary<string, Sprite> s_mapIcons = new Dictionary<string, Sprite>();
 
     static partial void BootWorld(GameObject main)
@@ -58,7 +58,20 @@ public static partial class Host
         };
     }
 
-    static partial void AddWorldPrefabs(List<GameObject> prefabs) => prefabs.Add(ProxyPrefab());
+    /// <summary>The location proxy, and the iron fire pit the castle's decoration copies its look from.</summary>
+    static partial void AddWorldPrefabs(List<GameObject> prefabs)
+    {
+        prefabs.Add(ProxyPrefab());
+        if (s_firePitPrefab == null)
+        {
+            s_firePitPrefab = new GameObject("fire_pit_iron");
+            Engine.MarkAsset(s_firePitPrefab);
+            s_firePitPrefab.AddComponent<ZNetView>().m_persistent = true;
+            s_firePitPrefab.AddComponent<Fireplace>();
+            s_firePitPrefab.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"));
+        }
+        prefabs.Add(s_firePitPrefab);
+    }
 
     private static void Say(string s) => System.Console.WriteLine(s);
 

@@ -21,13 +21,10 @@ public partial class ZoneSystem : MonoBehaviour
 
     public enum SpawnMode { Full, Client, Ghost }
 
-    public partial struct SectorIndex : IEquatable<SectorIndex>
+    /// <summary>A zone as a key of zone sets.</summary>
+    public partial struct SectorIndex
     {
         public int x, y;
-        public SectorIndex(int x, int y) { this.x = x; this.y = y; }
-        public bool Equals(SectorIndex o) => x == o.x && y == o.y;
-        public override bool Equals(object o) => o is SectorIndex s && Equals(s);
-        public override int GetHashCode() => x * 73856093 ^ y;
     }
 
     [Serializable]
