@@ -185,14 +185,14 @@ public partial class Minimap : MonoBehaviour
             foreach (var kv in ZoneSystem.instance.m_locationIcons)
             {
                 var icon = m_locationIcons.FirstOrDefault(l => l.m_name == kv.Value)?.m_icon;
-                if (icon != null) Draw(img, icon, kv.Key, 24);
+                if (icon != null) Draw(img, icon, kv.Key, 10);
             }
         foreach (var pin in m_pins)
         {
-            int px = pin.m_worldSize > 0f ? Mathf.RoundToInt(pin.m_worldSize / m_pixelSize) : pin.m_doubleSize ? 32 : 16;
+            int px = pin.m_worldSize > 0f ? Mathf.RoundToInt(pin.m_worldSize / m_pixelSize) : pin.m_doubleSize ? 20 : 10;
             if (pin.m_icon != null) Draw(img, pin.m_icon, pin.m_pos, px);
         }
-        if (Player.m_localPlayer != null) Draw(img, Host.MapIcon("mapicon_player", Color.red), Player.m_localPlayer.transform.position, 10);
+        if (Player.m_localPlayer != null) Draw(img, Host.MapIcon("mapicon_player", Color.red), Player.m_localPlayer.transform.position, 6);
         Host.WritePng(path, img, size, size);
     }
 
