@@ -208,7 +208,7 @@ public partial class Minimap : MonoBehaviour
             {
                 int ix = cx - px / 2 + x, iy = cy - px / 2 + y;
                 if (ix < 0 || iy < 0 || ix >= m_textureSize || iy >= m_textureSize) continue;
-                Color s = tex.GetPixel((int)(r.x + x * r.width / px), (int)(r.y + y * r.height / px));
+                Color s = tex.GetPixel((int)(r.x + (x + 0.5f) * r.width / px), (int)(r.y + (y + 0.5f) * r.height / px));
                 img[iy * m_textureSize + ix] = Color.Lerp(img[iy * m_textureSize + ix], s, s.a);
             }
     }
