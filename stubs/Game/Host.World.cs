@@ -53,8 +53,11 @@ public static partial class Host
         Commands["map"] = a =>
         {
             if (Minimap.instance == null || !Minimap.instance.m_hasGenerated) { Say("no map"); return; }
-            Minimap.instance.WriteMapImage(Path.GetFullPath(a[0]));
+            var map = Minimap.instance;
+            map.WriteMapImage(Path.GetFullPath(a[0]));
             Say("map written to " + Path.GetFullPath(a[0]));
+            foreach (var kv in ZoneSystem.instance.m_locationIcons) Say(FormattableString.Invariant($"icon {kv.Value} {kv.Key.x:0} {kv.Key.z:0}"));
+            foreach (var pin in map.m_pins.Concat(map.m_playerPins)) Say(FormattableString.Invariant($"pin {pin.m_type} \"{pin.m_name}\" {pin.m_pos.x:0} {pin.m_pos.z:0}"));
         };
     }
 

@@ -41,6 +41,9 @@ public partial class Minimap : MonoBehaviour
     public bool m_hasGenerated;
     public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
     public List<PinData> m_pins = new List<PinData>();
+    /// <summary>The other public players, with their names, as the network lists them.</summary>
+    public List<PinData> m_playerPins = new List<PinData>();
+    private readonly List<ZNet.PlayerInfo> m_tempPlayerInfo = new List<ZNet.PlayerInfo>();
     private bool[] m_explored;
     private Task<(Color32[] map, Color32[] forest)> m_generating;
 
@@ -75,6 +78,16 @@ public partial class Minimap : MonoBehaviour
             LoadMapData();
         }
         if (m_hasGenerated && Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+        UpdatePlayerPins();
+    }
+
+    private void UpdatePlayerPins()
+    {
+        m_tempPlayerInfo.Clear();
+        ZNet.instance?.GetOtherPublicPlayers(m_tempPlayerInfo);
+        m_playerPins.Clear();
+        foreach (var info in m_tempPlayerInfo)
+            m_playerPins.Add(new PinData { m_type = PinType.Player, m_name = info.m_name, m_pos = info.m_position, m_icon = Host.MapIcon("mapicon_otherplayer", Color.blue) });
     }
 
     /// <summary>Paints the map by biome and height, and the forest mask (red: forest density), in 2x2 pixel blocks
@@ -187,7 +200,7 @@ public partial class Minimap : MonoBehaviour
                 var icon = m_locationIcons.FirstOrDefault(l => l.m_name == kv.Value)?.m_icon;
                 if (icon != null) Draw(img, icon, kv.Key, 10);
             }
-        foreach (var pin in m_pins)
+        foreach (var pin in m_pins.Concat(m_playerPins))
         {
             int px = pin.m_worldSize > 0f ? Mathf.RoundToInt(pin.m_worldSize / m_pixelSize) : pin.m_doubleSize ? 20 : 10;
             if (pin.m_icon != null) Draw(img, pin.m_icon, pin.m_pos, px);
