@@ -207,7 +207,7 @@ public partial class ZoneSystem : MonoBehaviour
         if (mode == SpawnMode.Full && !localOnly)
         {
             var go = Instantiate(m_locationProxyPrefab, pos, rot);
-            go.GetComponent<LocationProxy>().SetLocation(location.m_prefabName.GetStableHashCode(), seed);
+            go.GetComponent<LocationProxy>().SetLocation(location.Hash);
             return go;
         }
         location.m_prefab.Load();
@@ -223,7 +223,7 @@ public partial class ZoneSystem : MonoBehaviour
     {
         m_locationInstances.Clear();
         m_generatedZones.Clear();
-        var changed = new HashSet<string>();
+        bool changed = false;
         if (File.Exists(SavePath))
         {
             foreach (var line in File.ReadAllLines(SavePath))
@@ -231,7 +231,7 @@ public partial class ZoneSystem : MonoBehaviour
                 var w = line.Split(' ');
                 if (w[0] == "zone") m_generatedZones.Add(new Vector2s(int.Parse(w[1]), int.Parse(w[2])));
                 else if (w[0] == "time" && EnvMan.instance != null) EnvMan.instance.m_totalSeconds = double.Parse(w[1], CultureInfo.InvariantCulture);
-                else if (w[0] == "setup" && GetLocation(w[1]) is ZoneLocation l && Setup(l) != w[2]) changed.Add(w[1]);
+                else if (w[0] == "setup" && GetLocation(w[1]) is ZoneLocation l && Setup(l) != w[2]) changed = true;
                 else if (w[0] == "loc" && GetLocation(w[1]) is ZoneLocation loc)
                 {
                     var p = new Vector3(F(w[2]), F(w[3]), F(w[4]));
@@ -242,7 +242,7 @@ public partial class ZoneSystem : MonoBehaviour
         RebuildCaches();
         m_loaded = true;
         // Locations whose placement settings changed since the save are placed again where not yet spawned.
-        if (changed.Count > 0) ClearNonPlacedLocations();
+        if (changed) ClearNonPlacedLocations();
         GenerateLocations();
         Save();
     }
@@ -316,7 +316,7 @@ public partial class ZoneSystem : MonoBehaviour
         var zdos = new List<ZDO>();
         int cursor = 0;
         while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(m_locationProxyPrefab.name, zdos, ref cursor)) { }
-        int hash = li.m_location.m_prefabName.GetStableHashCode();
+        int hash = li.m_location.Hash;
         return zdos.Any(z => z.GetInt(ZDOVars.s_location, 0) == hash && Utils.DistanceXZ(z.GetPosition(), li.m_position) < 1f);
     }
 
@@ -358,7 +358,7 @@ public class LocationProxy : MonoBehaviour
         SpawnLocation();
     }
 
-    public void SetLocation(int location, int seed)
+    public void SetLocation(int location)
     {
         m_nview.GetZDO().Set(ZDOVars.s_location, location);
         SpawnLocation();
