@@ -52,8 +52,9 @@ public static partial class Host
         };
         Commands["map"] = a =>
         {
-            if (Minimap.instance == null || !Minimap.instance.m_hasGenerated) { Say("no map"); return; }
             var map = Minimap.instance;
+            if (map == null) { Say("no map"); return; }
+            map.FinishGenerating();
             map.WriteMapImage(Path.GetFullPath(a[0]));
             Say("map written to " + Path.GetFullPath(a[0]));
             foreach (var kv in ZoneSystem.instance.m_locationIcons) Say(FormattableString.Invariant($"icon {kv.Value} {kv.Key.x:0} {kv.Key.z:0}"));

@@ -68,17 +68,23 @@ public partial class Minimap : MonoBehaviour
     private void Update()
     {
         if (!m_hasGenerated && m_generating == null && WorldGenerator.instance != null) m_generating = GenerateWorldMap(WorldGenerator.instance);
-        if (!m_hasGenerated && m_generating != null && m_generating.IsCompleted)
-        {
-            m_mapTexture.SetPixels32(m_generating.Result.map);
-            m_forestMaskTexture.SetPixels32(m_generating.Result.forest);
-            m_mapTexture.Apply();
-            m_forestMaskTexture.Apply();
-            m_hasGenerated = true;
-            LoadMapData();
-        }
+        if (!m_hasGenerated && m_generating != null && m_generating.IsCompleted) FinishGenerating();
         if (m_hasGenerated && Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         UpdatePlayerPins();
+    }
+
+    /// <summary>Waits for the map being generated and shows it (the map is ready after this).</summary>
+    public void FinishGenerating()
+    {
+        if (m_hasGenerated) return;
+        m_generating ??= GenerateWorldMap(WorldGenerator.instance);
+        var (map, forest) = m_generating.Result;
+        m_mapTexture.SetPixels32(map);
+        m_forestMaskTexture.SetPixels32(forest);
+        m_mapTexture.Apply();
+        m_forestMaskTexture.Apply();
+        m_hasGenerated = true;
+        LoadMapData();
     }
 
     private void UpdatePlayerPins()
