@@ -69,7 +69,7 @@ public partial class Minimap : MonoBehaviour
     {
         if (!m_hasGenerated && m_generating == null && WorldGenerator.instance != null) m_generating = GenerateWorldMap(WorldGenerator.instance);
         if (!m_hasGenerated && m_generating != null && m_generating.IsCompleted) FinishGenerating();
-        if (m_hasGenerated && Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+        if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
         UpdatePlayerPins();
     }
 
@@ -166,7 +166,7 @@ public partial class Minimap : MonoBehaviour
     {
         if (!File.Exists(MapDataPath)) return;
         var bits = File.ReadAllBytes(MapDataPath);
-        for (int i = 0; i < m_explored.Length && i / 8 < bits.Length; i++) m_explored[i] = (bits[i / 8] & (1 << (i % 8))) != 0;
+        for (int i = 0; i < m_explored.Length && i / 8 < bits.Length; i++) m_explored[i] |= (bits[i / 8] & (1 << (i % 8))) != 0;
     }
 
     private void SaveMapData()
