@@ -199,12 +199,17 @@ public static partial class Host
         string digits = new string(PlayerId.Where(char.IsDigit).ToArray());
         long id = long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n != 0 ? n : (uint)PlayerId.GetStableHashCode();
         Game.instance.SpawnPlayer(Vector3.zero, PlayerName, id);
+        // Chat lines reach every peer's chat window.
+        ZRoutedRpc.instance?.Register<string, string, string>("ChatMessage", (sender, name, user, text) =>
+        {
+            if (Chat.instance != null && Splatform.PlatformUserID.TryParse(user, out var uid)) Chat.instance.OnNewChatMessage(name, uid, Talker.Type.Normal, text);
+        });
     }
 
     // ---- helpers for the game objects
 
     /// <summary>World time in seconds (the network's clock when the world is up).</summary>
-    internal static double WorldTime() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+    internal static double WorldTime() => EnvMan.instance != null ? EnvMan.instance.m_totalSeconds : Time.time;
 
     internal static bool Owns(ZNetView nview) => nview == null || nview.GetZDO() == null || nview.IsOwner();
 
@@ -392,6 +397,11 @@ public static partial class Host
             if (p.CanSwitchPVP()) p.SetPVP(on);
             else System.Console.WriteLine("pvp can't be switched now");
             System.Console.WriteLine("pvp " + (p.IsPVPEnabled() ? "on" : "off"));
+        };
+        Commands["chat"] = a =>
+        {
+            if (PMe() == null) return;
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", PlayerName, PlayerId, string.Join(" ", a));
         };
         Commands["die"] = a =>
         {
