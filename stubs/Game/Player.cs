@@ -179,9 +179,7 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     {
         if (!IsOwner() || IsDead() || GetHealth() <= 0f) return;
         m_lastHit = hit;
-        var t = hit.m_damage;
-        float damage = t.m_damage + t.m_blunt + t.m_slash + t.m_pierce + t.m_fire + t.m_frost + t.m_lightning + t.m_poison + t.m_spirit;
-        SetHealth(GetHealth() - damage);
+        SetHealth(GetHealth() - hit.GetTotalDamage());
         OnDamaged(hit);
     }
 
@@ -420,13 +418,15 @@ public partial class Player : Humanoid
         foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
         {
             if (!(mb is Hoverable || mb is Interactable) || mb.transform.IsChildOf(transform)) continue;
-            float d = Vector3.Distance(mb.transform.position, at);
+            // What can be used wins over what only shows a text at about the same distance.
+            float d = Vector3.Distance(mb.transform.position, at) - (mb is Interactable ? 0.5f : 0f);
             if (mb is Character c)
             {
                 if (d < bestCreature && !c.IsDead()) { bestCreature = d; m_hoveringCreature = c; }
                 continue;
             }
-            if (d < best) { best = d; m_hovering = mb.gameObject; }
+            // A thing with nothing to show (a picked bush) is not looked at.
+            if (d < best && !(mb is Hoverable h && string.IsNullOrEmpty(h.GetHoverText()))) { best = d; m_hovering = mb.gameObject; }
         }
     }
 
@@ -560,4 +560,10 @@ public partial class Game : MonoBehaviour
         yield return new WaitForSeconds(delay);
         if (player != null && player.IsDead()) player.Revive(m_spawnPoint);
     }
+}
+
+/// <summary>Calls that name SetPVP's argument `value` (Player.SetPVP keeps the name `enabled` its patches inject).</summary>
+public static class PlayerCallExtensions
+{
+    public static void SetPVP(this Player player, bool value) => player.SetPVP(value);
 }

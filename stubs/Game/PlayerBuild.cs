@@ -113,12 +113,12 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     private float Fuel => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetFloat(PlayerVars.Fuel, 0f) : 0f;
 
-    /// <summary>Wet when standing in water (below the sea level).</summary>
+    /// <summary>Wet when standing in water (below the sea level); nothing covers a fire here.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckEnv()
     {
         m_blocked = false;
-        m_wet = m_checkWaterLevel && transform.position.y < 30f;
+        m_wet = m_checkWaterLevel && ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel - 0.5f;
     }
 
     private void UpdateFireplace()

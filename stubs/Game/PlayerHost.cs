@@ -140,7 +140,8 @@ public static partial class Host
         Piece("raise", "$piece_raise", 0f, go => PAdd<TerrainOp>(go, t => t.m_raiseDelta = 0.5f));
         Piece("sapling_carrot", "$piece_sapling_carrot", 0f, go => PAdd<Plant>(go, p => { p.m_name = "$piece_sapling_carrot"; p.m_grownPrefabs = new[] { carrot }; }));
 
-        s_playerPrefab = Make("Player", go => { PAdd<Player>(go, p => p.m_name = "Player"); PAdd<Talker>(go); });
+        // A player is no lasting world object: he leaves with his process.
+        s_playerPrefab = Make("Player", go => { go.GetComponent<ZNetView>().m_persistent = false; PAdd<Player>(go, p => p.m_name = "Player"); PAdd<Talker>(go); });
         Make("Vendor_BlackForest", go =>
         {
             var field = new GameObject("ForceField");
@@ -198,7 +199,9 @@ public static partial class Host
         if (Game.instance == null || Player.m_localPlayer != null) return;
         string digits = new string(PlayerId.Where(char.IsDigit).ToArray());
         long id = long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out var n) && n != 0 ? n : (uint)PlayerId.GetStableHashCode();
-        Game.instance.SpawnPlayer(Vector3.zero, PlayerName, id);
+        // The spawn point: the world's centre, on the ground or the sea.
+        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(0f, 0f) : 0f;
+        Game.instance.SpawnPlayer(new Vector3(0f, Mathf.Max(ground, ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 0f), 0f), PlayerName, id);
         // Chat lines reach every peer's chat window.
         ZRoutedRpc.instance?.Register<string, string, string>("ChatMessage", (sender, name, user, text) =>
         {
@@ -363,9 +366,10 @@ public static partial class Host
                 target = (IDestructible)near;
                 at = near.transform.position;
             }
+            // An axe-pickaxe of a weapon: it chops and mines things, and only cuts characters.
             var hit = new HitData { m_toolTier = 4, m_point = at, m_dir = (at - p.transform.position).normalized };
             hit.m_damage.m_slash = 20f;
-            hit.m_damage.m_chop = hit.m_damage.m_pickaxe = 50f;
+            if (!(target is Character)) hit.m_damage.m_chop = hit.m_damage.m_pickaxe = 50f;
             hit.SetAttacker(p);
             target.Damage(hit);
             System.Console.WriteLine("hit " + ((Component)target).name);
