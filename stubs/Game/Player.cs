@@ -248,8 +248,6 @@ public partial class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
-        var zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo != null) m_nview.Register("OnDeath", _ => { });
     }
 
     protected override void OnDestroy()
@@ -370,11 +368,12 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(3f, this);
     }
 
-    /// <summary>Back to life at full health (a respawn).</summary>
+    /// <summary>Back to life at full health and without effects (a respawn).</summary>
     public void Revive(Vector3 point)
     {
         SetDead(false);
         SetHealth(GetMaxHealth());
+        m_seman.RemoveAllStatusEffects();
         transform.position = point;
         OnSpawned(false);
     }

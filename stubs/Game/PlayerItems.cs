@@ -337,6 +337,11 @@ public partial class SEMan
         return true;
     }
 
+    public void RemoveAllStatusEffects(bool quiet = false)
+    {
+        foreach (var se in m_statusEffects.ToList()) RemoveStatusEffect(se.NameHash(), quiet);
+    }
+
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
