@@ -180,7 +180,7 @@ public static partial class Host
     public static void SpawnLocalPlayer() => SpawnPlayer();
     static partial void SpawnPlayer();
 
-    /// <summary>Called by ZNetScene.Awake: each area adds the prefabs the jobs need (items, trees, rocks, pickables, a
+    /// <summary>Called just before ZNetScene wakes: each area adds the prefabs the jobs need (items, trees, rocks, pickables, a
     /// creature, pieces, Vendor_BlackForest, the player).</summary>
     public static void CollectPrefabs(List<GameObject> prefabs)
     {
