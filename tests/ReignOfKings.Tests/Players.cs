@@ -77,7 +77,7 @@ internal sealed class PlayerProcess
 {
     private readonly Process _process;
     private readonly StringBuilder _out = new();
-    private int _seen, _mark;
+    private int _from, _mark;
     internal readonly string Root;
 
     internal PlayerProcess(Process process, string root)
@@ -96,26 +96,31 @@ internal sealed class PlayerProcess
     internal string Run(params string[] lines)
     {
         string mark = "__mark" + ++_mark;
+        _from = All.Length;
         foreach (var line in lines) _process.StandardInput.WriteLine(line);
         _process.StandardInput.WriteLine("find " + mark);
-        return WaitFor("nothing named " + mark, 30 + lines.Length * 5);
+        int from = _from;
+        WaitFor("nothing named " + mark, 30 + lines.Length * 5);
+        _from = from;
+        return All.Substring(from);
     }
 
-    /// <summary>Waits until the output not yet returned holds <paramref name="text"/>; returns it up to there.</summary>
+    /// <summary>Waits until the output since the last Run began (or the last text waited for) holds
+    /// <paramref name="text"/>; returns it up to there.</summary>
     internal string WaitFor(string text, float seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (true)
         {
             string all = All;
-            int at = all.IndexOf(text, _seen, StringComparison.Ordinal);
+            int at = all.IndexOf(text, _from, StringComparison.Ordinal);
             if (at >= 0)
             {
-                string got = all.Substring(_seen, at + text.Length - _seen);
-                _seen = at + text.Length;
+                string got = all.Substring(_from, at + text.Length - _from);
+                _from = at + text.Length;
                 return got;
             }
-            if (DateTime.UtcNow > until || _process.HasExited) throw new TimeoutException($"no \"{text}\" in:\n{all.Substring(_seen)}");
+            if (DateTime.UtcNow > until || _process.HasExited) throw new TimeoutException($"no \"{text}\" in:\n{all.Substring(_from)}");
             Thread.Sleep(100);
         }
     }
