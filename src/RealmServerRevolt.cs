@@ -117,6 +117,7 @@ internal static partial class RealmServer
         // The vote threshold may already be met (e.g. a single person on a LAN); evaluating after
         // announcing keeps the chat ordered start → success.
         EvaluateRevolt();
+        SendPersonal(q);
     }
 
     private static void Vote(KingRequester q)

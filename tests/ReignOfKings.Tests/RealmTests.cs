@@ -191,7 +191,7 @@ public class RealmTests
         bob.WaitFor("A revolt needs 3 players online.");
 
         var carol = players.Join("Carol", "Steam_3");
-        bob.Run("click Start a revolt");
+        Has(bob.Run("click Start a revolt", "wait 0.5", "screen"), "[Voted] (disabled)");
         Has(carol.Run("inventory", "click Realm", "click Dethrone", "screen"), "Votes 1 of 2");
         alice.WaitFor("The revolt against King Alice failed.", 10);
         Has(bob.Run("wait 1.2", "screen"), "Next revolt in 1 min");
