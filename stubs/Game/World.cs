@@ -151,7 +151,6 @@ public partial class Location : MonoBehaviour
     public float m_exteriorRadius = 20f;
     public float m_interiorRadius;
     public bool m_noBuild = true;
-    public bool m_clearArea = true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => s_allLocations.Add(this);

@@ -36,7 +36,7 @@ public partial class ZoneSystem : MonoBehaviour
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_quantity = 1;
-        public bool m_prioritized, m_unique, m_clearArea, m_iconAlways, m_iconPlaced, m_randomRotation = true;
+        public bool m_prioritized, m_unique, m_iconAlways, m_iconPlaced, m_randomRotation = true;
         public string m_group = "", m_groupMax = "";
         public float m_minDistance, m_maxDistance = WorldGenerator.worldSize;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;

@@ -73,7 +73,6 @@ namespace LocationManager
                     m_quantity = l.Count,
                     m_unique = l.Unique,
                     m_prioritized = l.Prioritize,
-                    m_clearArea = l.ClearArea,
                     m_iconAlways = l.ShowMapIcon == ShowIcon.Always,
                     m_iconPlaced = l.ShowMapIcon == ShowIcon.Explored,
                     m_randomRotation = l.Rotation == Rotation.Random,
