@@ -48,6 +48,7 @@ public static partial class Host
         Commands["skiptime"] = a =>
         {
             EnvMan.instance.m_totalSeconds += double.Parse(a[0], CultureInfo.InvariantCulture);
+            EnvMan.instance.m_nextTimeSync = 0f;
             Say("day " + EnvMan.instance.GetDay());
         };
         Commands["map"] = a =>

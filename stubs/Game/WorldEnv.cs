@@ -43,6 +43,9 @@ public partial class EnvMan : MonoBehaviour
     public EnvSetup m_currentEnv;
     public Heightmap.Biome m_currentBiome;
     private string m_forceEnv = "";
+    private object m_rpcOwner;
+    /// <summary>When the server next sends its world time to the clients (0: now).</summary>
+    public float m_nextTimeSync;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -88,11 +91,10 @@ public partial class EnvMan : MonoBehaviour
         m_environmentPeriod = -1;
     }
 
-    public void SkipTime(double seconds) => m_totalSeconds += seconds;
-
     private void Update()
     {
         m_totalSeconds += Time.deltaTime;
+        SyncTime();
         var player = Player.m_localPlayer;
         var gen = WorldGenerator.instance;
         var biome = player != null && gen != null ? gen.GetBiome(player.transform.position) : Heightmap.Biome.Meadows;
@@ -101,6 +103,23 @@ public partial class EnvMan : MonoBehaviour
         m_environmentPeriod = period;
         m_currentBiome = biome;
         m_currentEnv = m_forceEnv.Length > 0 ? GetEnv(m_forceEnv) : Pick(GetAvailableEnvironments(new BiomeSector(biome)), period);
+    }
+
+    /// <summary>The server's world time reaches the clients every few seconds.</summary>
+    private void SyncTime()
+    {
+        var rpc = ZRoutedRpc.instance;
+        if (rpc == null || ZNet.instance == null) return;
+        if (m_rpcOwner != rpc)
+        {
+            m_rpcOwner = rpc;
+            rpc.Register<ZPackage>("WorldTime", (sender, pkg) => { if (!ZNet.instance.IsServer()) m_totalSeconds = pkg.ReadDouble(); });
+        }
+        if (!ZNet.instance.IsServer() || Time.time < m_nextTimeSync) return;
+        m_nextTimeSync = Time.time + 5f;
+        var p = new ZPackage();
+        p.Write(m_totalSeconds);
+        rpc.InvokeRoutedRPC(0L, "WorldTime", p);
     }
 
     /// <summary>A weighted pick, the same for every peer in the same period.</summary>
