@@ -43,7 +43,7 @@ public static partial class Host
         {
             var env = EnvMan.instance;
             var pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-            Say(FormattableString.Invariant($"day {env.GetDay()} time {(env.m_totalSeconds % env.m_dayLengthSec) / env.m_dayLengthSec:0.00} biome {WorldGenerator.instance.GetBiome(pos)} env {env.m_currentEnv?.m_name ?? "-"} mist {(ParticleMist.IsInMist(pos) ? "yes" : "no")}"));
+            Say(FormattableString.Invariant($"day {env.GetDay()} time {env.GetDayFraction():0.00} biome {WorldGenerator.instance.GetBiome(pos)} env {env.m_currentEnv?.m_name ?? "-"} mist {(ParticleMist.IsInMist(pos) ? "yes" : "no")}"));
         };
         Commands["skiptime"] = a =>
         {
