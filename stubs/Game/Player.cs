@@ -560,9 +560,3 @@ public partial class Game : MonoBehaviour
         if (player != null && player.IsDead()) player.Revive(m_spawnPoint);
     }
 }
-
-/// <summary>Calls that name SetPVP's argument `value` (Player.SetPVP keeps the name `enabled` its patches inject).</summary>
-public static class PlayerCallExtensions
-{
-    public static void SetPVP(this Player player, bool value) => player.SetPVP(value);
-}
