@@ -400,7 +400,13 @@ public partial class Player : Humanoid
     {
         base.Update();
         if (this != m_localPlayer) return;
-        if (m_attached && m_attachPoint != null) transform.position = m_attachPoint.position;
+        if (m_attached && m_attachPoint != null)
+        {
+            // Moving away stands the player up; otherwise he stays on the seat.
+            Vector3 moved = transform.position;
+            if (Vector3.Distance(moved, m_attachPoint.position) > 0.5f) { AttachStop(); transform.position = moved; }
+            else transform.position = m_attachPoint.position;
+        }
         UpdateHover();
         UpdateRegen(Time.deltaTime);
         if (!IsDead()) AutoPickup();
