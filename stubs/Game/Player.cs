@@ -16,8 +16,7 @@ internal static class PlayerVars
     public static readonly int Health = "health".GetStableHashCode(), Dead = "dead".GetStableHashCode(),
         PlayerId = "playerID".GetStableHashCode(), PlayerName = "playerName".GetStableHashCode(), Pvp = "pvp".GetStableHashCode(),
         Stack = "stack".GetStableHashCode(), Picked = "picked".GetStableHashCode(), PickedTime = "picked_time".GetStableHashCode(),
-        Creator = "creator".GetStableHashCode(), PlantTime = "plantTime".GetStableHashCode(), Fuel = "fuel".GetStableHashCode(),
-        InUse = "InUse".GetStableHashCode();
+        Creator = "creator".GetStableHashCode(), PlantTime = "plantTime".GetStableHashCode(), Fuel = "fuel".GetStableHashCode();
 }
 
 public partial class HitData
@@ -235,7 +234,6 @@ public partial class Player : Humanoid
     public bool m_attached;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset;
-    public Piece m_buildPiece;
     public float m_maxInteractDistance = 5f;
     public float m_autoPickupRange = 3f;
     public float m_stamina = 100f, m_maxStamina = 100f;
@@ -467,7 +465,6 @@ public partial class Player : Humanoid
     {
         if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
         m_placementGhost = null;
-        m_buildPiece = piece;
         if (piece == null) return;
         // An inactive copy holding the components the placement rules look at; it never wakes.
         m_placementGhost = new GameObject(piece.gameObject.name);

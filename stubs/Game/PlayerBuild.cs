@@ -156,7 +156,6 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
 
 public partial class Piece : MonoBehaviour
 {
-    public static readonly List<Piece> s_allPieces = new List<Piece>();
     public string m_name = "";
     public bool m_canBeRemoved = true;
     public ZNetView m_nview;
@@ -165,11 +164,8 @@ public partial class Piece : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        s_allPieces.Add(this);
         if (m_nview != null && m_nview.GetZDO() != null) m_creator = m_nview.GetZDO().GetLong(PlayerVars.Creator, 0L);
     }
-
-    private void OnDestroy() => s_allPieces.Remove(this);
 
     /// <summary>The builder, set once when the piece is placed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

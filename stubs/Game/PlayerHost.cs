@@ -332,7 +332,7 @@ public static partial class Host
             var target = p.m_hovering != null ? p.m_hovering.GetComponentInParent<Interactable>() : null;
             if (target == null) { System.Console.WriteLine("nothing to use"); return; }
             bool done = target.Interact(p, false, false);
-            System.Console.WriteLine($"use {p.m_hovering.name}: {(done ? "done" : "nothing happened")}{(p.IsAttached() ? " (seated)" : "")}");
+            System.Console.WriteLine($"use {p.m_hovering.name}: {(p.IsAttached() ? "seated" : done ? "done" : "nothing happened")}");
         };
         Commands["stand"] = a =>
         {

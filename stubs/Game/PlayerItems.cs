@@ -12,7 +12,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         public string m_name = "";
         public int m_maxStackSize = 1;
-        public float m_weight = 1f;
         public Sprite[] m_icons = new Sprite[0];
     }
 
@@ -59,14 +58,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     /// <summary>A drop was just created in the world: its data goes into its ZDO.</summary>
     public static void OnCreateNew(GameObject go) => OnCreateNew(go != null ? go.GetComponent<ItemDrop>() : null);
     public static void OnCreateNew(ItemDrop item) { if (item != null) item.Save(); }
-
-    /// <summary>Drops a stack of an item into the world.</summary>
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        var drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        drop.SetStack(amount);
-        return drop;
-    }
 
     public string GetHoverText() => Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     public string GetHoverName() => Localization.instance.Localize(m_itemData.m_shared.m_name) + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
@@ -157,12 +148,6 @@ public partial class Inventory
             amount -= take;
             if (i.m_stack <= 0) m_inventory.Remove(i);
         }
-        Changed();
-    }
-
-    public void RemoveItem(ItemDrop.ItemData item)
-    {
-        m_inventory.Remove(item);
         Changed();
     }
 
@@ -260,7 +245,6 @@ public partial class StatusEffect : ScriptableObject
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
     public virtual void Stop() { }
     public virtual string GetTooltipString() => m_tooltip;
 
@@ -293,13 +277,8 @@ public partial class SEMan
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     private readonly Character m_character;
-    private readonly ZNetView m_nview;
 
-    public SEMan(Character character, ZNetView nview)
-    {
-        m_character = character;
-        m_nview = nview;
-    }
+    public SEMan(Character character, ZNetView nview) => m_character = character;
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
