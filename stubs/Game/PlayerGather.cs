@@ -322,7 +322,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 
     private bool IsPicked() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetBool(PlayerVars.Picked, false) : m_picked;
 
-    /// <summary>On the owner: the item and extra drops fall, and the pickable is marked picked.</summary>
+    /// <summary>On the owner: the item and extra drops fall, and the pickable is marked picked (or removed).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)
     {
@@ -330,7 +330,9 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         int offset = 0;
         Drop(m_itemPrefab, offset++, m_amount + bonus);
         foreach (var item in m_extraDrops.GetDropList()) Drop(item, offset++, 1);
-        SetPicked(true);
+        // What never comes back (a harvested carrot) is gone once picked.
+        if (m_respawnTimeMinutes <= 0f) Host.DestroyNet(gameObject);
+        else SetPicked(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
