@@ -69,9 +69,9 @@ public static partial class Host
         }
 
         var prefabs = new List<GameObject>(s_items);
-        GameObject Make(string name, Action<GameObject> setup, bool networked = true)
+        GameObject Make(string name, Action<GameObject> setup)
         {
-            var go = PAsset(name, networked);
+            var go = PAsset(name);
             setup(go);
             prefabs.Add(go);
             return go;
@@ -142,13 +142,6 @@ public static partial class Host
 
         // A player is no lasting world object: he leaves with his process.
         s_playerPrefab = Make("Player", go => { go.GetComponent<ZNetView>().m_persistent = false; PAdd<Player>(go, p => p.m_name = "Player"); PAdd<Talker>(go); });
-        Make("Vendor_BlackForest", go =>
-        {
-            var field = new GameObject("ForceField");
-            Engine.MarkAsset(field);
-            field.transform.SetParent(go.transform);
-            PAdd<MeshRenderer>(field, r => r.sharedMaterial = new Material(Shader.Find("Custom/ForceField")));
-        }, false);
 
         s_rested = ScriptableObject.CreateInstance<SE_Stats>();
         s_rested.name = "Rested";
