@@ -1,5 +1,4 @@
-// The host program's world part: boots the world objects, the game's own locations and prefabs, and the host commands
-// pos, goto, find, env, skiptime and map (with a small PNG writer).
+// The host program's world part: world objects, the game's own locations and prefabs, commands pos goto find env skiptime map.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

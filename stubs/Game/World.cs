@@ -1,5 +1,4 @@
-// Stand-in for the game's world generation: biomes and heights by position from the seed, zones, locations' no-build
-// areas, and soft asset references.
+// Stand-in for the game's world generation: biome and height by position from the seed, no-build locations, soft asset references.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,4 @@
-// Stand-in for the game's environment and sound managers: world time and days, weather per biome (EnvMan), the
-// Mistlands mist (ParticleMist) and the audio mixer (AudioMan).
+// Stand-in for the game's EnvMan (world time, days, weather per biome), ParticleMist (Mistlands mist) and AudioMan (mixer).
 using System;
 using System.Collections.Generic;
 using System.Linq;

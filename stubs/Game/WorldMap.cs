@@ -1,5 +1,4 @@
-// Stand-in for the game's Minimap: the world map texture and forest mask, explored area, location icons and pins, and
-// a PNG of what the map shows.
+// Stand-in for the game's Minimap: map texture, forest mask, explored area, location icons, pins, and a PNG of what it shows.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
-// Stand-in for the game's ZoneSystem and LocationProxy: the world's locations, placed on a new world within their
-// biome, distance and altitude, spawned when a player comes near their zone, saved with the world.
+// Stand-in for the game's ZoneSystem and LocationProxy: locations placed on a new world, spawned near players, saved with the world.
 using System;
 using System.Collections;
 using System.Collections.Generic;
