@@ -95,18 +95,19 @@ internal sealed class PlayerProcess
     /// <summary>Runs the lines, returns their output once all are done (a marker line answered).</summary>
     internal string Run(params string[] lines)
     {
-        string mark = "__mark" + ++_mark;
-        _from = All.Length;
+        string mark = "nothing named __mark" + ++_mark + Environment.NewLine;
+        int from = All.Length;
         foreach (var line in lines) _process.StandardInput.WriteLine(line);
-        _process.StandardInput.WriteLine("find " + mark);
-        int from = _from;
-        WaitFor("nothing named " + mark, 30 + lines.Length * 5);
-        _from = from;
+        _process.StandardInput.WriteLine("find __mark" + _mark);
+        var until = DateTime.UtcNow.AddSeconds(30 + lines.Length * 5);
+        while (All.IndexOf(mark, from, StringComparison.Ordinal) < 0)
+            if (DateTime.UtcNow > until || _process.HasExited) throw new TimeoutException($"no \"{mark}\" in:\n{All.Substring(from)}");
+            else Thread.Sleep(50);
         return All.Substring(from);
     }
 
-    /// <summary>Waits until the output since the last Run began (or the last text waited for) holds
-    /// <paramref name="text"/>; returns it up to there.</summary>
+    /// <summary>Waits until the output after the text last waited for holds <paramref name="text"/>; returns it up
+    /// to there.</summary>
     internal string WaitFor(string text, float seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);

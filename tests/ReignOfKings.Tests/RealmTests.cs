@@ -97,7 +97,8 @@ public class RealmTests
         try
         {
             Has(Capture(CrownZed), "Guild Knights achievement RoK Crowned");
-            TestWorld.Run("roktaxset 20", "wait 2.2");
+            TestWorld.Run("roktaxset 20");
+            Assert.True(TestWorld.Until(() => RoKGuilds.LocalInKingGuild, 5f));
             Assert.Equal(0.1f, TaxRules.RateFor("Steam_1", "Alice"), 3);
             Assert.Equal(0.2f, TaxRules.RateFor("Steam_3", "Carol"), 3);
 
@@ -132,7 +133,8 @@ public class RealmTests
     /// <summary>The host walks to the object so named and uses it; returns what it printed.</summary>
     private static string GoAndUse(string name)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(TestWorld.Run("find " + name), name + @" (-?[\d.]+) -?[\d.]+ (-?[\d.]+)");
+        System.Text.RegularExpressions.Match m = null;
+        Assert.True(TestWorld.Until(() => (m = System.Text.RegularExpressions.Regex.Match(TestWorld.Run("find " + name), name + @" (-?[\d.]+) -?[\d.]+ (-?[\d.]+)")).Success, 5f));
         return TestWorld.Run("stand", $"goto {m.Groups[1].Value} {m.Groups[2].Value}", "use", "wait 0.5");
     }
 
@@ -154,6 +156,7 @@ public class RealmTests
         bob.Run("click Yes");
         alice.WaitFor("Bob challenges you!");
         bob.WaitFor("The duel begins! King Alice against Bob");
+        bob.WaitFor("PvP on");
         Has(bob.Run("wait 0.5", "inv"), "inventory: empty");
         Has(alice.Run("wait 0.5", "pvp off"), "pvp can't be switched now");
         bob.Run(center, "hit Alice");
@@ -194,6 +197,7 @@ public class RealmTests
         Has(bob.Run("click Start a revolt", "wait 0.5", "screen"), "[Voted] (disabled)");
         Has(carol.Run("inventory", "click Realm", "click Dethrone", "screen"), "Votes 1 of 2");
         alice.WaitFor("The revolt against King Alice failed.", 10);
+        carol.WaitFor("The revolt against King Alice failed.");
         Has(bob.Run("wait 1.2", "screen"), "Next revolt in 1 min");
 
         bob.Run("wait 6", "click Start a revolt");
