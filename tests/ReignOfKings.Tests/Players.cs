@@ -126,11 +126,14 @@ internal sealed class PlayerProcess
         }
     }
 
-    /// <summary>Walks to the object so named as this process sees it (a few metres off with <paramref name="dx"/>).</summary>
+    /// <summary>Walks to the object so named as this process sees it, once it is there (a few metres off with
+    /// <paramref name="dx"/>).</summary>
     internal string GoTo(string name, float dx = 0f)
     {
-        var m = Regex.Match(Run("find " + name), Regex.Escape(name) + @" (-?[\d.]+) -?[\d.]+ (-?[\d.]+)");
-        if (!m.Success) throw new InvalidOperationException("nothing named " + name + " in sight");
+        Match m;
+        for (int i = 0; !(m = Regex.Match(Run("find " + name), Regex.Escape(name) + @" (-?[\d.]+) -?[\d.]+ (-?[\d.]+)")).Success; i++)
+            if (i == 20) throw new InvalidOperationException("nothing named " + name + " in sight");
+            else Thread.Sleep(500);
         float x = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + dx;
         return Run(FormattableString.Invariant($"goto {x} {m.Groups[2].Value}"));
     }
