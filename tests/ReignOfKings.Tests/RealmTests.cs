@@ -139,13 +139,14 @@ public class RealmTests
     }
 
     [Fact]
-    public void DuelFeeFleeCooldownThenKingsDeathDethrones()
+    public void DuelFeeOnlyChallengerHurtsKingFleeCooldownThenKingsDeathDethrones()
     {
         const string ini = "[07 - King]\n07.02 - MinReignMinutes = 0\n[11 - Duel]\n11.02 - KingArrivalSeconds = 20\n"
             + "11.04 - LoserCooldownMinutes = 0.1\n11.05 - GlobalCooldownMinutes = 0\n11.07 - OutOfAreaSeconds = 2\n";
         using var players = new Players(24410, ini);
         var alice = players.Host("Alice", "Steam_1");
         var bob = players.Join("Bob", "Steam_2");
+        var carol = players.Join("Carol", "Steam_3");
         var castle = System.Text.RegularExpressions.Regex.Match(alice.Run("rokrealmstatus"), @"Castle at (-?\d+), (-?\d+)");
         string center = $"goto {castle.Groups[1].Value} {castle.Groups[2].Value}";
         alice.Run("rokkingset Alice", center, "wait 1");
@@ -157,6 +158,9 @@ public class RealmTests
         alice.WaitFor("Bob challenges you!");
         bob.WaitFor("The duel begins! King Alice against Bob");
         bob.WaitFor("PvP on");
+        alice.Run("screen");
+        Has(carol.Run(center, "pvp on", "hit Alice"), "hit Player");
+        Assert.DoesNotContain("Damage taken", alice.Run("wait 1", "screen"));
         Has(bob.Run("wait 0.5", "inv"), "inventory: empty");
         Has(alice.Run("wait 0.5", "pvp off"), "pvp can't be switched now");
         bob.Run(center, "hit Alice");
