@@ -12,6 +12,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public int m_width = 5, m_height = 2;
     public ZNetView m_nview;
     public DropTable m_defaultItems = new DropTable();
+    public bool m_autoDestroyEmpty;
     private Inventory m_inventory;
     private bool m_loading;
     private byte[] m_loaded;
@@ -53,6 +54,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory.Save(pkg);
         m_loaded = pkg.GetArray();
         m_nview.GetZDO().Set(ZDOVars.s_items, m_loaded);
+        if (m_autoDestroyEmpty && m_inventory.GetAllItems().Count == 0 && m_nview.IsOwner()) ZNetScene.instance.Destroy(gameObject);
     }
 
     private void Update()
