@@ -1,5 +1,4 @@
-// Stand-in for the game's ZoneSystem and LocationProxy: the world's locations, placed on a new world within their
-// biome, distance and altitude, spawned when a player comes near their zone, saved with the world.
+// Stand-in for the game's ZoneSystem and LocationProxy: locations placed on a new world, spawned near players, saved with the world.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +35,7 @@ public partial class ZoneSystem : MonoBehaviour
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_quantity = 1;
-        public bool m_prioritized, m_unique, m_clearArea, m_iconAlways, m_iconPlaced, m_randomRotation = true;
+        public bool m_prioritized, m_unique, m_iconAlways, m_iconPlaced, m_randomRotation = true;
         public string m_group = "", m_groupMax = "";
         public float m_minDistance, m_maxDistance = WorldGenerator.worldSize;
         public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
