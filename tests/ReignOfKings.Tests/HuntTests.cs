@@ -22,17 +22,23 @@ public class HuntTests
         TestWorld.Run("wait 1");
     }
 
+    /// <summary>Goes to the castle, then 1.6 m from the named part towards the castle's centre.</summary>
+    internal static void Near(string part)
+    {
+        Goto(CastleState.Position.x, CastleState.Position.z);
+        string find = "";
+        Assert.True(TestWorld.Until(() => (find = TestWorld.Run("find " + part)).Contains(part + " ")));
+        var found = find.Split('\n').First(l => l.StartsWith(part + " ")).Split(' ');
+        var at = new Vector3(float.Parse(found[1], CultureInfo.InvariantCulture), 0f, float.Parse(found[3], CultureInfo.InvariantCulture));
+        var toCentre = (new Vector3(CastleState.Position.x, 0f, CastleState.Position.z) - at).normalized * 1.6f;
+        Goto(at.x + toCentre.x, at.z + toCentre.z);
+    }
+
     /// <summary>Crowns the host and opens the treasury chest's window at the castle.</summary>
     internal static void OpenTreasury()
     {
         TestWorld.Run("rokkingset Alice");
-        Goto(CastleState.Position.x, CastleState.Position.z);
-        string find = "";
-        Assert.True(TestWorld.Until(() => (find = TestWorld.Run("find TesouroReal")).Contains("TesouroReal ")));
-        var found = find.Split('\n').First(l => l.StartsWith("TesouroReal")).Split(' ');
-        var chest = new Vector3(float.Parse(found[1], CultureInfo.InvariantCulture), 0f, float.Parse(found[3], CultureInfo.InvariantCulture));
-        var toCentre = (new Vector3(CastleState.Position.x, 0f, CastleState.Position.z) - chest).normalized * 1.6f;
-        Goto(chest.x + toCentre.x, chest.z + toCentre.z);
+        Near("TesouroReal");
         TestWorld.Run("use");
         Assert.True(TestWorld.Until(() => TestWorld.Run("screen").Contains("RoK_TreasuryMenu"), 3f));
     }
