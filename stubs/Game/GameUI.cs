@@ -135,6 +135,7 @@ public partial class InventoryGui : MonoBehaviour
             m_hiddenFrame = Time.frameCount;
             return;
         }
+        if (m_container.gameObject.activeSelf && m_currentContainer == null) m_container.gameObject.SetActive(false);
         UpdateCharacterStats(player);
     }
 

@@ -62,6 +62,7 @@ public class HuntTests
         Assert.Contains("Coins x500", TestWorld.Run("wait 1", "inv"));
         Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_type == Minimap.PinType.EventArea);
         Assert.Contains("nothing named", TestWorld.Run("find RDR_RoyalTreasure"));
+        Assert.DoesNotContain("Take all", TestWorld.Run("screen"));
     }
 
     [Fact]
