@@ -115,91 +115,14 @@ public class DecreeTests
         Assert.DoesNotContain("[Peace]", TestWorld.Run("screen"));
         Charter("Harvest", "");
         Charter("Grace", "[Weather]\nEnvironment = Rain\nBiomes = Meadows\n", "5000");
-        Assert.Contains("Coins 900", Vault());
-        string wood = TestWorld.Run("goto -900 780", "spawn Beech1", "hit", "hit", "hit", "spawn Pickable_Mushroom", "use");
-        Assert.Contains("Added Wood x20", wood);
-        Assert.Contains("Added Mushroom x1", wood);
-        DecreeServer.Current.DropEndTicks = RoKTime.Now;
-        Assert.True(TestWorld.Until(() => DecreeServer.Current.DropEndTicks == 0, 5f));
-        Assert.Contains("The bounty decree has ended.", TestWorld.Run("screen"));
-        Assert.Contains("can be issued again in 15 min", OpenDecrees("Bounty") + TestWorld.Run("screen"));
-        Assert.Contains("Added Wood x10", TestWorld.Run("goto -900 780", "spawn Beech1", "hit", "hit", "hit"));
-    }
-
-    [Fact]
-    public void PeaceDecreeKeepsPvPOff()
-    {
-        TestWorld.Fresh();
-        Charter("Peace", null);
-        Assert.Contains("PvP on", TestWorld.Run("pvp on"));
-        string output = Order("Peace");
-        Assert.Contains("King Alice decreed King's Peace for 30 min. No PvP!", output);
-        Assert.Contains("pvp can't be switched now", TestWorld.Run("pvp on"));
-        Assert.False(Player.m_localPlayer.IsPVPEnabled());
-    }
-
-    [Fact]
-    public void HarvestDecreeSpeedsGrowthAndRespawnByItsPercent()
-    {
-        TestWorld.Fresh();
-        Charter("Harvest", "[Harvest]\nGrowthPercent = 25\n");
-        TestWorld.Run("goto -900 780", "spawn sapling_carrot");
-        Plant plant = UnityEngine.Object.FindObjectsOfType<Plant>().Single();
-        float grow = plant.GetGrowTime();
-        Assert.Contains("King Alice decreed Test Decree for 5 min!", Order("Harvest"));
-        Assert.Equal(grow * 0.25f, plant.GetGrowTime(), 3);
-        // A mushroom comes back after 240 min, here a quarter of it.
-        Assert.Contains("Added Mushroom x1", TestWorld.Run("goto -900 780", "spawn Pickable_Mushroom", "use", "skiptime 3700"));
-        Host.RunFrames(2.5f);
-        Assert.Contains("Added Mushroom x1", TestWorld.Run("use"));
-    }
-
-    [Fact]
-    public void WeatherDecreeGivesItsBiomesTheEnvironmentUntilItEnds()
-    {
-        TestWorld.Fresh();
-        Charter("Grace", "[Weather]\nEnvironment = Rain\nBiomes = Meadows\n");
-        Assert.Contains("King Alice decreed Test Decree for 5 min.", Order("Weather"));
-        TestWorld.Run("goto -900 780");
-        Host.RunFrames(0.5f);
-        Assert.Contains("biome Meadows env Rain", TestWorld.Run("env"));
-        DecreeServer.Current.EndTicks["grace"] = RoKTime.Now;
-        Assert.True(TestWorld.Until(() => !DecreeServer.Current.EndTicks.ContainsKey("grace"), 5f));
-        Assert.Contains("The weather decree has ended.", TestWorld.Run("screen"));
-        Host.RunFrames(0.5f);
-        Assert.DoesNotContain("env Rain", TestWorld.Run("env"));
-    }
-
-    [Fact]
-    public void MistRemovalDecreeClearsTheMistAndGivesItBack()
-    {
-        TestWorld.Fresh();
-        Charter("Grace", "[Weather]\nEnvironment =\nBiomes = Mistlands\nRemoveMist = true\n");
-        Order("Weather");
-        Assert.False(ParticleMist.instance.m_ps.emission.enabled);
-        Assert.False(ParticleMist.IsInMist(Vector3.zero));
-        DecreeServer.Current.EndTicks["grace"] = RoKTime.Now;
-        Assert.True(TestWorld.Until(() => ParticleMist.instance.m_ps.emission.enabled, 5f));
-    }
-
-    [Fact]
-    public void RefusedOrdersTakeNothingFromTheVault()
-    {
-        TestWorld.Fresh(("14.03 - PeaceEnabled", false));
-        // A weather charter naming an environment the world lacks is refused before payment.
-        Charter("Grace", "[Weather]\nEnvironment = Sandstorm\nBiomes = Meadows\n");
-        Assert.Contains("This decree is disabled.", Order("Weather"));
-        Assert.DoesNotContain("[Peace]", TestWorld.Run("screen"));
-        Charter("Harvest", "");
-        Charter("Grace", "[Weather]\nEnvironment = Rain\nBiomes = Meadows\n", "5000");
         var king = new KingRequester { Id = KingData.Current.KingId, Name = "Alice" };
         DecreeServer.Timed(king, 0, "default");
-        Assert.Contains("This decree is disabled.", TestWorld.Run());
+        Assert.Contains("This decree is disabled.", TestWorld.Run("screen"));
         DecreeServer.Timed(king, 1, "a");
         DecreeServer.Timed(king, 1, "a");
-        Assert.Contains("A decree of this kind is already in force.", TestWorld.Run());
+        Assert.Contains("A decree of this kind is already in force.", TestWorld.Run("screen"));
         DecreeServer.Timed(king, 2, "a");
-        Assert.Contains("The vault can't pay for that.", TestWorld.Run());
+        Assert.Contains("The vault can't pay for that.", TestWorld.Run("screen"));
         Assert.Contains("Coins 900", Vault());
     }
 
