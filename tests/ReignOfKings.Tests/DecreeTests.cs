@@ -59,6 +59,20 @@ public class DecreeTests
         Assert.Contains("King Alice decreed King's Peace for 30 min. No PvP!", output);
         Assert.Contains("pvp can't be switched now", TestWorld.Run("pvp on"));
         Assert.False(Player.m_localPlayer.IsPVPEnabled());
+        // Hits from another player are dropped, a creature's still land.
+        TestWorld.Run("spawn Player", "spawn Boar");
+        Player me = Player.m_localPlayer;
+        float Hit(Character from)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = 10f;
+            hit.SetAttacker(from);
+            float health = me.GetHealth();
+            me.RPC_Damage(0L, hit);
+            return health - me.GetHealth();
+        }
+        Assert.Equal(0f, Hit(Character.s_characters.First(c => c is Player && c != me)));
+        Assert.Equal(10f, Hit(Character.s_characters.First(c => !(c is Player))));
     }
 
     [Fact]
