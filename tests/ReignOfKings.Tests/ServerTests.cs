@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -57,15 +58,19 @@ public class ServerTests
     {
         using var listener = new Listener(1);
         TestWorld.Fresh(("16.01 - Enabled", true));
-        Links(Listener.Url + "reign", Listener.Url + "decrees");
+        Links(Listener.Url + "reign", Listener.Url + "decrees?wait=false&x=1");
+        const string crowned = "/reign?wait=true {\"username\":\"Reign of Kings - Reign\",\"content\":\"**Alice** is the new king!\"";
+        const string decreed = "/decrees?x=1&wait=true {\"username\":\"Reign of Kings - Decrees\",\"content\":\"King **Alice** decreed **";
+        bool Posted(string start, int times) => listener.Posts.Count(p => p.StartsWith(start)) >= times;
+        // The first post is answered 503 and sent again.
         TestWorld.Run("rokkingset Alice");
-        Assert.True(TestWorld.Until(() => listener.Posts.Count >= 2, 40f));
-        var posts = listener.Posts.ToArray();
-        Assert.Equal(posts[0], posts[1]);
-        Assert.StartsWith("/reign?wait=true {\"username\":\"Reign of Kings - Reign\",\"content\":\"**Alice** is the new king!\"", posts[1]);
+        Assert.True(TestWorld.Until(() => Posted(crowned, 2), 40f));
+        // A decree goes to the Decrees link, with one wait=true.
+        TestWorld.Run("rokvaultedit add Coins 1000");
+        DecreeServer.Timed(new KingRequester { Id = KingData.Current.KingId, Name = "Alice" }, 0, DecreeRules.Peace.Options[0].Id);
+        Assert.True(TestWorld.Until(() => Posted(decreed, 1), 30f));
         TestWorld.Run("rokkingremove");
-        Assert.True(TestWorld.Until(() => listener.Posts.Count >= 3, 30f));
-        Assert.Contains("King **Alice** was removed by an administrator.", listener.Posts.ToArray()[2]);
+        Assert.True(TestWorld.Until(() => listener.Posts.Any(p => p.Contains("King **Alice** was removed by an administrator.")), 30f));
     }
 
     [Fact]
