@@ -7,8 +7,15 @@ using Xunit;
 
 namespace ReignOfKings.Tests;
 
-public class DecreeTests
+public class DecreeTests : IDisposable
 {
+    /// <summary>Each test's charters go after it, so the next reads write the default ones again.</summary>
+    public void Dispose()
+    {
+        string dir = Path.Combine(TestWorld.DataFolder, "Configs", "Decrees");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+    }
+
     /// <summary>Replaces the charters of Configs/Decrees/FOLDER by one file a.cfg (none when text is null).</summary>
     private static void Charter(string folder, string text, string cost = "100")
     {
