@@ -368,10 +368,11 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(3f, this);
     }
 
-    /// <summary>Back to life at full health and without effects (a respawn).</summary>
+    /// <summary>Back to life at full health, without effects or last hit (a respawn: a new character).</summary>
     public void Revive(Vector3 point)
     {
         SetDead(false);
+        m_lastHit = null;
         SetHealth(GetMaxHealth());
         m_seman.RemoveAllStatusEffects();
         transform.position = point;
