@@ -116,6 +116,7 @@ public class CrownTests
         Run("rokkingset Alice", "die");
         Assert.True(KingData.HasKing);
         Assert.True(Until(() => !Player.m_localPlayer.IsDead()));
+        Assert.True(Until(() => Player.m_localPlayer.GetSEMan().HaveStatusEffect(KingPerks.MajestyHash)));
         Set("08.03 - Death", KingDeathMode.Any);
         Assert.Contains("King Alice died and lost the throne.", Run("die"));
         Assert.False(KingData.HasKing);
