@@ -247,7 +247,8 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object { public float length { get; set; } = 1f; }
 
-    public sealed class AudioSource : Behaviour
+    /// <summary>Plays (as state, no sound) when enabled if playOnAwake, as Unity starts a source.</summary>
+    public sealed class AudioSource : MonoBehaviour
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -257,6 +258,7 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
+        private void OnEnable() { if (playOnAwake) Play(); }
         public void Play() => isPlaying = clip != null;
         public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volume) { }
