@@ -245,6 +245,7 @@ public partial class ZoneSystem : MonoBehaviour
         if (changed) ClearNonPlacedLocations();
         GenerateLocations();
         Save();
+        SendLocationIcons(0L);
     }
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
