@@ -16,4 +16,15 @@ public class StartTests
         string output = TestWorld.Run("rokrealmstatus");
         Assert.Contains("Castle", output, System.StringComparison.OrdinalIgnoreCase);
     }
+
+    [Fact]
+    public void ConfigFileEditIsReloadedWhileRunning()
+    {
+        TestWorld.Fresh();
+        Assert.True(HarmonyLib.Harmony.HasAnyPatches(ReignOfKingsPlugin.ModGUID));
+        TestWorld.Until(() => false, 2f);
+        string path = Path.Combine(TestWorld.Root, "BepInEx", "config", "caldebex.ReignOfKings.cfg");
+        File.WriteAllText(path, File.ReadAllText(path).Replace("09.02 - MaxPercent = 30", "09.02 - MaxPercent = 45"));
+        Assert.True(TestWorld.Until(() => ReignOfKingsPlugin.CE_Tax_MaxPercent.Value == 45f));
+    }
 }
