@@ -1,5 +1,4 @@
-// The host program's world part: boots the world objects, the game's own locations and prefabs, and the host commands
-// pos, goto, find, env, skiptime and map (with a small PNG writer).
+// The host program's world part: world objects, the game's own locations and prefabs, commands pos goto find env skiptime map.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -43,11 +42,12 @@ public static partial class Host
         {
             var env = EnvMan.instance;
             var pos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-            Say(FormattableString.Invariant($"day {env.GetDay()} time {(env.m_totalSeconds % env.m_dayLengthSec) / env.m_dayLengthSec:0.00} biome {WorldGenerator.instance.GetBiome(pos)} env {env.m_currentEnv?.m_name ?? "-"} mist {(ParticleMist.IsInMist(pos) ? "yes" : "no")}"));
+            Say(FormattableString.Invariant($"day {env.GetDay()} time {env.GetDayFraction():0.00} biome {WorldGenerator.instance.GetBiome(pos)} env {env.m_currentEnv?.m_name ?? "-"} mist {(ParticleMist.IsInMist(pos) ? "yes" : "no")}"));
         };
         Commands["skiptime"] = a =>
         {
             EnvMan.instance.m_totalSeconds += double.Parse(a[0], CultureInfo.InvariantCulture);
+            EnvMan.instance.m_nextTimeSync = 0f;
             Say("day " + EnvMan.instance.GetDay());
         };
         Commands["map"] = a =>
