@@ -56,6 +56,10 @@ public class CastleTests
         Assert.True(TestWorld.Until(() => MapPixelIs(6, new Color(0.85f, 0.1f, 0.1f)), 5f));
         TestWorld.Set("05.02 - MapColor", Color.blue);
         Assert.True(MapPixelIs(6, Color.blue));
+        Minimap.instance.WorldToPixel(CastleState.Position, out int cx, out int cy);
+        for (int y = cy - 10; y <= cy + 10; y++)
+            for (int x = cx - 10; x <= cx + 10; x++) Minimap.instance.m_mapTexture.SetPixel(x, y, Color.black);
+        Assert.True(TestWorld.Until(() => MapPixelIs(6, Color.blue), 5f));
         TestWorld.Set("05.01 - ShowOnMap", false);
         Assert.False(MapPixelIs(6, Color.blue));
         TestWorld.Set("06.02 - RingWidth", 80f);
@@ -207,5 +211,6 @@ public class CastleTests
         Assert.DoesNotContain("CALDEBEX/Effects/", effect.sharedMaterials[0].shader.name);
         var barrier = CastleLocation.Bundle.LoadAsset<GameObject>("QUALETRO_Location_ReignOfKings").transform.Find("HaldorBarrier").GetComponent<MeshRenderer>();
         Assert.True(barrier.enabled);
+        Assert.Equal("SFX", CastleLocation.Bundle.LoadAsset<GameObject>("sfx_king_conquest").GetComponent<AudioSource>().outputAudioMixerGroup.name);
     }
 }
