@@ -22,7 +22,7 @@ public class StartTests
     {
         TestWorld.Fresh();
         Assert.True(HarmonyLib.Harmony.HasAnyPatches(ReignOfKingsPlugin.ModGUID));
-        TestWorld.Until(() => false, 2f);
+        TestWorld.Until(() => false, 4f);
         string path = Path.Combine(TestWorld.Root, "BepInEx", "config", "caldebex.ReignOfKings.cfg");
         File.WriteAllText(path, File.ReadAllText(path).Replace("09.02 - MaxPercent = 30", "09.02 - MaxPercent = 45"));
         Assert.True(TestWorld.Until(() => ReignOfKingsPlugin.CE_Tax_MaxPercent.Value == 45f));
