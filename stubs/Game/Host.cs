@@ -78,16 +78,18 @@ public static partial class Host
         if (PlayerId.Length == 0) PlayerId = "Steam_" + (76561190000000000L + (uint)PlayerName.GetStableHashCode() % 1000000);
     }
 
-    /// <summary>Copies the plug-ins built beside the host into the root's plug-in folder when it has none yet.</summary>
+    /// <summary>Copies the plug-ins built beside the host into a new root's plug-in folder, and refreshes the copies
+    /// an older root still has; a plug-in folder deleted there stays out.</summary>
     private static void InstallPlugins()
     {
         string target = Path.Combine(Root, "BepInEx", "plugins");
-        if (Directory.Exists(target)) return;
         string source = Path.Combine(AppContext.BaseDirectory, "plugins");
         if (!Directory.Exists(source)) return;
+        bool fresh = !Directory.Exists(target);
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             string dest = Path.Combine(target, Path.GetRelativePath(source, file));
+            if (!fresh && (!Directory.Exists(Path.GetDirectoryName(dest)) || File.GetLastWriteTimeUtc(dest) >= File.GetLastWriteTimeUtc(file))) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(dest));
             File.Copy(file, dest, true);
         }
