@@ -54,38 +54,28 @@ public partial class HitData
         pkg.Write(m_toolTier);
         pkg.Write(m_point);
         pkg.Write(m_dir);
-        pkg.Write(m_attacker.UserID);
-        pkg.Write((long)m_attacker.ID);
+        pkg.Write(m_attacker);
     }
 
-    public static HitData Deserialize(ZPackage pkg)
+    public void Deserialize(ZPackage pkg)
     {
-        var h = new HitData();
-        h.m_damage = new DamageTypes
+        m_damage = new DamageTypes
         {
             m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_slash = pkg.ReadSingle(), m_pierce = pkg.ReadSingle(),
             m_chop = pkg.ReadSingle(), m_pickaxe = pkg.ReadSingle(), m_fire = pkg.ReadSingle(), m_frost = pkg.ReadSingle(),
             m_lightning = pkg.ReadSingle(), m_poison = pkg.ReadSingle(), m_spirit = pkg.ReadSingle()
         };
-        h.m_toolTier = pkg.ReadInt();
-        h.m_point = pkg.ReadVector3();
-        h.m_dir = pkg.ReadVector3();
-        long user = pkg.ReadLong();
-        h.m_attacker = new ZDOID(user, (uint)pkg.ReadLong());
-        return h;
+        m_toolTier = pkg.ReadInt();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_attacker = pkg.ReadZDOID();
     }
 
     /// <summary>Sends the hit to the owner of a network object, whose RPC_Damage handler applies it.</summary>
-    internal static void Send(ZNetView nview, HitData hit)
-    {
-        var pkg = new ZPackage();
-        hit.Serialize(pkg);
-        nview.InvokeRPC("RPC_Damage", pkg);
-    }
+    internal static void Send(ZNetView nview, HitData hit) => nview.InvokeRPC("RPC_Damage", hit);
 
     /// <summary>Registers a network object's RPC_Damage handler.</summary>
-    internal static void Register(ZNetView nview, Action<long, HitData> handler) =>
-        nview.Register<ZPackage>("RPC_Damage", (sender, pkg) => handler(sender, Deserialize(pkg)));
+    internal static void Register(ZNetView nview, Action<long, HitData> handler) => nview.Register("RPC_Damage", handler);
 }
 
 public partial class Skills

@@ -131,16 +131,13 @@ public partial class MineRock : MonoBehaviour, IDestructible
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() != null)
-            m_nview.Register<ZPackage>("RPC_Hit", (sender, pkg) => RPC_Hit(sender, HitData.Deserialize(pkg), pkg.ReadInt()));
+            m_nview.Register<HitData, int>("RPC_Hit", RPC_Hit);
     }
 
     public void Damage(HitData hit)
     {
-        if (m_nview == null || m_nview.GetZDO() == null) { RPC_Hit(0L, hit, 0); return; }
-        var pkg = new ZPackage();
-        hit.Serialize(pkg);
-        pkg.Write(0);
-        m_nview.InvokeRPC("RPC_Hit", pkg);
+        if (m_nview == null || m_nview.GetZDO() == null) RPC_Hit(0L, hit, 0);
+        else m_nview.InvokeRPC("RPC_Hit", hit, 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
