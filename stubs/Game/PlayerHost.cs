@@ -12,6 +12,7 @@ public static partial class Host
     private static List<GameObject> s_items, s_prefabs;
     private static GameObject s_playerPrefab;
     private static StatusEffect s_rested;
+    private static ObjectDB s_startDB;
     private static readonly Dictionary<int, float> s_localHealth = new Dictionary<int, float>();
 
     /// <summary>Item prefabs by max stack: name and (from the name) English display name.</summary>
@@ -51,6 +52,7 @@ public static partial class Host
     private static void BuildPrefabs()
     {
         if (s_prefabs != null && s_prefabs.All(p => p != null)) return;
+        s_startDB = null;
         s_items = new List<GameObject>();
         foreach (var group in PlayerItemTable.Split(';'))
         {
@@ -171,17 +173,19 @@ public static partial class Host
             Localization.instance.AddWord("item_" + item.name.ToLowerInvariant(), Regex.Replace(item.name, "(?<=[a-z])([A-Z])", m => " " + m.Value.ToLowerInvariant()));
 
         // The start scene's database (never awake) and the world's, which wakes with the items and then copies the other.
-        var startScene = PAsset("_ObjectDB_Start", false);
-        var start = startScene.AddComponent<ObjectDB>();
-        start.m_items = new List<GameObject>(s_items);
-        start.m_StatusEffects = new List<StatusEffect> { s_rested };
+        if (s_startDB == null)
+        {
+            s_startDB = PAsset("_ObjectDB_Start", false).AddComponent<ObjectDB>();
+            s_startDB.m_items = new List<GameObject>(s_items);
+            s_startDB.m_StatusEffects = new List<StatusEffect> { s_rested };
+        }
         var holder = new GameObject("_ObjectDB");
         holder.SetActive(false);
         holder.transform.SetParent(main.transform);
         var db = holder.AddComponent<ObjectDB>();
         db.m_items = new List<GameObject>(s_items);
         holder.SetActive(true);
-        db.CopyOtherDB(start);
+        db.CopyOtherDB(s_startDB);
 
         main.AddComponent<Game>().m_playerPrefab = s_playerPrefab;
         AddPlayerCommands();
