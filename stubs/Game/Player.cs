@@ -228,7 +228,7 @@ public partial class Player : Humanoid
     public float m_autoPickupRange = 3f;
     public float m_stamina = 100f, m_maxStamina = 100f;
     private bool m_pvp;
-    private float m_regenTimer;
+    private float m_regenTimer, m_hoverTimer;
     private string m_playerName = "";
     private long m_playerID;
 
@@ -395,7 +395,7 @@ public partial class Player : Humanoid
             if (Vector3.Distance(moved, m_attachPoint.position) > 0.5f) { AttachStop(); transform.position = moved; }
             else transform.position = m_attachPoint.position;
         }
-        UpdateHover();
+        if ((m_hoverTimer += Time.deltaTime) >= 0.2f) { m_hoverTimer = 0f; UpdateHover(); }
         UpdateRegen(Time.deltaTime);
         if (!IsDead()) AutoPickup();
     }
