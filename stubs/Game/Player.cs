@@ -71,9 +71,6 @@ public partial class HitData
         m_attacker = pkg.ReadZDOID();
     }
 
-    /// <summary>Sends the hit to the owner of a network object, whose RPC_Damage handler applies it.</summary>
-    internal static void Send(ZNetView nview, HitData hit) => nview.InvokeRPC("RPC_Damage", hit);
-
     /// <summary>Registers a network object's RPC_Damage handler.</summary>
     internal static void Register(ZNetView nview, Action<long, HitData> handler) => nview.Register("RPC_Damage", handler);
 }
@@ -118,7 +115,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     }
 
     public SEMan GetSEMan() => m_seman;
-    public virtual bool IsPlayer() => false;
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsOwner() => m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner();
 
@@ -157,11 +153,7 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     }
 
     /// <summary>A hit reaches the character: sent to the owner of its network object, who runs RPC_Damage.</summary>
-    public void Damage(HitData hit)
-    {
-        if (m_nview != null && m_nview.GetZDO() != null) HitData.Send(m_nview, hit);
-        else RPC_Damage(0L, hit);
-    }
+    public void Damage(HitData hit) => Host.SendHit(m_nview, hit, RPC_Damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
@@ -244,8 +236,6 @@ public partial class Player : Humanoid
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
-
-    public override bool IsPlayer() => true;
 
     /// <summary>Makes this the local player with the host's name and id.</summary>
     public void SetLocalPlayer(string name, long id)

@@ -227,7 +227,7 @@ public static partial class Host
     /// <summary>A hit goes to the owner of a network object; an object without one takes it here.</summary>
     internal static void SendHit(ZNetView nview, HitData hit, Action<long, HitData> local)
     {
-        if (nview != null && nview.GetZDO() != null) HitData.Send(nview, hit);
+        if (nview != null && nview.GetZDO() != null) nview.InvokeRPC("RPC_Damage", hit);
         else local(0L, hit);
     }
 
