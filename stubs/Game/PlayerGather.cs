@@ -1,5 +1,4 @@
-// Stand-in for the game's gathering: DropTable, TreeBase, TreeLog, MineRock, MineRock5, Destructible, DropOnDestroyed,
-// CharacterDrop, Pickable and Plant. Each breaks and drops inside the methods the game drops in.
+// Stand-in for the game's gathering (trees, rocks, destructibles, creature loot, pickables, plants), dropping where the game does.
 using System;
 using System.Collections.Generic;
 using System.Linq;

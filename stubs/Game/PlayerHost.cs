@@ -1,5 +1,4 @@
-// The host's player side: the game's prefabs (items, trees, rocks, pickables, a creature, pieces, the player), the
-// ObjectDB and Game objects, spawning the local player, and the host commands for the player's input.
+// Stand-in for the game's player-side scene: prefabs, ObjectDB, Game, the local player's spawn and the player's host commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
