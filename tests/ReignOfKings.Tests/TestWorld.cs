@@ -31,8 +31,9 @@ internal static class TestWorld
         else Boot();
         foreach (var entry in Entries().Values) entry.BoxedValue = entry.DefaultValue;
         foreach (var (key, value) in settings) Set(key, value);
-        foreach (var dir in new[] { Path.Combine(DataFolder, "SavedData"), Path.Combine(Root, "worlds") })
+        foreach (var dir in new[] { Path.Combine(DataFolder, "SavedData"), Path.Combine(DataFolder, "Configs"), Path.Combine(Root, "worlds") })
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        File.Delete(Path.Combine(Root, "BepInEx", "config", "guilds.txt"));
         Output.GetStringBuilder().Clear();
         Host.StartGame();
         Host.RunFrames(0.3f);
