@@ -35,8 +35,9 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         s_instances.Add(this);
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // Always the database's prefab: a copy of a dropped item must not point at the copy it came from.
+        var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null) m_itemData.m_dropPrefab = prefab;
         var zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo != null) m_itemData.m_stack = zdo.GetInt(PlayerVars.Stack, m_itemData.m_stack);
     }
