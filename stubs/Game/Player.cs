@@ -247,6 +247,7 @@ public partial class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("$inventory", null, 8, 4); // its own, not the prefab's (plain classes are shared by copies)
         s_players.Add(this);
     }
 

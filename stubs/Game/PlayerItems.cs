@@ -36,7 +36,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         s_instances.Add(this);
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        // A copy's data points at the copy itself (Instantiate remaps it): items know their prefab, as in the game.
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         var zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo != null) m_itemData.m_stack = zdo.GetInt(PlayerVars.Stack, m_itemData.m_stack);
