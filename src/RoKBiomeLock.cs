@@ -37,13 +37,15 @@ namespace ReignOfKings
             // Items missing from the table are never locked. The biome out value is still the
             // default when false is returned here.
             if (!_itemBiomes.TryGetValue(prefab, out biome)) return false;
-            // This overload checks the config flag but not whether the plugin is loaded, unlike
-            // the biome overload.
-            if (!CE_Enabled.Value) return false;
-            return BiomeLockAPI.API.IsBiomeLocked(biome);
+            if (!Available) return false;
+            return ApiLocked(biome);
         }
 
-        internal static bool IsLocked(Heightmap.Biome biome) => Available && BiomeLockAPI.API.IsBiomeLocked(biome);
+        internal static bool IsLocked(Heightmap.Biome biome) => Available && ApiLocked(biome);
+
+        // The BiomeLock API is confined to this non-inlined method, so its assembly is only loaded when the mod is present.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool ApiLocked(Heightmap.Biome biome) => BiomeLockAPI.API.IsBiomeLocked(biome);
 
         internal static string BiomeName(Heightmap.Biome biome) => BiomeSector.GetBiomeName(biome);
     }
