@@ -16,8 +16,7 @@ internal static class PlayerVars
     public static readonly int Health = "health".GetStableHashCode(), Dead = "dead".GetStableHashCode(),
         PlayerId = "playerID".GetStableHashCode(), PlayerName = "playerName".GetStableHashCode(), Pvp = "pvp".GetStableHashCode(),
         Stack = "stack".GetStableHashCode(), Picked = "picked".GetStableHashCode(), PickedTime = "picked_time".GetStableHashCode(),
-        Creator = "creator".GetStableHashCode(), PlantTime = "plantTime".GetStableHashCode(), Fuel = "fuel".GetStableHashCode(),
-        InUse = "InUse".GetStableHashCode();
+        Creator = "creator".GetStableHashCode(), PlantTime = "plantTime".GetStableHashCode(), Fuel = "fuel".GetStableHashCode();
 }
 
 public partial class HitData
@@ -235,7 +234,6 @@ public partial class Player : Humanoid
     public bool m_attached;
     public Transform m_attachPoint;
     public Vector3 m_detachOffset;
-    public Piece m_buildPiece;
     public float m_maxInteractDistance = 5f;
     public float m_autoPickupRange = 3f;
     public float m_stamina = 100f, m_maxStamina = 100f;
@@ -369,10 +367,11 @@ public partial class Player : Humanoid
         if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(3f, this);
     }
 
-    /// <summary>Back to life at full health and without effects (a respawn).</summary>
+    /// <summary>Back to life at full health, without effects or last hit (a respawn: a new character).</summary>
     public void Revive(Vector3 point)
     {
         SetDead(false);
+        m_lastHit = null;
         SetHealth(GetMaxHealth());
         m_seman.RemoveAllStatusEffects();
         transform.position = point;
@@ -401,7 +400,13 @@ public partial class Player : Humanoid
     {
         base.Update();
         if (this != m_localPlayer) return;
-        if (m_attached && m_attachPoint != null) transform.position = m_attachPoint.position;
+        if (m_attached && m_attachPoint != null)
+        {
+            // Moving away stands the player up; otherwise he stays on the seat.
+            Vector3 moved = transform.position;
+            if (Vector3.Distance(moved, m_attachPoint.position) > 0.5f) { AttachStop(); transform.position = moved; }
+            else transform.position = m_attachPoint.position;
+        }
         UpdateHover();
         UpdateRegen(Time.deltaTime);
         if (!IsDead()) AutoPickup();
@@ -462,7 +467,6 @@ public partial class Player : Humanoid
     {
         if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
         m_placementGhost = null;
-        m_buildPiece = piece;
         if (piece == null) return;
         // An inactive copy holding the components the placement rules look at; it never wakes.
         m_placementGhost = new GameObject(piece.gameObject.name);
@@ -560,10 +564,4 @@ public partial class Game : MonoBehaviour
         yield return new WaitForSeconds(delay);
         if (player != null && player.IsDead()) player.Revive(m_spawnPoint);
     }
-}
-
-/// <summary>Calls that name SetPVP's argument `value` (Player.SetPVP keeps the name `enabled` its patches inject).</summary>
-public static class PlayerCallExtensions
-{
-    public static void SetPVP(this Player player, bool value) => player.SetPVP(value);
 }
