@@ -54,38 +54,25 @@ public partial class HitData
         pkg.Write(m_toolTier);
         pkg.Write(m_point);
         pkg.Write(m_dir);
-        pkg.Write(m_attacker.UserID);
-        pkg.Write((long)m_attacker.ID);
+        pkg.Write(m_attacker);
     }
 
-    public static HitData Deserialize(ZPackage pkg)
+    public void Deserialize(ZPackage pkg)
     {
-        var h = new HitData();
-        h.m_damage = new DamageTypes
+        m_damage = new DamageTypes
         {
             m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_slash = pkg.ReadSingle(), m_pierce = pkg.ReadSingle(),
             m_chop = pkg.ReadSingle(), m_pickaxe = pkg.ReadSingle(), m_fire = pkg.ReadSingle(), m_frost = pkg.ReadSingle(),
             m_lightning = pkg.ReadSingle(), m_poison = pkg.ReadSingle(), m_spirit = pkg.ReadSingle()
         };
-        h.m_toolTier = pkg.ReadInt();
-        h.m_point = pkg.ReadVector3();
-        h.m_dir = pkg.ReadVector3();
-        long user = pkg.ReadLong();
-        h.m_attacker = new ZDOID(user, (uint)pkg.ReadLong());
-        return h;
-    }
-
-    /// <summary>Sends the hit to the owner of a network object, whose RPC_Damage handler applies it.</summary>
-    internal static void Send(ZNetView nview, HitData hit)
-    {
-        var pkg = new ZPackage();
-        hit.Serialize(pkg);
-        nview.InvokeRPC("RPC_Damage", pkg);
+        m_toolTier = pkg.ReadInt();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_attacker = pkg.ReadZDOID();
     }
 
     /// <summary>Registers a network object's RPC_Damage handler.</summary>
-    internal static void Register(ZNetView nview, Action<long, HitData> handler) =>
-        nview.Register<ZPackage>("RPC_Damage", (sender, pkg) => handler(sender, Deserialize(pkg)));
+    internal static void Register(ZNetView nview, Action<long, HitData> handler) => nview.Register("RPC_Damage", handler);
 }
 
 public partial class Skills
@@ -128,7 +115,6 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     }
 
     public SEMan GetSEMan() => m_seman;
-    public virtual bool IsPlayer() => false;
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public bool IsOwner() => m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner();
 
@@ -167,11 +153,7 @@ public partial class Character : MonoBehaviour, Hoverable, IDestructible
     }
 
     /// <summary>A hit reaches the character: sent to the owner of its network object, who runs RPC_Damage.</summary>
-    public void Damage(HitData hit)
-    {
-        if (m_nview != null && m_nview.GetZDO() != null) HitData.Send(m_nview, hit);
-        else RPC_Damage(0L, hit);
-    }
+    public void Damage(HitData hit) => Host.SendHit(m_nview, hit, RPC_Damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
@@ -238,7 +220,7 @@ public partial class Player : Humanoid
     public float m_autoPickupRange = 3f;
     public float m_stamina = 100f, m_maxStamina = 100f;
     private bool m_pvp;
-    private float m_regenTimer;
+    private float m_regenTimer, m_hoverTimer;
     private string m_playerName = "";
     private long m_playerID;
 
@@ -255,8 +237,6 @@ public partial class Player : Humanoid
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
-
-    public override bool IsPlayer() => true;
 
     /// <summary>Makes this the local player with the host's name and id.</summary>
     public void SetLocalPlayer(string name, long id)
@@ -407,7 +387,7 @@ public partial class Player : Humanoid
             if (Vector3.Distance(moved, m_attachPoint.position) > 0.5f) { AttachStop(); transform.position = moved; }
             else transform.position = m_attachPoint.position;
         }
-        UpdateHover();
+        if ((m_hoverTimer += Time.deltaTime) >= 0.2f) { m_hoverTimer = 0f; UpdateHover(); }
         UpdateRegen(Time.deltaTime);
         if (!IsDead()) AutoPickup();
     }
