@@ -49,7 +49,7 @@ public class CrownTests
         Assert.Contains("Alice is the new king!", screen);
         Assert.Equal("Alice", KingData.Current.KingName);
         Assert.Contains(Object.FindObjectsOfType<UnityEngine.AudioSource>(), a => a.clip.name == "sfx_king_conquest");
-        Assert.Contains("hover King Alice reigns", Run("stand", "screen"));
+        Assert.Contains("hover: King Alice reigns", Run("stand", "hover"));
     }
 
     [Fact]
