@@ -380,19 +380,14 @@ namespace UnityEngine
                     CopyFields(st, cc, typeof(Component));
                     var nt = (Transform)cc;
                     // The copy gets its own child list; the template keeps its children.
-                    typeof(Transform).GetField(nameof(Transform.m_children), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(nt, new List<Transform>());
+                    nt.m_children = new List<Transform>();
                     nt.m_parent = parent;
                     parent?.m_children.Add(nt);
                 }
                 else
                 {
                     cc = (Component)CloneShallow(comp);
-                    if (cc is MonoBehaviour mb)
-                    {
-                        mb.m_awoken = mb.m_started = false;
-                        mb.m_invokes.Clear();
-                        mb.m_coroutines.Clear();
-                    }
+                    if (cc is MonoBehaviour mb) mb.m_awoken = mb.m_started = false;
                 }
                 cc.m_gameObject = dst;
                 cc.m_destroyed = false;
@@ -419,21 +414,16 @@ namespace UnityEngine
 
         private static object CloneShallow(object o)
         {
-            var copy = _memberwiseClone.Invoke(o, null);
-            // Fields declared by the stand-in's own Object/Behaviour carry identity; the copy needs its own lists.
-            if (copy is MonoBehaviour)
+            var copy = (Object)_memberwiseClone.Invoke(o, null);
+            // The stand-in's own fields carry identity: the copy gets its own id, invokes and coroutines.
+            copy.m_id = Object.NewId();
+            if (copy is MonoBehaviour mb)
             {
-                var f = typeof(MonoBehaviour).GetField("m_invokes", BindingFlags.Instance | BindingFlags.NonPublic);
-                f.SetValue(copy, new List<Invocation>());
-                typeof(MonoBehaviour).GetField("m_coroutines", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, new List<Coroutine>());
+                mb.m_invokes = new List<Invocation>();
+                mb.m_coroutines = new List<Coroutine>();
             }
-            var idField = typeof(Object).GetField("_id", BindingFlags.Instance | BindingFlags.NonPublic);
-            idField.SetValue(copy, NextId());
             return copy;
         }
-
-        private static int _cloneIds = 1_000_000;
-        private static int NextId() => ++_cloneIds;
 
         private static void CopyFields(object src, object dst, Type stopAt)
         {

@@ -8,8 +8,8 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started;
-        internal readonly List<Engine.Invocation> m_invokes = new List<Engine.Invocation>();
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal List<Engine.Invocation> m_invokes = new List<Engine.Invocation>();
+        internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         public bool useGUILayout { get; set; } = true;
 

@@ -11,14 +11,15 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId = 1;
-        private readonly int _id = _nextId++;
+        internal static int NewId() => _nextId++;
+        internal int m_id = NewId();
         private string _name = "";
         internal bool m_destroyed;
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
-        public override int GetHashCode() => _id;
+        public int GetInstanceID() => m_id;
+        public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override string ToString() => $"{name} ({GetType().Name})";
 

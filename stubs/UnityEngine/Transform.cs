@@ -11,7 +11,7 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
-        internal readonly List<Transform> m_children = new List<Transform>();
+        internal List<Transform> m_children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
@@ -139,13 +139,13 @@ namespace UnityEngine
         public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         public Vector2 offsetMin
         {
-            get => anchoredPosition - Vector2.Scale2(sizeDelta, pivot);
-            set { var d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale2(d, Vector2.one - pivot); }
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set { var d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
         }
         public Vector2 offsetMax
         {
-            get => anchoredPosition + Vector2.Scale2(sizeDelta, Vector2.one - pivot);
-            set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale2(d, pivot); }
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
         }
         /// <summary>Size in the parent's units: the anchors' share of the parent's size plus sizeDelta.</summary>
         public Rect rect
