@@ -191,11 +191,13 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
 
-    /// <summary>Takes an item lying in the world into the inventory; the drop is removed once owned here.</summary>
+    /// <summary>Takes an item lying in the world into the inventory, only when this process owns the drop (else it asks
+    /// the owner for it), so one drop reaches one inventory.</summary>
     public bool Pickup(GameObject go)
     {
         var drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || IsDead()) return false;
+        if (!Host.Owns(drop.m_nview)) { drop.m_nview.InvokeRPC("RequestOwn"); return false; }
         var item = drop.m_itemData;
         if (!m_inventory.CanAddItem(item)) { Message(MessageHud.MessageType.Center, "$msg_noroom"); return false; }
         m_inventory.AddItem(item.Clone());

@@ -34,6 +34,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        // The owner hands the drop to the player who asks for it, while it still owns it.
+        if (m_nview != null) m_nview.Register("RequestOwn", uid => { if (m_nview.IsOwner()) m_nview.GetZDO().SetOwner(uid); });
         s_instances.Add(this);
         // Always the database's prefab: a copy of a dropped item must not point at the copy it came from.
         var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
