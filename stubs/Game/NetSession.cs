@@ -217,6 +217,7 @@ public partial class ZNet : MonoBehaviour
         new ZDOMan(s_uid);
         if (m_isServer) ZDOMan.instance.Load(WorldObjectsPath);
         new ZRoutedRpc(m_isServer);
+        ZoneSystem.instance?.RegisterRPCs();
         if (m_isServer)
         {
             LoadAdminList();

@@ -64,7 +64,6 @@ public partial class ZoneSystem : MonoBehaviour
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     private readonly HashSet<Vector2s> m_checkedZones = new HashSet<Vector2s>();
     private readonly HashSet<long> m_iconPeers = new HashSet<long>();
-    private object m_rpcOwner;
     private bool m_loaded, m_dirty;
     private float m_nextZoneCheck;
 
@@ -267,11 +266,6 @@ public partial class ZoneSystem : MonoBehaviour
     {
         var net = ZNet.instance;
         if (net == null) return;
-        if (ZRoutedRpc.instance != null && m_rpcOwner != ZRoutedRpc.instance)
-        {
-            m_rpcOwner = ZRoutedRpc.instance;
-            ZRoutedRpc.instance.Register<ZPackage>("LocationIcons", RPC_LocationIcons);
-        }
         if (!net.IsServer()) return;
         if (!m_loaded) Load();
         foreach (var peer in net.GetPeers())
@@ -334,6 +328,9 @@ public partial class ZoneSystem : MonoBehaviour
         if (peer == 0L) SetIcons(icons.ToDictionary(li => li.m_position, li => li.m_location.m_prefabName));
         ZRoutedRpc.instance?.InvokeRoutedRPC(peer, "LocationIcons", pkg);
     }
+
+    /// <summary>Called by ZNet as soon as ZRoutedRpc exists, before the server can send the icons.</summary>
+    internal void RegisterRPCs() => ZRoutedRpc.instance.Register<ZPackage>("LocationIcons", RPC_LocationIcons);
 
     private void RPC_LocationIcons(long sender, ZPackage pkg)
     {
