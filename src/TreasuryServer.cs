@@ -48,8 +48,8 @@ namespace ReignOfKings
             int number = pkg.ReadInt();
             float value = pkg.ReadSingle();
 
-            // If the vault cannot load, the request gets no reply at all.
-            if (!TaxVault.EnsureLoaded()) return;
+            // If the vault cannot load, the request gets no reply; deposited items are handed back.
+            if (!TaxVault.EnsureLoaded()) { Refund(q, op, text, number); return; }
 
             // The treasurer serves the king, or an officer the guild rules allow (RoKGuilds.OfficerMay).
             if (!KingData.HasKing || (KingData.Current.KingId != q.Id && !RoKGuilds.OfficerMay(q, op)))
