@@ -390,7 +390,8 @@ namespace ReignOfKings
             else if (_outsideSince >= 0f)
             {
                 _outsideSince = -1f;
-                Announce("$rok_msg_king_returned", king.KingName);
+                // A duel phase or a disabled rule also resets the timer; only a real return is announced.
+                if (CastleState.IsInRealm(kingPlayer.Position)) Announce("$rok_msg_king_returned", king.KingName);
             }
 
             if (!_protectionAnnounced && KingData.ReignSeconds >= KingRules.MinReignSeconds)
