@@ -261,13 +261,12 @@ namespace ReignOfKings
         }
 
         /// <summary>
-        /// The single save and the file watcher only happen when sync setup succeeded.
+        /// The single save always happens; the file watcher only when sync setup succeeded.
         /// SaveOnConfigSet is restored either way.
         /// </summary>
         private void EndConfigSetup(bool syncReady)
         {
-            if (syncReady)
-                Config.Save();
+            Config.Save();
 
             Config.SaveOnConfigSet = true;
 
