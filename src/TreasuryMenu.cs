@@ -734,7 +734,7 @@ namespace ReignOfKings
 
         private static void ConfirmDropBonus(DropBonus bonus)
         {
-            string text = RoKUi.L("$rok_decree_confirm", bonus.Name, bonus.Minutes.ToString("0"));
+            string text = RoKUi.L("$rok_decree_confirm", bonus.Name, bonus.Minutes.ToString("0.##"));
             UnifiedPopup.Push(new YesNoPopup(
                 RoKUi.L("$rok_decree_drop_header"),
                 text,
