@@ -23,10 +23,10 @@ namespace ReignOfKings
         internal const string CommandName = "rokcastleplace";
 
         /// <summary>
-        /// This is set while GenerateRandom runs, so that a second command cannot start a parallel
-        /// generation.
+        /// The zone system GenerateRandom runs in, so that a second command cannot start a parallel
+        /// generation there. A destroyed one never matches, as its stopped coroutine skips the reset.
         /// </summary>
-        private static bool _generating;
+        private static ZoneSystem _generating;
 
         internal static void Run(Terminal.ConsoleEventArgs args)
         {
@@ -136,7 +136,7 @@ namespace ReignOfKings
             }
 
             // Only one generation may run at a time.
-            if (_generating)
+            if (_generating == zoneSystem)
             {
                 reply("$rok_cmd_busy");
                 return;
@@ -309,7 +309,7 @@ namespace ReignOfKings
         /// </summary>
         private static IEnumerator GenerateRandom(ZoneSystem zoneSystem, ZoneSystem.ZoneLocation location, Notify reply)
         {
-            _generating = true;
+            _generating = zoneSystem;
             reply("$rok_cmd_searching");
 
             Vector2s oldZone;
@@ -339,10 +339,10 @@ namespace ReignOfKings
             finally
             {
                 // The finally block restores the limits and the busy flag even if generation
-                // throws or the coroutine is stopped.
+                // throws. A stopped coroutine skips it, so the flag names a zone system.
                 location.m_unique = unique;
                 location.m_quantity = quantity;
-                _generating = false;
+                _generating = null;
             }
 
             foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> entry in zoneSystem.m_locationInstances)
