@@ -133,9 +133,8 @@ public class RealmTests
     /// <summary>The host walks to the object so named and uses it; returns what it printed.</summary>
     private static string GoAndUse(string name)
     {
-        System.Text.RegularExpressions.Match m = null;
-        Assert.True(TestWorld.Until(() => (m = System.Text.RegularExpressions.Regex.Match(TestWorld.Run("find " + name), name + @" (-?[\d.]+) -?[\d.]+ (-?[\d.]+)")).Success, 5f));
-        return TestWorld.Run("stand", $"goto {m.Groups[1].Value} {m.Groups[2].Value}", "use", "wait 0.5");
+        HuntTests.Near(name);
+        return TestWorld.Run("use", "wait 0.5");
     }
 
     [Fact]

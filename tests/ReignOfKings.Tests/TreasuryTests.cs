@@ -32,16 +32,7 @@ public class TreasuryTests
     }
 
     /// <summary>Brings the player to the treasury chest (the castle spawns as he comes near).</summary>
-    private static void AtChest()
-    {
-        Vector3 c = CastleState.Position;
-        Run(FormattableString($"goto {c.x} {c.z}"));
-        GameObject chest = null;
-        Assert.True(TestWorld.Until(() => (chest = Object.FindObjectsOfType<GameObject>().FirstOrDefault(g => g.name == TreasuryChest.ChestChild)) != null));
-        Run(FormattableString($"goto {chest.transform.position.x} {chest.transform.position.z}"));
-    }
-
-    private static string FormattableString(System.FormattableString s) => System.FormattableString.Invariant(s);
+    private static void AtChest() => HuntTests.Near(TreasuryChest.ChestChild);
 
     private static void OpenChest()
     {
