@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using UnityEngine.Audio;
 
 namespace ReignOfKings
 {
@@ -60,22 +54,21 @@ namespace ReignOfKings
 		internal static void RegisterEffects(ZNetScene scene)
 		{
 			AssetBundle bundle = CastleLocation.Bundle;
-			bool flag = bundle == null;
-			if (!flag)
+			if (bundle != null)
 			{
 				List<GameObject> effects = new List<GameObject>();
-				foreach (string name in RoKAssets.Effects)
+				foreach (string name in Effects)
 				{
-					RoKAssets.AddAsset(bundle, name, effects);
+					AddAsset(bundle, name, effects);
 				}
-				RoKAssets.AddAsset(bundle, "RDR_RoyalTreasure", effects);
+				AddAsset(bundle, Prefabs.TreasureCrate, effects);
 				// Bundle materials are matched to shaders already used by scene prefabs, so
 				// effects render with the game's own shaders.
-				Dictionary<string, Shader> shaders = RoKAssets.GameShaders(scene, RoKAssets.NeededShaders(effects));
+				Dictionary<string, Shader> shaders = GameShaders(scene, NeededShaders(effects));
 				foreach (GameObject effect in effects)
 				{
-					RoKAssets.FixShaders(effect, shaders);
-					RoKAssets.Register(scene, effect);
+					FixShaders(effect, shaders);
+					Register(scene, effect);
 				}
 			}
 		}
@@ -83,8 +76,7 @@ namespace ReignOfKings
 		private static void AddAsset(AssetBundle bundle, string name, List<GameObject> assets)
 		{
 			GameObject asset = bundle.LoadAsset<GameObject>(name);
-			bool flag = asset != null;
-			if (flag)
+			if (asset != null)
 			{
 				assets.Add(asset);
 			}
@@ -99,7 +91,7 @@ namespace ReignOfKings
 			string name = material.shader.name;
 			// Bundle shaders carry this prefix; removing it gives the name the game shader goes
 			// by, e.g. "CALDEBEX/Effects/X" becomes "X".
-			return name.StartsWith(RoKAssets.EffectShaderPrefix, StringComparison.Ordinal) ? name.Substring(RoKAssets.EffectShaderPrefix.Length) : name;
+			return name.StartsWith(EffectShaderPrefix, StringComparison.Ordinal) ? name.Substring(EffectShaderPrefix.Length) : name;
 		}
 
 		private static HashSet<string> NeededShaders(List<GameObject> assets)
@@ -112,9 +104,9 @@ namespace ReignOfKings
 				{
 					foreach (Material material in renderer.sharedMaterials)
 					{
-						if (material != null && (UnityEngine.Object)material.shader != (UnityEngine.Object)null)
+						if (material != null && material.shader != null)
 						{
-							names.Add(RoKAssets.ShaderName(material));
+							names.Add(ShaderName(material));
 						}
 					}
 				}
@@ -144,12 +136,10 @@ namespace ReignOfKings
 					{
 						foreach (Material material in renderer.sharedMaterials)
 						{
-							bool flag = material == null || (UnityEngine.Object)material.shader == (UnityEngine.Object)null;
-							if (!flag)
+							if (material != null && material.shader != null)
 							{
 								string name = material.shader.name;
-								bool flag2 = needed.Contains(name) && !shaders.ContainsKey(name);
-								if (flag2)
+								if (needed.Contains(name) && !shaders.ContainsKey(name))
 								{
 									shaders.Add(name, material.shader);
 								}
@@ -168,18 +158,15 @@ namespace ReignOfKings
 			{
 				foreach (Material material in renderer.sharedMaterials)
 				{
-					bool flag = material == null || (UnityEngine.Object)material.shader == (UnityEngine.Object)null;
-					if (!flag)
+					if (material != null && material.shader != null)
 					{
-						string shaderName = RoKAssets.ShaderName(material);
-						Shader shader;
+						string shaderName = ShaderName(material);
 						// Falls back to Shader.Find when no scene prefab uses the shader; if that
 						// also fails, the material keeps its bundle shader.
-						Shader shader2 = shaders.TryGetValue(shaderName, out shader) ? shader : Shader.Find(shaderName);
-						bool flag2 = shader2 != null;
-						if (flag2)
+						Shader shader = shaders.TryGetValue(shaderName, out Shader gameShader) ? gameShader : Shader.Find(shaderName);
+						if (shader != null)
 						{
-							material.shader = shader2;
+							material.shader = shader;
 						}
 						else
 						{
@@ -195,12 +182,9 @@ namespace ReignOfKings
 			// The scene indexes prefabs by the stable hash of their name, so a name already taken
 			// by another object is skipped.
 			int hash = effect.name.GetStableHashCode();
-			GameObject existing;
-			bool flag = scene.m_namedPrefabs.TryGetValue(hash, out existing);
-			if (flag)
+			if (scene.m_namedPrefabs.TryGetValue(hash, out GameObject existing))
 			{
-				bool flag2 = existing != effect;
-				if (flag2)
+				if (existing != effect)
 				{
 					ReignOfKingsPlugin.Log.LogWarning("[Effects] Prefab name collision: " + effect.name);
 				}
@@ -209,8 +193,7 @@ namespace ReignOfKings
 			{
 				// Networked prefabs must be in m_prefabs to be spawnable over the network; the
 				// others go to m_nonNetViewPrefabs.
-				bool hasView = effect.GetComponent<ZNetView>() != null;
-				if (hasView)
+				if (effect.GetComponent<ZNetView>() != null)
 				{
 					scene.m_prefabs.Add(effect);
 				}
