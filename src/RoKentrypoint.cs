@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -7,9 +6,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using LiteDB;
 using UnityEngine;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine.Audio;
 
@@ -19,13 +15,13 @@ namespace ReignOfKings
     {
         internal RoKRoleLog(bool server)
         {
-            this.Color = (server ? ConsoleColor.Green : ConsoleColor.Cyan);
-            this._message = "[" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "] [caldebex.ReignOfKings] ReignOfKings Working As: " + (server ? "Server" : "Client");
+            Color = server ? ConsoleColor.Green : ConsoleColor.Cyan;
+            _message = "[" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "] [caldebex.ReignOfKings] ReignOfKings Working As: " + (server ? "Server" : "Client");
         }
 
         public override string ToString()
         {
-            return this._message;
+            return _message;
         }
 
         internal readonly ConsoleColor Color;
@@ -49,13 +45,13 @@ namespace ReignOfKings
                 _appliedMixer = null;
                 _prefabs.Clear();
             }
-            RoKAudio.Apply();
+            Apply();
         }
         internal static void Register(ZRpc rpc)
         {
-            rpc.Register<string>("RoK_Sfx", delegate(ZRpc _, string prefabName)
+            rpc.Register<string>(RpcSfx, delegate(ZRpc _, string prefabName)
             {
-                RoKAudio.PlayLocal(prefabName);
+                PlayLocal(prefabName);
             });
         }
         internal static void PlayLocal(string prefabName)
@@ -63,17 +59,17 @@ namespace ReignOfKings
             Player localPlayer = Player.m_localPlayer;
             if (localPlayer != null)
             {
-                RoKAudio.Play(prefabName, localPlayer.transform.position);
+                Play(prefabName, localPlayer.transform.position);
             }
         }
         internal static void Send(ZRpc rpc, string prefabName)
         {
             if (rpc != null)
             {
-                rpc.Invoke("RoK_Sfx", new object[] { prefabName });
+                rpc.Invoke(RpcSfx, prefabName);
                 return;
             }
-            RoKAudio.PlayLocal(prefabName);
+            PlayLocal(prefabName);
         }
         internal static void Broadcast(string prefabName)
         {
@@ -82,10 +78,10 @@ namespace ReignOfKings
             {
                 return;
             }
-            RoKNet.Broadcast("RoK_Sfx", new object[] { prefabName });
+            RoKNet.Broadcast(RpcSfx, prefabName);
             if (!instance.IsDedicated())
             {
-                RoKAudio.PlayLocal(prefabName);
+                PlayLocal(prefabName);
             }
         }
         /// <summary>
@@ -97,31 +93,30 @@ namespace ReignOfKings
             {
                 return;
             }
-            RoKAudio.Apply();
-            GameObject gameObject;
+            Apply();
             // Misses are cached as null too, so a missing prefab is looked up and warned about
             // only once per bundle.
-            if (!_prefabs.TryGetValue(prefabName, out gameObject))
+            if (!_prefabs.TryGetValue(prefabName, out GameObject prefab))
             {
-                gameObject = ((_bundle != null) ? _bundle.LoadAsset<GameObject>(prefabName) : null);
-                _prefabs[prefabName] = gameObject;
-                if (gameObject == null)
+                prefab = _bundle != null ? _bundle.LoadAsset<GameObject>(prefabName) : null;
+                _prefabs[prefabName] = prefab;
+                if (prefab == null)
                 {
                     ReignOfKingsPlugin.Log.LogWarning("[Audio] Sound prefab not found: " + prefabName);
                 }
             }
-            if (gameObject == null)
+            if (prefab == null)
             {
                 return;
             }
             // The template is instantiated under an inactive holder so its components do not wake
             // up before it is detached; SetParent(null, true) then keeps the world position and
             // activates it.
-            GameObject gameObject2 = new GameObject("RoK_AudioHolder");
-            gameObject2.SetActive(false);
-            GameObject gameObject3 = UnityEngine.Object.Instantiate<GameObject>(gameObject, position, Quaternion.identity, gameObject2.transform);
-            gameObject3.transform.SetParent(null, true);
-            UnityEngine.Object.Destroy(gameObject2);
+            GameObject holder = new GameObject("RoK_AudioHolder");
+            holder.SetActive(false);
+            GameObject sound = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity, holder.transform);
+            sound.transform.SetParent(null, true);
+            UnityEngine.Object.Destroy(holder);
         }
         private static void Apply()
         {
@@ -140,9 +135,9 @@ namespace ReignOfKings
                 return;
             }
             AudioMixerGroup sfxGroup = null;
-            foreach (AudioMixerGroup group in mixer.FindMatchingGroups("SFX"))
+            foreach (AudioMixerGroup group in mixer.FindMatchingGroups(SfxGroup))
             {
-                if (group != null && group.name == "SFX")
+                if (group != null && group.name == SfxGroup)
                 {
                     sfxGroup = group;
                     break;
@@ -154,12 +149,12 @@ namespace ReignOfKings
             }
             foreach (GameObject audioPrefab in _bundle.LoadAllAssets<GameObject>())
             {
-                if (!(audioPrefab == null))
+                if (audioPrefab != null)
                 {
-                    AudioSource[] componentsInChildren = audioPrefab.GetComponentsInChildren<AudioSource>(true);
-                    for (int i = 0; i < componentsInChildren.Length; i++)
+                    AudioSource[] sources = audioPrefab.GetComponentsInChildren<AudioSource>(true);
+                    for (int i = 0; i < sources.Length; i++)
                     {
-                        componentsInChildren[i].outputAudioMixerGroup = sfxGroup;
+                        sources[i].outputAudioMixerGroup = sfxGroup;
                     }
                 }
             }
@@ -183,7 +178,7 @@ namespace ReignOfKings
         {
             private static void Postfix()
             {
-                RoKAudio.Apply();
+                Apply();
             }
         }        
     }
@@ -192,52 +187,45 @@ namespace ReignOfKings
     {
         internal static T Load<T>(string collection, string tag) where T : class, new()
         {
-            T result;
             try
             {
                 // Each collection holds one document with id 1; an empty collection yields a fresh
                 // default instance.
-                result = (RoKDatabase.Open().GetCollection<T>(collection, BsonAutoId.ObjectId).FindById(1) ?? Activator.CreateInstance<T>());
+                return Open().GetCollection<T>(collection, BsonAutoId.ObjectId).FindById(1) ?? new T();
             }
             catch (Exception ex)
             {
                 ReignOfKingsPlugin.Log.LogError("[" + tag + "] Failed to load database collection " + collection + ": " + ex.Message);
                 // On failure the caller gets null, not a default instance, so it can tell a read
                 // error from an empty collection.
-                result = default(T);
+                return null;
             }
-            return result;
         }
 
         internal static bool Save<T>(string collection, T data, string tag) where T : class
         {
-            bool result;
             try
             {
                 // Upsert under the fixed id 1 keeps the collection at one document.
-                RoKDatabase.Open().GetCollection<T>(collection, BsonAutoId.ObjectId).Upsert(1, data);
-                result = true;
+                Open().GetCollection<T>(collection, BsonAutoId.ObjectId).Upsert(1, data);
+                return true;
             }
             catch (Exception ex)
             {
                 ReignOfKingsPlugin.Log.LogError("[" + tag + "] Failed to save database collection " + collection + ": " + ex.Message);
-                result = false;
+                return false;
             }
-            return result;
         }
 
         internal static void Close()
         {
             // The field is cleared before Dispose so a throwing Dispose still leaves the next Open
             // free to reconnect.
-            LiteDatabase database = RoKDatabase._database;
-            RoKDatabase._database = null;
+            LiteDatabase database = _database;
+            _database = null;
             try
             {
-                if (database != null)
-                {
-                    database.Dispose();
-                }
+                database?.Dispose();
             }
             catch (Exception ex)
             {
@@ -253,9 +241,9 @@ namespace ReignOfKings
             {
                 throw new InvalidOperationException("Database access requires an active server world.");
             }
-            if (RoKDatabase._database != null)
+            if (_database != null)
             {
-                return RoKDatabase._database;
+                return _database;
             }
             Directory.CreateDirectory(RoKPaths.SavedDataFolder);
             // A file smaller than 8192 bytes is refused rather than opened, so LiteDB does not
@@ -264,18 +252,18 @@ namespace ReignOfKings
             {
                 throw new InvalidDataException("Existing database is empty or truncated.");
             }
-            RoKDatabase._database = new LiteDatabase(new ConnectionString
+            _database = new LiteDatabase(new ConnectionString
             {
                 Filename = RoKPaths.DatabaseFile
-            }, RoKDatabase.Mapper);
-            return RoKDatabase._database;
+            }, Mapper);
+            return _database;
         }
 
         /// <summary>
         /// Empty strings and surrounding whitespace are stored as written instead of being turned
         /// into null or trimmed.
         /// </summary>
-        private static readonly BsonMapper Mapper = new BsonMapper(null, null)
+        private static readonly BsonMapper Mapper = new BsonMapper()
         {
             EmptyStringToNull = false,
             TrimWhitespace = false
@@ -284,25 +272,25 @@ namespace ReignOfKings
         private static LiteDatabase _database;        
     }
 
-    [HarmonyPatch(typeof(BepInEx.Logging.ConsoleLogListener), "LogEvent")]
+    [HarmonyPatch(typeof(ConsoleLogListener), "LogEvent")]
     internal static class ConsoleLogListener_LogEvent_RoleColor
     {
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            MethodInfo original = AccessTools.Method(typeof(LogLevelExtensions), "GetConsoleColor", null, null);
-            MethodInfo replacement = AccessTools.Method(typeof(ConsoleLogListener_LogEvent_RoleColor), "Color", null, null);
+            MethodInfo original = AccessTools.Method(typeof(LogLevelExtensions), "GetConsoleColor");
+            MethodInfo replacement = AccessTools.Method(typeof(ConsoleLogListener_LogEvent_RoleColor), "Color");
             foreach (CodeInstruction instruction in instructions)
             {
                 // Each GetConsoleColor call is replaced by pushing the event args (argument 2) and
                 // calling Color, which takes the level already on the stack plus those args.
                 if (instruction.Calls(original))
                 {
-                    CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Ldarg_2, null);
+                    CodeInstruction loadArgs = new CodeInstruction(OpCodes.Ldarg_2);
                     // Labels and exception blocks move to the first new instruction so jumps that
                     // targeted the old call still land correctly.
-                    CodeInstructionExtensions.MoveLabelsFrom(codeInstruction, instruction);
-                    CodeInstructionExtensions.MoveBlocksFrom(codeInstruction, instruction);
-                    yield return codeInstruction;
+                    loadArgs.MoveLabelsFrom(instruction);
+                    loadArgs.MoveBlocksFrom(instruction);
+                    yield return loadArgs;
                     yield return new CodeInstruction(OpCodes.Call, replacement);
                 }
                 else
@@ -337,7 +325,7 @@ namespace ReignOfKings
             // registers only the RPCs it can receive.
             if (__instance.IsServer())
             {
-                peer.m_rpc.Register<ZPackage>("RoK_CastleCommand", new Action<ZRpc, ZPackage>(CastleCommand.RPC_Command));
+                peer.m_rpc.Register<ZPackage>("RoK_CastleCommand", CastleCommand.RPC_Command);
                 KingServer.Register(peer.m_rpc);
                 TaxVault.Register(peer.m_rpc);
                 TreasuryServer.Register(peer.m_rpc);
@@ -347,8 +335,8 @@ namespace ReignOfKings
                 ChronicleServer.Register(peer.m_rpc);
                 return;
             }
-            peer.m_rpc.Register<ZPackage>("RoK_CastleState", new Action<ZRpc, ZPackage>(CastleNetwork.RPC_State));
-            peer.m_rpc.Register<ZPackage>("RoK_Notice", new Action<ZRpc, ZPackage>(RoKMessages.RPC_Notice));
+            peer.m_rpc.Register<ZPackage>("RoK_CastleState", CastleNetwork.RPC_State);
+            peer.m_rpc.Register<ZPackage>("RoK_Notice", RoKMessages.RPC_Notice);
             RoKAudio.Register(peer.m_rpc);
             KingNetwork.RegisterClient(peer.m_rpc);
             TreasuryClient.Register(peer.m_rpc);
