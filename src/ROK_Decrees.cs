@@ -13,7 +13,7 @@ internal static class RoKZdos
 {
 	internal static int ZoneRange(float radius)
 	{
-		return Mathf.CeilToInt(radius / 64f);
+		return Mathf.CeilToInt(radius / ZoneSystem.c_ZoneSize);
 	}
 
 	internal static List<ZDO> Around(Vector3 point, int zoneRange)
@@ -24,12 +24,12 @@ internal static class RoKZdos
 			return zdos;
 		}
 		Vector2s zone = ZoneSystem.GetZone(point);
-		HashSet<ZoneSystem.SectorIndex> donePlayers = new HashSet<ZoneSystem.SectorIndex>();
+		HashSet<ZoneSystem.SectorIndex> doneSectors = new HashSet<ZoneSystem.SectorIndex>();
 		for (int dx = -zoneRange; dx <= zoneRange; dx++)
 		{
 			for (int dy = -zoneRange; dy <= zoneRange; dy++)
 			{
-				ZDOMan.instance.FindObjects(new Vector2s(zone.x + dx, zone.y + dy), zdos, donePlayers);
+				ZDOMan.instance.FindObjects(new Vector2s(zone.x + dx, zone.y + dy), zdos, doneSectors);
 			}
 		}
 		return zdos;
@@ -121,7 +121,7 @@ internal static class DecreeClient
 		}
 		// Computed in double so a large amount times a large percent cannot overflow before the
 		// clamp below.
-		double exact = (double)amount * (double)percent / 100.0;
+		double exact = (double)amount * percent / 100.0;
 		// Saturates rather than wrapping: the sum amount + extra must stay within int, so any
 		// bonus that would reach int.MaxValue returns int.MaxValue.
 		if (exact >= int.MaxValue - amount)
@@ -132,7 +132,7 @@ internal static class DecreeClient
 		// The fractional part becomes one more item with that probability. Example: 3 items at 50%
 		// gives exact 1.5, so 4 or 5 items, 4.5 on average; 1 item at 10% gives a second item one
 		// time in ten.
-		if (exact - (double)extra > 0.0 && UnityEngine.Random.value < exact - (double)extra)
+		if (exact - extra > 0.0 && UnityEngine.Random.value < exact - extra)
 		{
 			extra++;
 		}
@@ -363,10 +363,10 @@ internal static class DecreeClient
 		// The key folds environment and biome mask together, so a change of either, or the decree
 		// ending, forces one weather re-roll.
 		string shown = (WeatherActive ? (WeatherEnvironment + "|" + WeatherBiomes) : "");
-		if (!(shown == _weatherShown))
+		if (shown != _weatherShown)
 		{
 			_weatherShown = shown;
-			if ((UnityEngine.Object)EnvMan.instance != null)
+			if (EnvMan.instance != null)
 			{
 				// Setting the period to -1 makes the environment manager pick its environment
 				// again on its next update instead of waiting out the current period.
@@ -397,7 +397,7 @@ internal static class DecreeClient
 internal static class DropTable_GetDropList_DropBonus
 {
 	[HarmonyPostfix]
-	[HarmonyPriority(600)]
+	[HarmonyPriority(Priority.HigherThanNormal)]
 	private static void Postfix(List<GameObject> __result)
 	{
 		float extra = DecreeClient.DropPercent(TaxContext.Category);
@@ -411,7 +411,7 @@ internal static class DropTable_GetDropList_DropBonus
 		Dictionary<GameObject, int> counts = new Dictionary<GameObject, int>();
 		foreach (GameObject obj in __result)
 		{
-			if (!(obj == null))
+			if (obj != null)
 			{
 				int c;
 				counts.TryGetValue(obj, out c);
@@ -434,12 +434,12 @@ internal static class DropTable_GetDropList_DropBonus
 internal static class Pickable_Drop_DropBonus
 {
 	[HarmonyPrefix]
-	[HarmonyPriority(600)]
+	[HarmonyPriority(Priority.HigherThanNormal)]
 	private static void Prefix(GameObject prefab, ref int stack)
 	{
 		// Only pickups made under the Pickables category context get the bonus here, so the same
 		// call from other paths is left unscaled.
-		if ((UnityEngine.Object)prefab != null && TaxContext.Category == DropCategory.Pickables)
+		if (prefab != null && TaxContext.Category == DropCategory.Pickables)
 		{
 			stack = DecreeClient.BonusAmount(stack, DecreeClient.DropPercent(DropCategory.Pickables));
 		}
@@ -451,7 +451,7 @@ internal static class Pickable_Drop_DropBonus
 internal static class CharacterDrop_GenerateDropList_DropBonus
 {
 	[HarmonyPostfix]
-	[HarmonyPriority(600)]
+	[HarmonyPriority(Priority.HigherThanNormal)]
 	private static void Postfix(ref List<KeyValuePair<GameObject, int>> __result)
 	{
 		float extra = DecreeClient.DropPercent(DropCategory.Creatures);
@@ -460,7 +460,7 @@ internal static class CharacterDrop_GenerateDropList_DropBonus
 			for (int i = 0; i < __result.Count; i++)
 			{
 				KeyValuePair<GameObject, int> pair = __result[i];
-				if (!(pair.Key == null))
+				if (pair.Key != null)
 				{
 					// Creature drops carry their own stack count, so the count is scaled in place
 					// instead of adding entries.
@@ -478,7 +478,7 @@ internal static class Player_SetPVP_Peace
 	[HarmonyPrefix]
 	private static void Prefix(Player __instance, ref bool enabled)
 	{
-		if (!(__instance != Player.m_localPlayer || !DecreeClient.PeaceActive || KingClient.PvPForced))
+		if (__instance == Player.m_localPlayer && DecreeClient.PeaceActive && !KingClient.PvPForced)
 		{
 			enabled = false;
 		}
@@ -491,7 +491,7 @@ internal static class Player_CanSwitchPVP_Peace
 	[HarmonyPostfix]
 	private static void Postfix(Player __instance, ref bool __result)
 	{
-		if (!(__instance != Player.m_localPlayer || !DecreeClient.PeaceActive || KingClient.PvPForced))
+		if (__instance == Player.m_localPlayer && DecreeClient.PeaceActive && !KingClient.PvPForced)
 		{
 			__result = false;
 		}
@@ -528,7 +528,7 @@ internal static class Character_RPC_Damage_Peace
 		Character attacker = hit.GetAttacker();
 		// Damage with no attacker, self-inflicted damage, or damage from a non-player still goes
 		// through.
-		if ((UnityEngine.Object)attacker == null || (UnityEngine.Object)attacker == (UnityEngine.Object)__instance || !(attacker is Player otherPlayer))
+		if (attacker == null || attacker == __instance || !(attacker is Player otherPlayer))
 		{
 			return true;
 		}
@@ -622,8 +622,7 @@ internal sealed class TimedDecree
 		get
 		{
 			// Throws for an empty Id; the folder name is the Id with its first letter upper-cased.
-			char c = Id[0];
-			return char.ToUpperInvariant(c) + Id.Substring(1);
+			return char.ToUpperInvariant(Id[0]) + Id.Substring(1);
 		}
 	}
 
@@ -668,7 +667,7 @@ internal sealed class TimedDecree
 			{
 				// Weather defaults need the environment list; with no manager yet, nothing is
 				// written and the same check happens on a later call.
-				if (Id == "grace" && (UnityEngine.Object)EnvMan.instance == null)
+				if (Id == "grace" && EnvMan.instance == null)
 				{
 					return;
 				}
@@ -691,8 +690,7 @@ internal sealed class TimedDecree
 			{
 				DateTime stamp = File.GetLastWriteTimeUtc(file);
 				stamps[file] = stamp;
-				DateTime previous;
-				if (!_stamps.TryGetValue(file, out previous) || previous != stamp)
+				if (!_stamps.TryGetValue(file, out DateTime previous) || previous != stamp)
 				{
 					changed = true;
 				}
@@ -704,18 +702,18 @@ internal sealed class TimedDecree
 			// Files are parsed into a fresh list and swapped in at the end, so a failing file is
 			// skipped and logged while the others still load.
 			List<DecreeOption> options = new List<DecreeOption>();
-			foreach (string file2 in files)
+			foreach (string file in files)
 			{
 				try
 				{
-					ConfigFile config = new ConfigFile(file2, saveOnInit: false)
+					ConfigFile config = new ConfigFile(file, saveOnInit: false)
 					{
 						SaveOnConfigSet = false
 					};
 					DecreeOption option = new DecreeOption
 					{
-						Id = Path.GetFileNameWithoutExtension(file2).ToLowerInvariant(),
-						Name = config.Bind("Decree", "Name", Path.GetFileNameWithoutExtension(file2), "").Value.Trim(),
+						Id = Path.GetFileNameWithoutExtension(file).ToLowerInvariant(),
+						Name = config.Bind("Decree", "Name", Path.GetFileNameWithoutExtension(file), "").Value.Trim(),
 						Type = Array.IndexOf(DecreeRules.Timed, this),
 						Cost = KingUpkeep.ParseCost(config.Bind("Decree", "Cost", DefaultCost, "").Value),
 						Minutes = config.Bind("Decree", "DurationMinutes", DefaultMinutes, "").Value,
@@ -748,15 +746,15 @@ internal sealed class TimedDecree
 				}
 				catch (Exception ex)
 				{
-					ReignOfKingsPlugin.Log.LogError((object)("[Decree] Failed to load " + file2 + ": " + ex.Message));
+					ReignOfKingsPlugin.Log.LogError("[Decree] Failed to load " + file + ": " + ex.Message);
 				}
 			}
 			_options = options;
 			_stamps = stamps;
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			ReignOfKingsPlugin.Log.LogError((object)("[Decree] Failed to load " + FolderPath + ": " + ex2.Message));
+			ReignOfKingsPlugin.Log.LogError("[Decree] Failed to load " + FolderPath + ": " + ex.Message);
 		}
 	}
 
@@ -801,10 +799,9 @@ internal static class DecreeWeather
 			}
 			foreach (EnvEntry environment in entry.m_environments)
 			{
-				if (!(environment.m_environment == "Clear") && !((UnityEngine.Object)envMan.GetEnv(environment.m_environment) == null))
+				if (environment.m_environment != "Clear" && envMan.GetEnv(environment.m_environment) != null)
 				{
-					Heightmap.Biome biomes;
-					biomesByEnvironment.TryGetValue(environment.m_environment, out biomes);
+					biomesByEnvironment.TryGetValue(environment.m_environment, out Heightmap.Biome biomes);
 					// One file per environment, with its mask being every biome that can roll it.
 					biomesByEnvironment[environment.m_environment] = biomes | entry.m_biome;
 				}
@@ -813,10 +810,9 @@ internal static class DecreeWeather
 		foreach (KeyValuePair<string, Heightmap.Biome> kv in biomesByEnvironment)
 		{
 			string safeName = kv.Key;
-			char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
 			// Environment names become file names, so characters invalid in a path are replaced
 			// with underscores.
-			foreach (char invalid in invalidFileNameChars)
+			foreach (char invalid in Path.GetInvalidFileNameChars())
 			{
 				safeName = safeName.Replace(invalid, '_');
 			}
@@ -829,13 +825,11 @@ internal static class DecreeWeather
 	internal static Heightmap.Biome ParseBiomes(string value)
 	{
 		Heightmap.Biome mask = Heightmap.Biome.None;
-		string[] parts = value.Split(',');
-		foreach (string name in parts)
+		foreach (string name in value.Split(','))
 		{
-			Heightmap.Biome biome;
 			// Rejects any name that is not a declared enum member, including numeric strings that
 			// Enum.TryParse would otherwise accept.
-			if (!Enum.TryParse<Heightmap.Biome>(name.Trim(), ignoreCase: true, out biome) || !Enum.IsDefined(typeof(Heightmap.Biome), biome))
+			if (!Enum.TryParse(name.Trim(), ignoreCase: true, out Heightmap.Biome biome) || !Enum.IsDefined(typeof(Heightmap.Biome), biome))
 			{
 				throw new FormatException("Unknown weather biome: " + name);
 			}
@@ -850,7 +844,7 @@ internal static class DecreeWeather
 	{
 		// Puts the mist emitter back to the state it had before suppression, and only if this code
 		// suppressed it.
-		if (_suppressed && (UnityEngine.Object)_mist != null && _mist.m_ps != null)
+		if (_suppressed && _mist != null && _mist.m_ps != null)
 		{
 			ParticleSystem.EmissionModule emission = _mist.m_ps.emission;
 			emission.enabled = _emission;
@@ -861,13 +855,13 @@ internal static class DecreeWeather
 
 	internal static void ApplyMist(ParticleMist mist)
 	{
-		if ((UnityEngine.Object)mist == null || (UnityEngine.Object)mist.m_ps == null)
+		if (mist == null || mist.m_ps == null)
 		{
 			return;
 		}
 		// A new mist object gets the old one restored first, so suppression state always refers to
 		// the current instance.
-		if ((UnityEngine.Object)_mist != (UnityEngine.Object)mist)
+		if (_mist != mist)
 		{
 			Reset();
 			_mist = mist;
