@@ -18,10 +18,10 @@ namespace ReignOfKings
 
         internal static void Register(ZRpc rpc)
         {
-            rpc.Register(RpcRequest, new ZRpc.RpcMethod.Method(delegate(ZRpc r)
+            rpc.Register(RpcRequest, delegate(ZRpc r)
             {
                 SendTo(r);
-            }));
+            });
         }
 
         internal static void Reset()
@@ -40,8 +40,7 @@ namespace ReignOfKings
                 return false;
             if (_loaded)
                 return true;
-            World world = ZNet.m_world;
-            if ((object)world == null)
+            if (ZNet.m_world == null)
                 return false;
             ChronicleFile loaded = RoKDatabase.Load<ChronicleFile>("chronicle", "Chronicle");
             if (loaded == null)
@@ -225,14 +224,14 @@ namespace ReignOfKings
         internal static void Request()
         {
             ZNet instance = ZNet.instance;
-            if ((UnityEngine.Object)instance == (UnityEngine.Object)null || !ChronicleRules.Enabled)
+            if (instance == null || !ChronicleRules.Enabled)
                 return;
             if (instance.IsServer())
             {
                 ChronicleServer.HandleLocal();
                 return;
             }
-            instance.GetServerRPC()?.Invoke("RoK_ChronicleRequest", Array.Empty<object>());
+            instance.GetServerRPC()?.Invoke("RoK_ChronicleRequest");
         }
 
         internal static void Apply(ZPackage pkg)

@@ -64,8 +64,7 @@ namespace ReignOfKings
         {
             if (_loaded)
                 return true;
-            World world = ZNet.m_world;
-            if ((object)world == null)
+            if (ZNet.m_world == null)
                 return false;
             KingSaveData loaded = RoKDatabase.Load<KingSaveData>("king", "King");
             if (loaded == null)
@@ -109,12 +108,12 @@ namespace ReignOfKings
         {
             if (!Current.CooldownUntilTicks.TryGetValue(id, out var until))
                 return 0.0;
-            // Cooldowns are stored as absolute ticks. Dividing by 1E+07 turns ticks into seconds,
-            // e.g. 3E+08 ticks left is 30 s.
-            return Math.Max(0.0, (until - RoKTime.Now) / 1E+07);
+            // Cooldowns are stored as absolute ticks. Dividing by TicksPerSecond turns ticks into
+            // seconds, e.g. 3E+08 ticks left is 30 s.
+            return Math.Max(0.0, (until - RoKTime.Now) / (double)TimeSpan.TicksPerSecond);
         }
 
-        internal static double ReignSeconds => HasKing ? ((RoKTime.Now - Current.ReignStartTicks) / 1E+07) : 0.0;
+        internal static double ReignSeconds => HasKing ? ((RoKTime.Now - Current.ReignStartTicks) / (double)TimeSpan.TicksPerSecond) : 0.0;
 
         private static void PruneCooldowns()
         {

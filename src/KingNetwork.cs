@@ -75,7 +75,7 @@ namespace ReignOfKings
                 KingServer.HandleLocal(rpcName);
                 return;
             }
-            instance.GetServerRPC()?.Invoke(rpcName, System.Array.Empty<object>());
+            instance.GetServerRPC()?.Invoke(rpcName);
         }
 
         internal static void SendDeath(string killer)

@@ -17,13 +17,13 @@ namespace ReignOfKings
         internal static float SecondsUntil(long ticks)
         {
             // Past deadlines give 0; e.g. 25,000,000 ticks ahead gives 2.5 seconds.
-            return (float)Math.Max(0L, ticks - RoKTime.Now) / 1E+07f;
+            return Math.Max(0L, ticks - Now) / (float)TimeSpan.TicksPerSecond;
         }
 
         internal static long TicksIn(float seconds)
         {
             // Returns an absolute deadline, not a span.
-            return RoKTime.Now + (long)(seconds * 1E+07f);
+            return Now + (long)(seconds * TimeSpan.TicksPerSecond);
         }
 
         internal static string Minutes(double seconds)
