@@ -38,8 +38,7 @@ namespace ReignOfKings
         {
             if (!RoKNet.IsServer) return false;
             if (_loaded) return true;
-            World World = ZNet.m_world;
-            if (World == null) return false;
+            if (ZNet.m_world == null) return false;
             DecreeSaveData loaded = RoKDatabase.Load<DecreeSaveData>("decrees", "Decree");
             if (loaded == null)
             {
@@ -75,8 +74,7 @@ namespace ReignOfKings
             if (Current.DropEndTicks > RoKTime.Now) { q.Message("$rok_decree_drop_active"); return; }
             DropBonus bonus = DropBonuses.All.Find(b => b.Id == id);
             if (bonus == null) { q.Message("$rok_decree_disabled"); return; }
-            long cooldownEnd;
-            Current.DropCooldowns.TryGetValue(bonus.Id, out cooldownEnd);
+            Current.DropCooldowns.TryGetValue(bonus.Id, out long cooldownEnd);
             float left = RoKTime.SecondsUntil(cooldownEnd);
             if (left > 0f) { q.Message("$rok_decree_cooldown", RoKTime.Minutes(left)); return; }
             List<KeyValuePair<string, int>> cost = bonus.Cost;
@@ -102,8 +100,7 @@ namespace ReignOfKings
 
         private static long Get(Dictionary<string, long> map, TimedDecree decree)
         {
-            long ticks;
-            return map.TryGetValue(decree.Id, out ticks) ? ticks : 0L;
+            return map.TryGetValue(decree.Id, out long ticks) ? ticks : 0L;
         }
 
         internal static void Timed(KingRequester q, int index, string id)
@@ -123,8 +120,7 @@ namespace ReignOfKings
                 q.Message("$rok_decree_disabled");
                 return;
             }
-            long nextTicks;
-            Current.NextTicks.TryGetValue(decree.Id + "/" + option.Id, out nextTicks);
+            Current.NextTicks.TryGetValue(decree.Id + "/" + option.Id, out long nextTicks);
             float left = RoKTime.SecondsUntil(nextTicks);
             if (left > 0f) { q.Message("$rok_decree_cooldown", RoKTime.Minutes(left)); return; }
             List<KeyValuePair<string, int>> cost = option.Cost;
@@ -200,8 +196,7 @@ namespace ReignOfKings
                 RoKNet.WriteAmounts(pkg, b.Cost);
                 pkg.Write(b.Minutes);
                 for (int i = 0; i < 4; i++) pkg.Write(b.Percents[i]);
-                long cooldown;
-                Current.DropCooldowns.TryGetValue(b.Id, out cooldown);
+                Current.DropCooldowns.TryGetValue(b.Id, out long cooldown);
                 pkg.Write(RoKTime.SecondsUntil(cooldown));
             }
             pkg.Write(DecreeRules.Timed.Length);
@@ -209,8 +204,7 @@ namespace ReignOfKings
             {
                 long endTicks = Get(Current.EndTicks, d);
                 pkg.Write(endTicks > now ? RoKTime.SecondsUntil(endTicks) : 0f);
-                string name;
-                Current.ActiveNames.TryGetValue(d.Id, out name);
+                Current.ActiveNames.TryGetValue(d.Id, out string name);
                 pkg.Write(name ?? "");
                 List<DecreeOption> options = d.Options;
                 pkg.Write(options.Count);
@@ -224,8 +218,7 @@ namespace ReignOfKings
                     pkg.Write(o.Environment);
                     pkg.Write((int)o.Biomes);
                     pkg.Write(o.RemoveMist);
-                    long nextTicks;
-                    Current.NextTicks.TryGetValue(d.Id + "/" + o.Id, out nextTicks);
+                    Current.NextTicks.TryGetValue(d.Id + "/" + o.Id, out long nextTicks);
                     pkg.Write(RoKTime.SecondsUntil(nextTicks));
                 }
             }

@@ -71,8 +71,7 @@ namespace ReignOfKings
                 {
                     DateTime stamp = File.GetLastWriteTimeUtc(file);
                     stamps[file] = stamp;
-                    DateTime old;
-                    if (!_stamps.TryGetValue(file, out old) || old != stamp) changed = true;
+                    if (!_stamps.TryGetValue(file, out DateTime old) || old != stamp) changed = true;
                 }
                 // Nothing added, removed or touched since the last read, so the cached list
                 // stands.

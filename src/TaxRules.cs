@@ -24,8 +24,7 @@ namespace ReignOfKings
             get
             {
                 if (!KingData.HasKing) return 0f;
-                float t = KingData.Current.TaxPercent;
-                return Clamp(Mathf.Max(0f, t));
+                return Clamp(Mathf.Max(0f, KingData.Current.TaxPercent));
             }
         }
 
@@ -49,12 +48,12 @@ namespace ReignOfKings
         internal static float RateFor(string id, string name)
         {
             bool server = RoKNet.IsServer;
-            float p = server ? ServerPercent : Percent;
-            int kg = server ? RoKGuilds.ServerGuildId : KingClient.KingGuildId;
-            string k = server ? KingData.Current.KingId : KingClient.KingId;
-            if (id.Length > 0 && id != k && kg != 0 && RoKGuilds.GuildOf(id, name) == kg)
-                p *= RoKGuilds.TaxFactor;
-            return p / 100f;
+            float percent = server ? ServerPercent : Percent;
+            int kingGuild = server ? RoKGuilds.ServerGuildId : KingClient.KingGuildId;
+            string kingId = server ? KingData.Current.KingId : KingClient.KingId;
+            if (id.Length > 0 && id != kingId && kingGuild != 0 && RoKGuilds.GuildOf(id, name) == kingGuild)
+                percent *= RoKGuilds.TaxFactor;
+            return percent / 100f;
         }
 
         /// <summary>Whether the <paramref name="prefabName"/> is part of the royal tax in the current rule.</summary>

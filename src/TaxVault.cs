@@ -41,8 +41,7 @@ namespace ReignOfKings
         {
             if (!RoKNet.IsServer) return false;
             if (_loaded) return true;
-            World world = ZNet.m_world;
-            if (world == null) return false;
+            if (ZNet.m_world == null) return false;
             TaxVaultData loaded = RoKDatabase.Load<TaxVaultData>("vault", "Vault");
             if (loaded == null)
             {
@@ -60,9 +59,9 @@ namespace ReignOfKings
         internal static void Receive(ZPackage pkg)
         {
             if (!EnsureLoaded()) return;
-            int n = pkg.ReadInt();
-            if (n <= 0 || n > 256) return; // corrupted or excessive package
-            for (int i = 0; i < n; i++)
+            int count = pkg.ReadInt();
+            if (count <= 0 || count > 256) return; // corrupted or excessive package
+            for (int i = 0; i < count; i++)
             {
                 string name = pkg.ReadString();
                 int coins = pkg.ReadInt();
@@ -116,7 +115,7 @@ namespace ReignOfKings
             long now = RoKTime.Now;
             foreach (var bonus in Current.ActiveBonuses)
             {
-                float left = (bonus.Value - now) / 10000000f;
+                float left = (bonus.Value - now) / (float)System.TimeSpan.TicksPerSecond;
                 if (left > 1f) active.Add(new System.Collections.Generic.KeyValuePair<string, float>(bonus.Key, left));
                 else expired.Add(bonus.Key);
             }

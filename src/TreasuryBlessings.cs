@@ -89,7 +89,7 @@ namespace ReignOfKings
                 DefaultCost = "SilverOre:100",
                 Apply = (se, v) =>
                 {
-                    se.m_raiseSkill = (Skills.SkillType)999;
+                    se.m_raiseSkill = Skills.SkillType.All;
                     se.m_raiseSkillModifier = v / 100f;
                 },
                 Format = v => "+" + v.ToString("0") + "%"
@@ -216,7 +216,7 @@ namespace ReignOfKings
                 }
                 Array.Sort(files, StringComparer.OrdinalIgnoreCase);
                 var seen = new Dictionary<string, DateTime>();
-                foreach (string p in files) seen[p] = File.GetLastWriteTimeUtc(p);
+                foreach (string path in files) seen[path] = File.GetLastWriteTimeUtc(path);
                 bool changed = seen.Count != _stamps.Count;
                 foreach (var kv in seen)
                 {

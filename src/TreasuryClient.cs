@@ -22,7 +22,7 @@ namespace ReignOfKings
         /// </summary>
         internal static bool HasData = false;
 
-        // ---- bonuses (TAX-LUX-02) ----
+        // ---- bonuses ----
         internal static readonly List<TreasuryBlessing> Blessings = new List<TreasuryBlessing>();
         internal static string BonusId = "";
         internal static string BonusName = "";
@@ -60,12 +60,12 @@ namespace ReignOfKings
         /// </summary>
         internal static void Request(TreasuryOp op, string text = "", int number = 0, float value = 0f)
         {
-            // FEAT-STRUCT-KEY-01: the treasurer may not launch a hunt in a locked biome.
-            if (op == TreasuryOp.HuntLaunch && Enum.TryParse<global::Heightmap.Biome>(text, out var hb)
-                && RoKBiomeLock.IsLocked(hb))
+            // The treasurer may not launch a hunt in a locked biome.
+            if (op == TreasuryOp.HuntLaunch && Enum.TryParse<global::Heightmap.Biome>(text, out var biome)
+                && RoKBiomeLock.IsLocked(biome))
             {
                 RoKMessages.Show(global::MessageHud.MessageType.Center, "$rok_treasury_biome_locked",
-                    RoKBiomeLock.BiomeName(hb));
+                    RoKBiomeLock.BiomeName(biome));
                 TreasuryMenu.Refresh();
                 return;
             }
@@ -89,13 +89,13 @@ namespace ReignOfKings
             net.GetServerRPC()?.Invoke("RoK_TreasuryOp", pkg);
         }
 
-        // Withdraw gates biome-locked resources (FEAT-STRUCT-KEY-01).
+        // Withdraw gates biome-locked resources.
         internal static void Withdraw(string item, int amount)
         {
-            if (RoKBiomeLock.IsLocked(item, out global::Heightmap.Biome b))
+            if (RoKBiomeLock.IsLocked(item, out global::Heightmap.Biome biome))
             {
                 RoKMessages.Show(global::MessageHud.MessageType.Center, "$rok_treasury_biome_locked",
-                    RoKBiomeLock.BiomeName(b));
+                    RoKBiomeLock.BiomeName(biome));
                 return;
             }
             Request(TreasuryOp.Withdraw, item, amount);
@@ -107,8 +107,8 @@ namespace ReignOfKings
             // amount pairs.
             TaxPercent = pkg.ReadSingle();
             Items.Clear();
-            int n = pkg.ReadInt();
-            for (int i = 0; i < n; i++)
+            int count = pkg.ReadInt();
+            for (int i = 0; i < count; i++)
                 Items.Add(new KeyValuePair<string, long>(pkg.ReadString(), pkg.ReadLong()));
             // Sorted here so the menu order does not depend on the order the server sends.
             Items.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
@@ -141,20 +141,20 @@ namespace ReignOfKings
         internal static List<KeyValuePair<string, int>> DepositableItems()
         {
             List<KeyValuePair<string, int>> list = new List<KeyValuePair<string, int>>();
-            Player p = Player.m_localPlayer;
-            if (p == null) return list;
+            Player player = Player.m_localPlayer;
+            if (player == null) return list;
 
             // Stacks of the same prefab are merged. For example, stacks of 50 and 30 become one
             // entry of 80.
             Dictionary<string, int> totals = new Dictionary<string, int>();
-            foreach (ItemDrop.ItemData d in p.GetInventory().GetAllItems())
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
             {
                 // An item without a drop prefab has no name to deposit under.
-                if (d.m_dropPrefab == null) continue;
-                string n = d.m_dropPrefab.name;
-                if (!TaxRules.IsTaxable(n)) continue;
-                totals.TryGetValue(n, out int t);
-                totals[n] = t + d.m_stack;
+                if (item.m_dropPrefab == null) continue;
+                string name = item.m_dropPrefab.name;
+                if (!TaxRules.IsTaxable(name)) continue;
+                totals.TryGetValue(name, out int total);
+                totals[name] = total + item.m_stack;
             }
             foreach (KeyValuePair<string, int> kv in totals) list.Add(kv);
             list.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
@@ -175,10 +175,10 @@ namespace ReignOfKings
             string shared = prefab.m_itemData.m_shared.m_name;
             // Capped by the request, the inventory and MaxPerAction. For example, asking for 250
             // while holding 180 gives 100.
-            int count = Mathf.Min(amount, inv.CountItems(shared, -1, true), TreasuryServer.MaxPerAction);
+            int count = Mathf.Min(amount, inv.CountItems(shared), TreasuryServer.MaxPerAction);
             if (count <= 0) return;
             // Removed before the server answers. A refused deposit comes back through RoK_Give.
-            inv.RemoveItem(shared, count, -1, true);
+            inv.RemoveItem(shared, count);
             Request(TreasuryOp.Deposit, name, count);
             RoKMessages.Show(global::MessageHud.MessageType.TopLeft, "$rok_treasury_deposited",
                 count.ToString(), shared);
@@ -190,8 +190,8 @@ namespace ReignOfKings
             // Read order must match TreasuryServer.SendBlessings: id, name, effect, minutes,
             // value, then the cost.
             Blessings.Clear();
-            int n = pkg.ReadInt();
-            for (int i = 0; i < n; i++)
+            int count = pkg.ReadInt();
+            for (int i = 0; i < count; i++)
             {
                 TreasuryBlessing blessing = new TreasuryBlessing
                 {
@@ -216,10 +216,10 @@ namespace ReignOfKings
             float seconds = pkg.ReadSingle();
             BonusId = pkg.ReadString();
             BonusName = pkg.ReadString();
-            float val = pkg.ReadSingle();
+            float value = pkg.ReadSingle();
 
-            TreasuryBlessingDef d = TreasuryBlessings.Find(effect);
-            if (d != null) d.ActiveValue = val;
+            TreasuryBlessingDef def = TreasuryBlessings.Find(effect);
+            if (def != null) def.ActiveValue = value;
 
             // Only one blessing runs at a time. A new one replaces both the timer and the other
             // blessing effects.
@@ -234,12 +234,12 @@ namespace ReignOfKings
             Player p = Player.m_localPlayer;
             if (p == null) return;
             SEMan se = p.GetSEMan();
-            foreach (TreasuryBlessingDef d in TreasuryBlessings.Defs)
+            foreach (TreasuryBlessingDef def in TreasuryBlessings.Defs)
             {
-                if (d.EffectName == keep) continue;
+                if (def.EffectName == keep) continue;
                 // Effects are keyed by the stable hash of their name, the same hash the server
                 // checks in BuyBonus.
-                int stable = global::StringExtensionMethods.GetStableHashCode(d.EffectName);
+                int stable = def.EffectName.GetStableHashCode();
                 if (se.HaveStatusEffect(stable)) se.RemoveStatusEffect(stable, true);
             }
         }
@@ -261,19 +261,19 @@ namespace ReignOfKings
 
         private static void Apply(string effect, float seconds)
         {
-            TreasuryBlessingDef d = TreasuryBlessings.Find(effect);
-            if (d != null) TreasuryBlessings.UpdateEffect(d);
+            TreasuryBlessingDef def = TreasuryBlessings.Find(effect);
+            if (def != null) TreasuryBlessings.UpdateEffect(def);
 
             Player p = Player.m_localPlayer;
             // An expired or nearly expired bonus is not re-added.
             if (p == null || seconds <= 1f) return;
             SEMan se = p.GetSEMan();
-            int stable = global::StringExtensionMethods.GetStableHashCode(effect);
-            se.AddStatusEffect(stable, true, 0, 0f);
-            StatusEffect ae = se.GetStatusEffect(stable);
-            if (d != null) TreasuryBlessings.UpdateEffect(d);
+            int stable = effect.GetStableHashCode();
+            se.AddStatusEffect(stable, true);
+            StatusEffect added = se.GetStatusEffect(stable);
+            if (def != null) TreasuryBlessings.UpdateEffect(def);
             // Overwrites the effect's own duration so it ends with the server's timer.
-            if (ae != null) ae.m_ttl = seconds;
+            if (added != null) added.m_ttl = seconds;
         }
 
         // Called when the player spawns.
@@ -285,11 +285,11 @@ namespace ReignOfKings
             if (net != null && net.IsServer() && TaxVault.EnsureLoaded())
                 foreach (KeyValuePair<string, float> kv in TaxVault.ActiveBonusesRemaining())
                 {
-                    ZPackage b = TreasuryServer.BuildBonus(kv.Key, kv.Value);
+                    ZPackage pkg = TreasuryServer.BuildBonus(kv.Key, kv.Value);
                     // BuildBonus leaves the position at the end. The rewind lets ApplyBonus read
                     // it like a received package.
-                    b.SetPos(0);
-                    ApplyBonus(b);
+                    pkg.SetPos(0);
+                    ApplyBonus(pkg);
                 }
 
             // Re-adds each running bonus with its remaining time. For example, an end at 600 with
@@ -322,9 +322,9 @@ namespace ReignOfKings
                     // A stack that does not fit is dropped one unit in front of the player and one
                     // unit up.
                     Vector3 at = p.transform.position + p.transform.forward + Vector3.up;
-                    GameObject it = UnityEngine.Object.Instantiate(go, at, Quaternion.identity);
-                    it.GetComponent<ItemDrop>().SetStack(take);
-                    ItemDrop.OnCreateNew(it);
+                    GameObject drop = UnityEngine.Object.Instantiate(go, at, Quaternion.identity);
+                    drop.GetComponent<ItemDrop>().SetStack(take);
+                    ItemDrop.OnCreateNew(drop);
                     dropped = true;
                 }
                 left -= take;

@@ -363,15 +363,15 @@ namespace ReignOfKings
             _taxCurrent = RoKUi.AddLine(content, "");
 
             RectTransform row = RoKUi.AddRow(content, 44f);
-            RoKUi.AddButton(row, "-5", 56f, () => ChangeTax(-5), 40f);
-            RoKUi.AddButton(row, "-1", 56f, () => ChangeTax(-1), 40f);
+            RoKUi.AddButton(row, "-5", 56f, () => ChangeTax(-5));
+            RoKUi.AddButton(row, "-1", 56f, () => ChangeTax(-1));
             _taxValue = RoKUi.AddText(row, "", 24f, RoKMessages.TextColor, TextAlignmentOptions.Center, 44f, 90f);
-            RoKUi.AddButton(row, "+1", 56f, () => ChangeTax(1), 40f);
-            RoKUi.AddButton(row, "+5", 56f, () => ChangeTax(5), 40f);
+            RoKUi.AddButton(row, "+1", 56f, () => ChangeTax(1));
+            RoKUi.AddButton(row, "+5", 56f, () => ChangeTax(5));
             RoKUi.AddFlexible(row);
             // The lambda reads _tax only when clicked, so it sends the value shown at that moment,
             // not the one present at build time.
-            _taxApply = RoKUi.AddButton(row, RoKUi.L("$rok_treasury_apply"), 140f, () => TreasuryClient.Request(TreasuryOp.SetTax, "", 0, _tax), 40f);
+            _taxApply = RoKUi.AddButton(row, RoKUi.L("$rok_treasury_apply"), 140f, () => TreasuryClient.Request(TreasuryOp.SetTax, "", 0, _tax));
 
             RoKUi.AddParagraph(content, RoKUi.L("$rok_treasury_tax_info"), 60f);
 
@@ -800,14 +800,14 @@ namespace ReignOfKings
 
             RectTransform selector = RoKUi.AddRow(content, 44f);
             RoKUi.AddText(selector, RoKUi.L("$rok_hunt_biome"), 18f, RoKUi.TextWhite, TextAlignmentOptions.Left, 44f, 150f);
-            RoKUi.AddButton(selector, "<", 56f, () => ChangeBiome(-1), 40f);
+            RoKUi.AddButton(selector, "<", 56f, () => ChangeBiome(-1));
             string name = RoKUi.L(HuntRules.BiomeName(biome));
             if (locked)
             {
                 name = "<color=#df8f8f><size=14>" + RoKUi.L("$rok_hunt_biome_locked") + "</size>\n" + name + "</color>";
             }
             RoKUi.AddText(selector, name, 22f, RoKMessages.TextColor, TextAlignmentOptions.Center, 44f, 200f);
-            RoKUi.AddButton(selector, ">", 56f, () => ChangeBiome(1), 40f);
+            RoKUi.AddButton(selector, ">", 56f, () => ChangeBiome(1));
             RoKUi.AddFlexible(selector);
 
             RoKUi.AddSpacer(content);
@@ -843,8 +843,8 @@ namespace ReignOfKings
                 bool affordable = TreasuryClient.CanAfford(cost);
                 const float RowHeight = 74f;
                 string detail = prize.Name + " <color=#a59d8c>" + RoKUi.L("$rok_treasury_bonus_minutes", prize.Minutes.ToString("0.##")) + "</color>";
-                string cost2 = VaultCost(cost);
-                string info = detail + "\n<size=15><color=#cfc6b0>" + RoKUi.AmountsText(prize.Items) + "</color></size>\n<size=15>" + RoKUi.L("$rok_treasury_cost") + " " + cost2 + "</size>";
+                string costText = VaultCost(cost);
+                string info = detail + "\n<size=15><color=#cfc6b0>" + RoKUi.AmountsText(prize.Items) + "</color></size>\n<size=15>" + RoKUi.L("$rok_treasury_cost") + " " + costText + "</size>";
 
                 RectTransform row = RoKUi.AddRow(content, RowHeight);
                 TMP_Text line = RoKUi.AddText(row, info, 18f, RoKUi.TextWhite, TextAlignmentOptions.Left, RowHeight);
@@ -871,7 +871,7 @@ namespace ReignOfKings
 
             RoKUi.AddSpacer(content);
             RoKUi.AddParagraph(content, RoKUi.L("$rok_hunt_info",
-                Meters(HuntRules.AreaRadius), Meters(60f)), 60f);
+                Meters(HuntRules.AreaRadius), Meters(HuntRules.RevealDistance)), 60f);
         }
 
         private static void BuildHuntStatus(RectTransform content)
@@ -948,7 +948,7 @@ namespace ReignOfKings
             RectTransform row = RoKUi.AddRow(content, 46f);
             // The label follows the armed state, so a rebuild between presses keeps asking for
             // confirmation.
-            Button abdicate = RoKUi.AddButton(row, RoKUi.L(_confirmAbdicate ? "$rok_treasury_abdicate_confirm" : "$rok_treasury_abdicate"), 280f, OnAbdicate, 40f);
+            Button abdicate = RoKUi.AddButton(row, RoKUi.L(_confirmAbdicate ? "$rok_treasury_abdicate_confirm" : "$rok_treasury_abdicate"), 280f, OnAbdicate);
             _abdicateLabel = abdicate.GetComponentInChildren<TMP_Text>();
         }
 
@@ -1038,10 +1038,10 @@ namespace ReignOfKings
             GuideSection(content, "$rok_guide_tax", tax);
 
             List<string> building = new List<string>();
-            building.Add(RoKUi.L("$rok_guide_build_castle", Meters(40f)));
+            building.Add(RoKUi.L("$rok_guide_build_castle", Meters(CastleState.Radius)));
             if (RoyalBuilding.Enabled)
             {
-                string inner = Meters(40f);
+                string inner = Meters(CastleState.Radius);
                 string outer = Meters(RoyalBuilding.OuterRadius);
                 building.Add(RoKUi.L(guildCenter ? "$rok_guide_build_ring_guild" : "$rok_guide_build_ring_king", inner, outer));
                 building.Add(RoKUi.L("$rok_guide_build_blocked"));
@@ -1066,7 +1066,7 @@ namespace ReignOfKings
             GuideSection(content, "$rok_guide_build", building);
 
             List<string> vault = new List<string>();
-            vault.Add(RoKUi.L("$rok_guide_treasury_vault", 100.ToString()));
+            vault.Add(RoKUi.L("$rok_guide_treasury_vault", TreasuryServer.MaxPerAction.ToString()));
             vault.Add(RoKUi.L("$rok_guide_treasury_blessings"));
             if (guilds && RoKGuilds.CE_OfficerDeposit.Value)
             {
@@ -1090,7 +1090,7 @@ namespace ReignOfKings
             if (HuntRules.Enabled)
             {
                 hunting.Add(RoKUi.L("$rok_guide_hunt_launch"));
-                hunting.Add(RoKUi.L("$rok_guide_hunt_area", Meters(HuntRules.AreaRadius), Meters(60f)));
+                hunting.Add(RoKUi.L("$rok_guide_hunt_area", Meters(HuntRules.AreaRadius), Meters(HuntRules.RevealDistance)));
                 hunting.Add(RoKUi.L("$rok_guide_hunt_end"));
                 // The king text is used when the king's guild may win or when there are no guilds.
                 hunting.Add(RoKUi.L(HuntRules.KingGuildCanWin || !guilds ? "$rok_guide_hunt_king" : "$rok_guide_hunt_guild"));

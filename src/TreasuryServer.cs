@@ -127,7 +127,7 @@ namespace ReignOfKings
             long have = TaxVault.Amount(name);
             // For example, 40 held and 250 asked gives 40. The result is at most 100, so the int
             // cast holds. A zero or negative ask leads to the empty message.
-            int take = (int)Math.Min(have, (long)Math.Min(amount, MaxPerAction));
+            int take = (int)Math.Min(have, Math.Min(amount, MaxPerAction));
             if (take <= 0) { q.Message("$rok_treasury_empty"); return; }
             TaxVault.Take(name, take);
             Give(q, name, take);
@@ -154,7 +154,7 @@ namespace ReignOfKings
             // A disabled blessing cannot be bought even by id.
             if (b == null || def == null || !def.Enabled.Value) return;
             if (ObjectDB.instance != null
-                && ObjectDB.instance.GetStatusEffect(global::StringExtensionMethods.GetStableHashCode(b.Effect)) == null)
+                && ObjectDB.instance.GetStatusEffect(b.Effect.GetStableHashCode()) == null)
             {
                 // Can't happen while the names are right, but charging for nothing is the worst
                 // possible failure — so buying is refused, atomically, if the effect is missing.
