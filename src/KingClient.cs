@@ -27,14 +27,14 @@ namespace ReignOfKings
         {
             // Compares the local platform user ID with the king's ID as strings, and the same
             // format is used in the chat tag check.
-            get => HasKing && (Object)Player.m_localPlayer != (Object)null && LocalUserId == KingId;
+            get => HasKing && Player.m_localPlayer != null && LocalUserId == KingId;
         }
 
         internal static bool PvPForced =>
-            (Object)Player.m_localPlayer != (Object)null && RealmClient.LocalInDuel;
+            Player.m_localPlayer != null && RealmClient.LocalInDuel;
 
         internal static string LocalUserId =>
-            ((Splatform.IUser)Splatform.PlatformManager.DistributionPlatform.LocalUser).PlatformUserID.ToString();
+            Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID.ToString();
 
         /// <summary>
         /// Timings are kept as local Time.time offsets rebuilt from the seconds the server sends,

@@ -66,7 +66,7 @@ namespace ReignOfKings
                 return true;
             if (ZNet.m_world == null)
                 return false;
-            KingSaveData loaded = RoKDatabase.Load<KingSaveData>("king", "King");
+            KingSaveData loaded = RoKDatabase.Load<KingSaveData>("king", Tag);
             if (loaded == null)
             {
                 _loaded = false;
@@ -78,15 +78,11 @@ namespace ReignOfKings
             // anything reads them.
             if (Current.CooldownUntilTicks == null)
             {
-                KingSaveData current = Current;
-                Dictionary<string, long> dictionary;
-                current.CooldownUntilTicks = (dictionary = new Dictionary<string, long>());
+                Current.CooldownUntilTicks = new Dictionary<string, long>();
             }
             if (Current.DuelCooldownUntilTicks == null)
             {
-                KingSaveData current = Current;
-                Dictionary<string, long> dictionary;
-                current.DuelCooldownUntilTicks = (dictionary = new Dictionary<string, long>());
+                Current.DuelCooldownUntilTicks = new Dictionary<string, long>();
             }
             PruneCooldowns();
             return true;
@@ -101,7 +97,7 @@ namespace ReignOfKings
             if (!_loaded)
                 return;
             PruneCooldowns();
-            RoKDatabase.Save<KingSaveData>("king", Current, "King");
+            RoKDatabase.Save<KingSaveData>("king", Current, Tag);
         }
 
         internal static double CooldownRemaining(string id)

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using UnityEngine;
 
 namespace ReignOfKings
 {
@@ -11,15 +10,15 @@ namespace ReignOfKings
 
         internal static void RegisterClient(ZRpc rpc)
         {
-            rpc.Register<ZPackage>("RoK_KingState", delegate(ZRpc _, ZPackage pkg)
+            rpc.Register<ZPackage>(RpcState, delegate(ZRpc _, ZPackage pkg)
             {
                 KingClient.ApplyState(pkg);
             });
-            rpc.Register<float>("RoK_ClaimStarted", delegate(ZRpc _, float seconds)
+            rpc.Register<float>(RpcClaimStarted, delegate(ZRpc _, float seconds)
             {
                 KingClient.OnClaimStarted(seconds);
             });
-            rpc.Register("RoK_ClaimEnded", delegate(ZRpc _)
+            rpc.Register(RpcClaimEnded, delegate(ZRpc _)
             {
                 KingClient.OnClaimEnded();
             });
@@ -49,16 +48,16 @@ namespace ReignOfKings
         {
             if (!KingData.Loaded)
                 return;
-            rpc.Invoke("RoK_KingState", BuildState());
+            rpc.Invoke(RpcState, BuildState());
         }
 
         internal static void BroadcastState()
         {
             ZNet instance = ZNet.instance;
-            if ((Object)instance == (Object)null || !instance.IsServer())
+            if (instance == null || !instance.IsServer())
                 return;
             ZPackage pkg = BuildState();
-            RoKNet.Broadcast("RoK_KingState", pkg);
+            RoKNet.Broadcast(RpcState, pkg);
             // The same package is rewound and applied locally, because the host does not receive
             // its own broadcast and ApplyState reads from the current position.
             pkg.SetPos(0);
@@ -68,7 +67,7 @@ namespace ReignOfKings
         internal static void SendToServer(string rpcName)
         {
             ZNet instance = ZNet.instance;
-            if ((Object)instance == (Object)null)
+            if (instance == null)
                 return;
             if (instance.IsServer())
             {
@@ -81,7 +80,7 @@ namespace ReignOfKings
         internal static void SendDeath(string killer)
         {
             ZNet instance = ZNet.instance;
-            if ((Object)instance == (Object)null)
+            if (instance == null)
                 return;
             if (instance.IsServer())
             {
@@ -97,7 +96,7 @@ namespace ReignOfKings
     {
         private static void Postfix(Player __instance)
         {
-            if ((Object)__instance == (Object)Player.m_localPlayer)
+            if (__instance == Player.m_localPlayer)
                 KingClient.CancelClaim();
         }
     }
@@ -107,7 +106,7 @@ namespace ReignOfKings
     {
         private static void Postfix(Player __instance, HitData hit)
         {
-            if ((Object)__instance == (Object)Player.m_localPlayer && hit.GetTotalDamage() > 0f)
+            if (__instance == Player.m_localPlayer && hit.GetTotalDamage() > 0f)
                 KingClient.CancelClaim();
         }
     }
@@ -117,7 +116,7 @@ namespace ReignOfKings
     {
         private static void Prefix(Player __instance)
         {
-            if ((Object)__instance != (Object)Player.m_localPlayer)
+            if (__instance != Player.m_localPlayer)
                 return;
             KingClient.CancelClaim();
             // The duel death is reported before the king check, so a challenger's death ends the
@@ -129,7 +128,7 @@ namespace ReignOfKings
             Character attacker = __instance.m_lastHit?.GetAttacker();
             // Only another player counts as the killer. Deaths by mobs, by the environment or by
             // the king's own hand send an empty name.
-            string killer = (attacker is Player player && (Object)player != (Object)__instance) ? player.GetPlayerName() : "";
+            string killer = (attacker is Player player && player != __instance) ? player.GetPlayerName() : "";
             KingNetwork.SendDeath(killer);
         }
     }
@@ -144,10 +143,10 @@ namespace ReignOfKings
         /// </summary>
         private static bool Prefix(Character __instance, HitData hit)
         {
-            if ((Object)__instance != (Object)Player.m_localPlayer || !KingClient.IsLocalKing)
+            if (__instance != Player.m_localPlayer || !KingClient.IsLocalKing)
                 return true;
             Character attacker = hit.GetAttacker();
-            if ((Object)attacker == (Object)null || (Object)attacker == (Object)__instance || !(attacker is Player player))
+            if (attacker == null || attacker == __instance || !(attacker is Player player))
                 return true;
             return RealmClient.Phase == DuelPhase.Active && player.GetPlayerID() == RealmClient.ChallengerCharacter;
         }
@@ -162,7 +161,7 @@ namespace ReignOfKings
         /// </summary>
         private static void Prefix(Player __instance, ref bool enabled)
         {
-            if ((Object)__instance == (Object)Player.m_localPlayer && KingClient.PvPForced)
+            if (__instance == Player.m_localPlayer && KingClient.PvPForced)
                 enabled = true;
         }
     }
@@ -172,7 +171,7 @@ namespace ReignOfKings
     {
         private static void Postfix(Player __instance, ref bool __result)
         {
-            if ((Object)__instance == (Object)Player.m_localPlayer && KingClient.PvPForced)
+            if (__instance == Player.m_localPlayer && KingClient.PvPForced)
                 __result = false;
         }
     }

@@ -19,8 +19,8 @@ namespace ReignOfKings
         /// Stable hashes, not string.GetHashCode, so the id matches between processes; status
         /// effects are looked up by this hash.
         /// </summary>
-        internal static readonly int MajestyHash = StringExtensionMethods.GetStableHashCode(MajestyName);
-        internal static readonly int AuraHash = StringExtensionMethods.GetStableHashCode(AuraName);
+        internal static readonly int MajestyHash = MajestyName.GetStableHashCode();
+        internal static readonly int AuraHash = AuraName.GetStableHashCode();
 
         internal static ConfigEntry<bool> CE_Majesty = null!;
         internal static ConfigEntry<float> CE_MajestyHealthRegen = null!;

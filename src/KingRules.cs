@@ -179,7 +179,7 @@ namespace ReignOfKings
         private static long CharacterIdOf(ZNetPeer peer)
         {
             ZDO? zdo = ZDOMan.instance.GetZDO(peer.m_characterID);
-            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
+            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID) : 0L;
         }
 
         /// <summary>
@@ -547,7 +547,7 @@ namespace ReignOfKings
             if (RoKGuilds.ServerGuildId != 0)
             {
                 Announce("$rok_msg_new_king_guild", name, RoKGuilds.ServerGuildName);
-                RoKGuilds.Progress(RoKGuilds.ServerGuildId, "RoK Crowned", 1f);
+                RoKGuilds.Progress(RoKGuilds.ServerGuildId, "RoK Crowned");
             }
             else
             {

@@ -34,12 +34,10 @@ namespace ReignOfKings
             {
                 string[] pair = part.Split(':');
                 if (pair.Length != 2) continue;
-                int amount;
-                if (!int.TryParse(pair[1].Trim(), out amount) || amount <= 0) continue;
+                if (!int.TryParse(pair[1].Trim(), out int amount) || amount <= 0) continue;
                 string prefab = pair[0].Trim();
                 if (prefab.Length == 0) continue;
-                int current;
-                costs.TryGetValue(prefab, out current);
+                costs.TryGetValue(prefab, out int current);
                 costs[prefab] = checked(current + amount);
             }
             return new List<KeyValuePair<string, int>>(costs);
@@ -95,7 +93,7 @@ namespace ReignOfKings
                 {
                     // Payment runs out partway through: the days already paid stay taken from the
                     // vault and nothing is saved here.
-                    KingServer.Dethrone("$rok_dethrone_bankrupt", "");
+                    KingServer.Dethrone("$rok_dethrone_bankrupt");
                     return;
                 }
                 foreach (KeyValuePair<string, int> item in cost) TaxVault.Take(item.Key, item.Value);

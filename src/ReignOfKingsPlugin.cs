@@ -88,7 +88,7 @@ namespace ReignOfKings
             // folds them into one ApplyConfigChange on the next Tick.
             Config.SettingChanged += (_, _) => _configChanged = true;
             // The periodic logic runs every 2 s, starting 2 s after load.
-            InvokeRepeating(nameof(Tick), 2f, 2f);
+            InvokeRepeating(nameof(Tick), KingServer.TickSeconds, KingServer.TickSeconds);
         }
 
         private static void ApplyConfigChange()
@@ -282,8 +282,7 @@ namespace ReignOfKings
         protected ConfigEntry<T> Cfg<T>(string section, string key, T defaultValue, string description, bool synced = true)
         {
             var extendedDescription = new ConfigDescription(
-                description + (synced ? " [Synced with Server]" : " [Not Synced with Server]"),
-                null
+                description + (synced ? " [Synced with Server]" : " [Not Synced with Server]")
             );
 
             ConfigEntry<T> configEntry = Config.Bind(section, key, defaultValue, extendedDescription);

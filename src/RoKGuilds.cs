@@ -159,7 +159,7 @@ namespace ReignOfKings
             _pendingGuild = _serverGuildId;
             // Each tick adds 2 seconds, which assumes ServerTick is called every 2 seconds. After
             // 900 seconds the total is 0.25 hours.
-            if (_serverGuildId != 0) _pendingReignSeconds += 2f;
+            if (_serverGuildId != 0) _pendingReignSeconds += KingServer.TickSeconds;
             if (Time.time - _lastFlush >= FlushSeconds) Flush();
         }
 

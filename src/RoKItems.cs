@@ -27,7 +27,7 @@ namespace ReignOfKings
         internal static ItemDrop Find(string prefab)
         {
             GameObject item = (ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            if (!(item != null))
+            if (item == null)
             {
                 return null;
             }

@@ -18,7 +18,7 @@ namespace ReignOfKings
             {
                 // Everything lives under BepInEx's config folder, in a subfolder named by
                 // DataFolderName.
-                return Path.Combine(Paths.ConfigPath, "ReignOfKings");
+                return Path.Combine(Paths.ConfigPath, DataFolderName);
             }
         }
 

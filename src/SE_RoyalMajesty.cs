@@ -26,10 +26,10 @@ namespace ReignOfKings
 
         public override string GetTooltipString()
         {
-            string text = RoKMessages.Localize("$rok_se_majesty_tooltip", KingPerks.MajestyHealthRegen.ToString("0"), KingPerks.MajestyStaminaRegen.ToString("0"));
+            string tooltip = RoKMessages.Localize("$rok_se_majesty_tooltip", KingPerks.MajestyHealthRegen.ToString("0"), KingPerks.MajestyStaminaRegen.ToString("0"));
             if (KingPerks.MajestyActive)
-                return text;
-            return text + "\n" + RoKMessages.Muted(RoKMessages.Localize("$rok_se_majesty_inactive"));
+                return tooltip;
+            return tooltip + "\n" + RoKMessages.Muted(RoKMessages.Localize("$rok_se_majesty_inactive"));
         }
     }
 
