@@ -54,9 +54,7 @@ namespace ReignOfKings
             // without a null check.
             if (_file.Reigns == null)
             {
-                ChronicleFile file = _file;
-                List<ChronicleEntry> list;
-                file.Reigns = list = new List<ChronicleEntry>();
+                _file.Reigns = new List<ChronicleEntry>();
             }
             return true;
         }
@@ -65,7 +63,7 @@ namespace ReignOfKings
         {
             if (!_loaded)
                 return;
-            RoKDatabase.Save<ChronicleFile>("chronicle", _file, "Chronicle");
+            RoKDatabase.Save("chronicle", _file, "Chronicle");
         }
 
         /// <summary>
@@ -88,7 +86,7 @@ namespace ReignOfKings
                 EndTicks = RoKTime.Now,
                 StartDay = data.ReignStartDay,
                 EndDay = ChronicleRules.GameDay,
-                Reason = (reason.StartsWith("$rok_dethrone_", StringComparison.Ordinal) ? reason.Substring("$rok_dethrone_".Length) : reason),
+                Reason = (reason.StartsWith(ChronicleRules.ReasonPrefix, StringComparison.Ordinal) ? reason.Substring(ChronicleRules.ReasonPrefix.Length) : reason),
                 By = by
             });
             Save();
@@ -103,7 +101,7 @@ namespace ReignOfKings
             Save();
             // Clients are pushed the emptied list right away so open views do not keep showing
             // removed reigns.
-            RoKNet.Broadcast("RoK_ChronicleData", Build(), ChronicleClient.Apply);
+            RoKNet.Broadcast(RpcData, Build(), ChronicleClient.Apply);
             return count;
         }
 
@@ -141,7 +139,7 @@ namespace ReignOfKings
             string king = _file.Reigns[index - 1].King;
             _file.Reigns.RemoveAt(index - 1);
             Save();
-            RoKNet.Broadcast("RoK_ChronicleData", Build(), ChronicleClient.Apply);
+            RoKNet.Broadcast(RpcData, Build(), ChronicleClient.Apply);
             q.Message("$rok_cmd_chronicle_removed", index.ToString(), king);
         }
 
@@ -178,7 +176,7 @@ namespace ReignOfKings
         {
             if (!ChronicleRules.Enabled || !EnsureLoaded())
                 return;
-            RoKNet.Send(rpc, "RoK_ChronicleData", Build(), ChronicleClient.Apply);
+            RoKNet.Send(rpc, RpcData, Build(), ChronicleClient.Apply);
         }
 
         internal static void HandleLocal()

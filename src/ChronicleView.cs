@@ -14,12 +14,12 @@ namespace ReignOfKings
             RoKUi.AddHeader(content, RoKUi.L("$rok_chronicle_header"));
             if (!ChronicleRules.Enabled)
             {
-                RoKUi.AddText(content, RoKUi.L("$rok_chronicle_disabled"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f, -1f);
+                RoKUi.AddText(content, RoKUi.L("$rok_chronicle_disabled"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f);
                 return;
             }
             if (!ChronicleClient.HasData)
             {
-                RoKUi.AddText(content, RoKUi.L("$rok_treasury_loading"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f, -1f);
+                RoKUi.AddText(content, RoKUi.L("$rok_treasury_loading"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f);
                 return;
             }
             // The current reign is drawn only when a start time came from the server. A start of 0
@@ -34,7 +34,7 @@ namespace ReignOfKings
             }
             if (ChronicleClient.Entries.Count == 0)
             {
-                RoKUi.AddText(content, RoKUi.L("$rok_chronicle_empty"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f, -1f);
+                RoKUi.AddText(content, RoKUi.L("$rok_chronicle_empty"), 18f, RoKUi.TextGrey, TextAlignmentOptions.Left, 26f);
                 return;
             }
             foreach (ChronicleEntry entry in ChronicleClient.Entries)
@@ -50,7 +50,7 @@ namespace ReignOfKings
         {
             RectTransform row = RoKUi.AddRow(content, RowHeight);
             string text = title + "\n<size=15><color=#cfc6b0>" + dates + "</color></size>\n<size=15>" + line + "</size>";
-            TMP_Text tmp = RoKUi.AddText(row, text, 18f, RoKUi.TextWhite, TextAlignmentOptions.Left, RowHeight, -1f);
+            TMP_Text tmp = RoKUi.AddText(row, text, 18f, RoKUi.TextWhite, TextAlignmentOptions.Left, RowHeight);
             tmp.GetComponent<LayoutElement>().flexibleWidth = 1f;
         }
 

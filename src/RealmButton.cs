@@ -103,12 +103,12 @@ namespace ReignOfKings
         // tooltip, borders and fonts instead of a plain text box.
         private static void AddTooltip(InventoryGui gui, GameObject go)
         {
-            UITooltip own = gui.GetComponentInChildren<UITooltip>(true);
+            UITooltip vanilla = gui.GetComponentInChildren<UITooltip>(true);
             // With no vanilla tooltip found, the button simply has no tooltip.
-            if (own == null || own.m_tooltipPrefab == null) return;
+            if (vanilla == null || vanilla.m_tooltipPrefab == null) return;
             UITooltip tooltip = go.AddComponent<UITooltip>();
-            tooltip.m_tooltipPrefab = own.m_tooltipPrefab;
-            tooltip.Set(RoKUi.L("$rok_realm"), RoKUi.L("$rok_realm_tooltip"), null, default(Vector2));
+            tooltip.m_tooltipPrefab = vanilla.m_tooltipPrefab;
+            tooltip.Set(RoKUi.L("$rok_realm"), RoKUi.L("$rok_realm_tooltip"));
         }
 
         internal static void SavePosition(Vector2 position)
@@ -185,14 +185,14 @@ namespace ReignOfKings
         {
             RectTransform parent = _rect.parent as RectTransform;
             if (parent == null) return position;
-            Vector2 canvas = parent.rect.size;
+            Vector2 parentSize = parent.rect.size;
             Vector2 size = _rect.rect.size;
             // X ranges from the left edge (pivot x 0) to parent width minus button width; Max
             // stops a negative limit on tiny parents.
-            float x = Mathf.Clamp(position.x, 0f, Mathf.Max(0f, canvas.x - size.x));
+            float x = Mathf.Clamp(position.x, 0f, Mathf.Max(0f, parentSize.x - size.x));
             // Y is measured from the vertical centre, so it stays within plus or minus half the
             // parent height minus half the button. Example: 1080 tall, 64 button: -508 to 508.
-            float y = Mathf.Clamp(position.y, -canvas.y * 0.5f + size.y * 0.5f, canvas.y * 0.5f - size.y * 0.5f);
+            float y = Mathf.Clamp(position.y, -parentSize.y * 0.5f + size.y * 0.5f, parentSize.y * 0.5f - size.y * 0.5f);
             return new Vector2(x, y);
         }
     }

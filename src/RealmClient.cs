@@ -65,13 +65,13 @@ namespace ReignOfKings
         void Refresh()
         {
             if (_label == null) return;
-            string realm;
+            string state;
             if (RealmClient.Phase == DuelPhase.Pending)
-                realm = RoKUi.L("$rok_duelstone_label_pending", RealmClient.ChallengerName, KingClient.KingName);
+                state = RoKUi.L("$rok_duelstone_label_pending", RealmClient.ChallengerName, KingClient.KingName);
             else if (RealmClient.Phase == DuelPhase.Active)
-                realm = RoKUi.L("$rok_duelstone_label_active", KingClient.KingName, RealmClient.ChallengerName);
-            else realm = RoKUi.L(KingClient.HasKing ? "$rok_duelstone_label_idle" : "$rok_duelstone_label_noking");
-            _label.text = RoKUi.L("$rok_duelstone") + "\n<size=70%>" + realm + "</size>";
+                state = RoKUi.L("$rok_duelstone_label_active", KingClient.KingName, RealmClient.ChallengerName);
+            else state = RoKUi.L(KingClient.HasKing ? "$rok_duelstone_label_idle" : "$rok_duelstone_label_noking");
+            _label.text = RoKUi.L("$rok_duelstone") + "\n<size=70%>" + state + "</size>";
         }
 
         float DistanceTo(Vector3 point) { return RoKPhysics.DistanceTo(transform, _colliders, point); }
@@ -142,10 +142,9 @@ namespace ReignOfKings
                 RoKMessages.Show(MessageHud.MessageType.Center, blocked);
                 return false;
             }
-            string missing;
             // Checks the fee in the player's inventory before confirming. Nothing is taken here;
             // the server asks for payment later through RoK_DuelFee.
-            if (!RealmClient.HasFee(out missing))
+            if (!RealmClient.HasFee(out string missing))
             {
                 RoKMessages.Show(MessageHud.MessageType.Center, "$rok_duel_nofee", missing);
                 return false;
@@ -352,9 +351,8 @@ namespace ReignOfKings
             // The server sends the fee string, and it is charged as given rather than from local
             // config.
             List<KeyValuePair<string, int>> cost = KingUpkeep.ParseCost(fee);
-            string missing;
             // When short, nothing is recorded or sent back to the server.
-            if (!HasFee(cost, out missing))
+            if (!HasFee(cost, out string missing))
             { RoKMessages.Show(MessageHud.MessageType.Center, "$rok_duel_nofee", missing); return; }
             _paidFees[token] = cost;
             Inventory inventory = player.GetInventory();
@@ -365,8 +363,7 @@ namespace ReignOfKings
 
         internal static void FeeResult(int token, bool accepted)
         {
-            List<KeyValuePair<string, int>> cost;
-            if (!_paidFees.TryGetValue(token, out cost)) return;
+            if (!_paidFees.TryGetValue(token, out List<KeyValuePair<string, int>> cost)) return;
             _paidFees.Remove(token);
             // When the server rejects the payment, the items are refunded through TreasuryClient.
             // An unknown token is ignored.

@@ -37,7 +37,7 @@ namespace ReignOfKings
         {
             // Only the blessing id enters the key; its remaining seconds change every tick and
             // would force a rebuild each second.
-            bool blessing = TreasuryClient.TryGetActiveBonus(out string blessingId, out float blessingSeconds);
+            bool blessing = TreasuryClient.TryGetActiveBonus(out string blessingId, out _);
             // Timers enter the key only as "> 0" flags, so a countdown reaching zero rebuilds the
             // tab (for example to enable a button) while ticking seconds do not.
             return _tab + "|" + KingClient.HasKing + "|" + KingClient.KingId + "|"

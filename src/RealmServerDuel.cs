@@ -324,11 +324,11 @@ internal static partial class RealmServer
 
     private static void EndDuelChallengerWins()
     {
-        string loserName = _challengerName;
+        string winnerName = _challengerName;
         RoKGuilds.Progress(_challengerId, _challengerName, "RoK Usurpers");
         EndDuel();
-        KingServer.Announce("$rok_msg_duel_challenger_wins", loserName, KingData.Current.KingName);
-        KingServer.Dethrone("$rok_dethrone_duel", loserName);
+        KingServer.Announce("$rok_msg_duel_challenger_wins", winnerName, KingData.Current.KingName);
+        KingServer.Dethrone("$rok_dethrone_duel", winnerName);
     }
 
     private static void EndDuel()

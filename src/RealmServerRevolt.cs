@@ -20,7 +20,7 @@ internal static partial class RealmServer
     /// </summary>
     private static HashSet<string> EligibleIds(out int online)
     {
-        string king = KingData.Current.KingId;
+        string kingId = KingData.Current.KingId;
         var ids = new HashSet<string>();
         int count = 0;
 
@@ -29,7 +29,7 @@ internal static partial class RealmServer
             count++;
             // The king and guild-excluded players raise [online] but do not join the pool, so
             // MinPlayers counts everyone connected.
-            if (id != king && !RoKGuilds.RevoltExcluded(id, name))
+            if (id != kingId && !RoKGuilds.RevoltExcluded(id, name))
                 ids.Add(id);
         }
 
@@ -355,12 +355,12 @@ internal static partial class RealmServer
     private static void SendPersonal(KingRequester q)
     {
         // An expired cooldown gives a non-positive value when SecondsUntil can return one.
-        float time = KingData.Current.DuelCooldownUntilTicks.TryGetValue(q.Id, out long until) ? RoKTime.SecondsUntil(until) : 0f;
+        float cooldown = KingData.Current.DuelCooldownUntilTicks.TryGetValue(q.Id, out long until) ? RoKTime.SecondsUntil(until) : 0f;
         bool voting = _voters.Contains(q.Id);
 
         if (q.Rpc != null)
-            q.Rpc.Invoke(RpcPersonal, time, voting);
+            q.Rpc.Invoke(RpcPersonal, cooldown, voting);
         else
-            RealmClient.ApplyPersonal(time, voting);
+            RealmClient.ApplyPersonal(cooldown, voting);
     }
 }

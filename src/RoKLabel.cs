@@ -52,10 +52,10 @@ internal static class RoKLabel
         go.transform.position = position;
         go.transform.rotation = Quaternion.identity;
         // Undo the parent's scale so the sign keeps its own size.
-        var sc = parent != null ? parent.lossyScale : Vector3.one;
+        var parentScale = parent != null ? parent.lossyScale : Vector3.one;
         // The inverse of the parent's world scale cancels it: under a parent scaled 2 the sign
         // gets 0.5, so it stays at its own size.
-        go.transform.localScale = new Vector3(SafeInverse(sc.x), SafeInverse(sc.y), SafeInverse(sc.z));
+        go.transform.localScale = new Vector3(SafeInverse(parentScale.x), SafeInverse(parentScale.y), SafeInverse(parentScale.z));
         var tmp = go.AddComponent<TextMeshPro>();
         tmp.font = MessageHud.instance.m_messageText.font;
         tmp.fontSize = 3f;

@@ -176,13 +176,13 @@ internal static class RoKUi
     internal static Button AddButton(Transform parent, string text, float width,
         UnityAction onClick, float height = 40f)
     {
-        var craft = InventoryGui.instance != null ? InventoryGui.instance.m_takeAllButton : null;
+        var takeAll = InventoryGui.instance != null ? InventoryGui.instance.m_takeAllButton : null;
         GameObject go;
 
-        if (craft != null)
+        if (takeAll != null)
         {
             // A copy of the take-all button, gamepad hints stripped off.
-            go = UnityEngine.Object.Instantiate(craft.gameObject, parent, false);
+            go = UnityEngine.Object.Instantiate(takeAll.gameObject, parent, false);
             go.name = "Button";
             // The copy would still carry the take-all button's gamepad hints and bindings;
             // removing them keeps them off this button.
@@ -246,9 +246,9 @@ internal static class RoKUi
     {
         // The recipe list's scrollbar is the model; every part below has a fallback for when the
         // game hasn't built it.
-        var craft = InventoryGui.instance != null ? InventoryGui.instance.m_recipeListScroll : null;
-        var trackLook = craft != null ? craft.GetComponent<Image>() : null;
-        var handleLook = craft != null && craft.handleRect != null ? craft.handleRect.GetComponent<Image>() : null;
+        var recipeScroll = InventoryGui.instance != null ? InventoryGui.instance.m_recipeListScroll : null;
+        var trackLook = recipeScroll != null ? recipeScroll.GetComponent<Image>() : null;
+        var handleLook = recipeScroll != null && recipeScroll.handleRect != null ? recipeScroll.handleRect.GetComponent<Image>() : null;
 
         var rect = NewRect("Scrollbar", parent);
         // Anchored to the parent's right edge over its full height, 12 wide; the list beside it
@@ -277,11 +277,11 @@ internal static class RoKUi
         var scrollbar = rect.gameObject.AddComponent<Scrollbar>();
         scrollbar.handleRect = handle;
         scrollbar.targetGraphic = handleImage;
-        if (craft != null)
+        if (recipeScroll != null)
         {
-            scrollbar.transition = craft.transition;
-            scrollbar.colors = craft.colors;
-            scrollbar.spriteState = craft.spriteState;
+            scrollbar.transition = recipeScroll.transition;
+            scrollbar.colors = recipeScroll.colors;
+            scrollbar.spriteState = recipeScroll.spriteState;
         }
         else
         {

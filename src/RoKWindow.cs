@@ -47,8 +47,8 @@ namespace ReignOfKings
             // Returns null until the vanilla inventory GUI and its canvas exist. Callers must
             // handle that.
             if (InventoryGui.instance == null) return null;
-            Canvas roof = InventoryGui.instance.GetComponentInParent<Canvas>();
-            if (roof == null) return null;
+            Canvas parentCanvas = InventoryGui.instance.GetComponentInParent<Canvas>();
+            if (parentCanvas == null) return null;
 
             // Borrows the vanilla font so the text matches the game's.
             RoKUi.Font = InventoryGui.instance.m_containerName.font;
@@ -56,7 +56,7 @@ namespace ReignOfKings
             RoKWindow w = new RoKWindow();
 
             // Root is stretched over the whole root canvas.
-            RectTransform panel = RoKUi.NewRect(name, roof.rootCanvas.transform);
+            RectTransform panel = RoKUi.NewRect(name, parentCanvas.rootCanvas.transform);
             RoKUi.Stretch(panel, 0f);
             w.Root = panel.gameObject;
 
@@ -69,14 +69,14 @@ namespace ReignOfKings
             // With 34 px padding on each side, 572 px remain for rows.
             box.sizeDelta = new Vector2(640f, 760f);
             if (!RoKUi.CopyVanillaImage(box.gameObject, "Bkg"))
-                RoKUi.AddImage(box.gameObject, "woodpanel_512x512", Color.white);
-            VerticalLayoutGroup grid = box.gameObject.AddComponent<VerticalLayoutGroup>();
-            grid.padding = new RectOffset(34, 34, 28, 28);
-            grid.spacing = 10f;
-            grid.childControlWidth = true;
-            grid.childControlHeight = true;
-            grid.childForceExpandWidth = true;
-            grid.childForceExpandHeight = false;
+                RoKUi.AddImage(box.gameObject, RoKUi.PanelSprite, Color.white);
+            VerticalLayoutGroup layout = box.gameObject.AddComponent<VerticalLayoutGroup>();
+            layout.padding = new RectOffset(34, 34, 28, 28);
+            layout.spacing = 10f;
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
 
             RoKUi.AddText(box, title, 30f, RoKMessages.TextColor,
                 TextAlignmentOptions.Center, 44f);
@@ -99,7 +99,7 @@ namespace ReignOfKings
 
             RectTransform inset = RoKUi.NewRect("Inset", box);
             if (!RoKUi.CopyVanillaImage(inset.gameObject, "sunken"))
-                RoKUi.AddImage(inset.gameObject, "panel_interior_bkg_128",
+                RoKUi.AddImage(inset.gameObject, RoKUi.InsetSprite,
                                new Color(1f, 1f, 1f, 0.9f));
             // Takes all the height the title, tabs and bottom row leave.
             inset.gameObject.AddComponent<LayoutElement>().flexibleHeight = 1f;
@@ -164,9 +164,9 @@ namespace ReignOfKings
             {
                 // Unity's null check also catches labels already destroyed.
                 if (kv.Key == null) continue;
-                string t = kv.Value();
+                string text = kv.Value();
                 // Assigning only on change spares TextMeshPro a rebuild each call.
-                if (kv.Key.text != t) kv.Key.text = t;
+                if (kv.Key.text != text) kv.Key.text = text;
             }
         }
 
