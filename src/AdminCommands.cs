@@ -50,9 +50,9 @@ namespace ReignOfKings
             // Handle reads the count first and then each string in order, so this layout must stay
             // in step with Handle.
             pkg.Write(args.Args.Length);
-            foreach (string a in args.Args)
+            foreach (string arg in args.Args)
             {
-                pkg.Write(a);
+                pkg.Write(arg);
             }
 
             if (net.IsServer())
@@ -184,12 +184,11 @@ namespace ReignOfKings
             if (args.Length > 2)
             {
                 string raw = Join(args, 2);
-                int n;
                 // Numbers are taken as 1-based, so "1" selects index 0. A name with no match makes
                 // FindIndex return -1, and that value is passed on to Launch.
-                prize = int.TryParse(raw, out n)
-                    ? n - 1
-                    : prizes.FindIndex(delegate(HuntPrize p) { return string.Equals(p.Name, raw, StringComparison.OrdinalIgnoreCase); });
+                prize = int.TryParse(raw, out int number)
+                    ? number - 1
+                    : prizes.FindIndex(p => string.Equals(p.Name, raw, StringComparison.OrdinalIgnoreCase));
             }
             if (HuntServer.Launch(q, biome, prize, true))
             {
@@ -216,8 +215,8 @@ namespace ReignOfKings
         {
             if (KingData.HasKing)
             {
-                KingSaveData d = KingData.Current;
-                q.Message("$rok_status_king", d.KingName, d.KingId);
+                KingSaveData data = KingData.Current;
+                q.Message("$rok_status_king", data.KingName, data.KingId);
                 // The second value is the minimum reign minus the time already reigned. For a 3600
                 // s minimum after 1200 s, that leaves 2400 s.
                 q.Message("$rok_status_reign",
@@ -322,10 +321,9 @@ namespace ReignOfKings
                 return;
             }
 
-            int quantity;
             // The form must be "<op> <prefab> <qty>". A quantity of 0 is only accepted for "set",
             // where it empties that item.
-            if (args.Length != 4 || !int.TryParse(args[3], out quantity) || quantity < 0
+            if (args.Length != 4 || !int.TryParse(args[3], out int quantity) || quantity < 0
                 || (quantity == 0 && !string.Equals(args[1], "set", StringComparison.OrdinalIgnoreCase)))
             {
                 q.Message("$rok_cmd_usage_vault");
@@ -371,9 +369,8 @@ namespace ReignOfKings
 
         private static void SetTax(KingRequester q, string[] args)
         {
-            float value;
             if (args.Length != 2
-                || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)
                 || float.IsNaN(value) || float.IsInfinity(value) || value < 0f)
             {
                 q.Message("$rok_cmd_usage_tax");

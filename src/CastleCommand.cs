@@ -49,8 +49,7 @@ namespace ReignOfKings
                 }
                 else
                 {
-                    float value;
-                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
                     {
                         Print("$rok_cmd_usage");
                         return;
@@ -153,10 +152,8 @@ namespace ReignOfKings
             // placement.
             CastleLocation.ApplyConfig(location);
 
-            Vector2s oldZone;
-            ZoneSystem.LocationInstance oldInstance;
             // Without force, an existing castle is reported and left in place.
-            bool replacing = CastleState.TryFind(out oldZone, out oldInstance);
+            bool replacing = CastleState.TryFind(out Vector2s oldZone, out ZoneSystem.LocationInstance oldInstance);
             if (replacing && !force)
             {
                 reply("$rok_cmd_exists", FormatPosition(oldInstance.m_position));
@@ -205,29 +202,29 @@ namespace ReignOfKings
             if (instance.m_placed)
             {
                 float radius = Mathf.Max(instance.m_location.m_exteriorRadius, instance.m_location.m_interiorRadius);
-                List<ZDO> sockets = new List<ZDO>();
+                List<ZDO> proxies = new List<ZDO>();
                 int cursor = 0;
                 // The iterative search is repeated until it reports completion, which collects
                 // every proxy of that prefab.
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(zoneSystem.m_locationProxyPrefab.name, sockets, ref cursor))
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(zoneSystem.m_locationProxyPrefab.name, proxies, ref cursor))
                 {
                 }
-                foreach (ZDO socket in sockets)
+                foreach (ZDO proxy in proxies)
                 {
                     // Only proxies of this location within its radius are destroyed, so other
                     // locations nearby are kept.
-                    if (socket.GetInt(ZDOVars.s_location, 0) != CastleLocation.PrefabHash)
+                    if (proxy.GetInt(ZDOVars.s_location) != CastleLocation.PrefabHash)
                     {
                         continue;
                     }
-                    if (Utils.DistanceXZ(socket.GetPosition(), instance.m_position) > radius)
+                    if (Utils.DistanceXZ(proxy.GetPosition(), instance.m_position) > radius)
                     {
                         continue;
                     }
                     // Ownership is taken first so that this session is the one that destroys the
                     // object.
-                    socket.SetOwner(ZDOMan.GetSessionID());
-                    ZDOMan.instance.DestroyZDO(socket);
+                    proxy.SetOwner(ZDOMan.GetSessionID());
+                    ZDOMan.instance.DestroyZDO(proxy);
                 }
                 // Icons are resent to every peer, so that the removed castle disappears from their
                 // maps.
@@ -287,10 +284,9 @@ namespace ReignOfKings
             catch (Exception ex)
             {
                 // A half-finished placement is not kept.
-                ZoneSystem.LocationInstance failed;
                 // The instance registered just above is undone, so a failed spawn does not leave
                 // the zone taken.
-                if (zoneSystem.m_locationInstances.TryGetValue(zone, out failed))
+                if (zoneSystem.m_locationInstances.TryGetValue(zone, out ZoneSystem.LocationInstance failed))
                 {
                     Remove(zoneSystem, zone, failed);
                 }
@@ -312,11 +308,9 @@ namespace ReignOfKings
             _generating = zoneSystem;
             reply("$rok_cmd_searching");
 
-            Vector2s oldZone;
-            ZoneSystem.LocationInstance oldInstance;
             // The existing castle is read again here, because the state may have changed since
             // Execute checked it.
-            bool replacing = CastleState.TryFind(out oldZone, out oldInstance);
+            bool replacing = CastleState.TryFind(out Vector2s oldZone, out ZoneSystem.LocationInstance oldInstance);
 
             bool unique = location.m_unique;
             int quantity = location.m_quantity;

@@ -74,13 +74,12 @@ namespace ReignOfKings
                 Launcher = pkg.ReadString();
                 Found = pkg.ReadBool();
                 Finder = pkg.ReadString();
-                int n = pkg.ReadInt();
-                for (int i = 0; i < n; i++)
+                int count = pkg.ReadInt();
+                for (int i = 0; i < count; i++)
                 {
                     // Items arrive as "name:amount"; malformed entries are dropped.
                     string[] entry = pkg.ReadString().Split(':');
-                    int amount;
-                    if (entry.Length == 2 && int.TryParse(entry[1], out amount)) Items.Add(new KeyValuePair<string, int>(entry[0], amount));
+                    if (entry.Length == 2 && int.TryParse(entry[1], out int amount)) Items.Add(new KeyValuePair<string, int>(entry[0], amount));
                 }
             }
             else Found = false;
@@ -93,8 +92,8 @@ namespace ReignOfKings
         internal static void ApplyPrizes(ZPackage pkg)
         {
             Prizes.Clear();
-            int n = pkg.ReadInt();
-            for (int i = 0; i < n; i++)
+            int count = pkg.ReadInt();
+            for (int i = 0; i < count; i++)
             {
                 HuntPrizeView prize = new HuntPrizeView();
                 prize.Name = pkg.ReadString();

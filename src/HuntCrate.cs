@@ -25,8 +25,7 @@ namespace ReignOfKings
         /// </summary>
         private static bool Prefix(Container __instance, Humanoid character, bool hold, ref bool __result)
         {
-            string key;
-            if (hold || !HuntCrate.Is(__instance) || !HuntClient.LocalBlocked(out key)) return true;
+            if (hold || !HuntCrate.Is(__instance) || !HuntClient.LocalBlocked(out string key)) return true;
             character.Message(MessageHud.MessageType.Center, RoKMessages.Localize(key));
             __result = true;
             return false;
@@ -67,9 +66,9 @@ namespace ReignOfKings
                 Renderer[] renderers = GetComponentsInChildren<Renderer>();
                 if (renderers.Length > 0)
                 {
-                    Bounds b = renderers[0].bounds;
-                    for (int i = 1; i < renderers.Length; i++) b.Encapsulate(renderers[i].bounds);
-                    _offset = b.max.y - transform.position.y + LabelHeight;
+                    Bounds bounds = renderers[0].bounds;
+                    for (int i = 1; i < renderers.Length; i++) bounds.Encapsulate(renderers[i].bounds);
+                    _offset = bounds.max.y - transform.position.y + LabelHeight;
                 }
             }
             _label = RoKLabel.CreateFree("HuntCrateLabel");

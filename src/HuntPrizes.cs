@@ -66,10 +66,10 @@ namespace ReignOfKings
                 bool stale = files.Length != _stamps.Count || (!_validated && dbReady);
                 foreach (var path in files)
                 {
-                    var t = File.GetLastWriteTimeUtc(path);
-                    stamps[path] = t;
+                    var writeTime = File.GetLastWriteTimeUtc(path);
+                    stamps[path] = writeTime;
                     // A new file or a changed write time also marks the list stale.
-                    if (!_stamps.TryGetValue(path, out var old) || t != old) stale = true;
+                    if (!_stamps.TryGetValue(path, out var old) || writeTime != old) stale = true;
                 }
                 if (!stale) return;
 

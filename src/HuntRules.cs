@@ -15,7 +15,7 @@ namespace ReignOfKings
         /// The radius is held between the reveal distance and 300, so a configured 20 becomes 60
         /// and 500 becomes 300.
         /// </summary>
-        internal static float AreaRadius => Mathf.Clamp(CE_AreaRadius.Value, RevealDistance, WarningSeconds);
+        internal static float AreaRadius => Mathf.Clamp(CE_AreaRadius.Value, RevealDistance, 300f);
         internal static bool KingGuildCanWin => CE_KingGuildCanWin.Value;
         internal static List<Heightmap.Biome> Biomes => ParseBiomes(CE_Biomes.Value);
         // A hunt may name the biomes its prize pack allows; an empty list allows every
@@ -33,8 +33,7 @@ namespace ReignOfKings
             {
                 var name = part.Trim();
                 if (name.Length == 0) continue;
-                Heightmap.Biome b;
-                if (Enum.TryParse(name, true, out b) && b != 0 && !list.Contains(b)) list.Add(b);
+                if (Enum.TryParse(name, true, out Heightmap.Biome biome) && biome != 0 && !list.Contains(biome)) list.Add(biome);
             }
             return list;
         }

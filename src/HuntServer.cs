@@ -80,8 +80,7 @@ namespace ReignOfKings
             // Once a load has succeeded it is not repeated; a failed load is tried again on the
             // next call.
             if (_loaded) return true;
-            var world = ZNet.m_world;
-            if (world == null) return false;
+            if (ZNet.m_world == null) return false;
             var data = RoKDatabase.Load<HuntSaveData>("hunt", "Hunt");
             if (data == null) { _loaded = false; return false; }
             _loaded = true;
@@ -117,9 +116,7 @@ namespace ReignOfKings
         internal static bool Launch(KingRequester q, string biomeName, int prizeIndex, bool free)
         {
             if (!EnsureLoaded()) return false;
-            Heightmap.Biome biome;
-            HuntPrize prize;
-            string block = LaunchBlock(biomeName, prizeIndex, free, out biome, out prize);
+            string block = LaunchBlock(biomeName, prizeIndex, free, out Heightmap.Biome biome, out HuntPrize prize);
             if (block != null || prize == null)
             {
                 // The cooldown minutes are sent with every refusal, and message keys that lack a
@@ -137,8 +134,7 @@ namespace ReignOfKings
                 return false;
             }
 
-            Vector3 point;
-            if (!FindPoint(biome, out point)) { q.Message("$rok_hunt_nopoint"); return false; }
+            if (!FindPoint(biome, out Vector3 point)) { q.Message("$rok_hunt_nopoint"); return false; }
 
             if (!free)
             {
@@ -280,16 +276,14 @@ namespace ReignOfKings
                 if (CrateZdo() == null) End("$rok_msg_hunt_looted", cooldown: true);
                 return;
             }
-            long owner;
             // The chest is created only when a player is near, and that player's session owns it.
-            if (NearestPlayer(out owner)) Spawn(owner);
+            if (NearestPlayer(out long owner)) Spawn(owner);
         }
 
         private static Heightmap.Biome ParseBiome()
         {
-            Heightmap.Biome b;
             // An unknown saved name gives zero, which then shows as a blank biome name.
-            return Enum.TryParse(Current.Biome, out b) ? b : 0;
+            return Enum.TryParse(Current.Biome, out Heightmap.Biome biome) ? biome : 0;
         }
 
         // The nearest ready player within reveal distance becomes the chest's owner.
@@ -379,9 +373,7 @@ namespace ReignOfKings
         private static ZDO CrateZdo()
         {
             var parts = Current.Crate.Split(':');
-            long user;
-            uint id;
-            if (parts.Length == 2 && long.TryParse(parts[0], out user) && uint.TryParse(parts[1], out id))
+            if (parts.Length == 2 && long.TryParse(parts[0], out long user) && uint.TryParse(parts[1], out uint id))
             {
                 var zdo = ZDOMan.instance.GetZDO(new ZDOID(user, id));
                 if (zdo != null) return zdo;
@@ -439,29 +431,29 @@ namespace ReignOfKings
 
         private static ZPackage BuildState()
         {
-            var d = new ZPackage();
-            d.Write(Current.Active);
-            d.Write(RoKTime.SecondsUntil(Current.NextTicks));
+            var pkg = new ZPackage();
+            pkg.Write(Current.Active);
+            pkg.Write(RoKTime.SecondsUntil(Current.NextTicks));
             // An inactive state holds only the flag and the cooldown, and the reader must stop
             // after those.
-            if (!Current.Active) return d;
-            d.Write(HuntRules.BiomeName(ParseBiome()));
-            d.Write(new Vector3(Current.AreaX, 0f, Current.AreaZ));
-            d.Write(HuntRules.AreaRadius);
-            d.Write(RoKTime.SecondsUntil(Current.EndTicks));
-            d.Write(Current.Prize);
-            d.Write(Current.Launcher);
-            d.Write(Current.Found);
-            d.Write(Current.Finder);
-            d.Write(Current.Items.Count);
-            foreach (var item in Current.Items) d.Write(item);
-            return d;
+            if (!Current.Active) return pkg;
+            pkg.Write(HuntRules.BiomeName(ParseBiome()));
+            pkg.Write(new Vector3(Current.AreaX, 0f, Current.AreaZ));
+            pkg.Write(HuntRules.AreaRadius);
+            pkg.Write(RoKTime.SecondsUntil(Current.EndTicks));
+            pkg.Write(Current.Prize);
+            pkg.Write(Current.Launcher);
+            pkg.Write(Current.Found);
+            pkg.Write(Current.Finder);
+            pkg.Write(Current.Items.Count);
+            foreach (var item in Current.Items) pkg.Write(item);
+            return pkg;
         }
 
         internal static void BroadcastState()
         {
-            var zn = ZNet.instance;
-            if (zn == null || !zn.IsServer() || !EnsureLoaded()) return;
+            var net = ZNet.instance;
+            if (net == null || !net.IsServer() || !EnsureLoaded()) return;
             RoKNet.Broadcast(RpcState, BuildState(), HuntClient.ApplyState);
         }
 
