@@ -83,7 +83,7 @@ namespace ReignOfKings
         private static bool Paint(Minimap minimap, Texture2D map, Texture2D forest)
         {
             int width = map.width;
-            float coreMeters = 40f;
+            float coreMeters = CastleState.Radius;
             float outerMeters = RoyalBuilding.Enabled ? RoyalBuilding.OuterRadius : coreMeters;
             // With m_pixelSize 12 and a 40 m core, the core radius is about 3.3 pixels.
             float radius = outerMeters / minimap.m_pixelSize;   // meters to exploration pixels

@@ -14,7 +14,7 @@ namespace ReignOfKings
             ZNet net = ZNet.instance;
             // Only the server broadcasts; clients receive the state through RPC_State.
             if (net == null || !net.IsServer()) return;
-            RoKNet.Broadcast(RpcState, new object[] { BuildState() });
+            RoKNet.Broadcast(RpcState, BuildState());
         }
 
         internal static void SendState(ZRpc rpc) => rpc.Invoke(RpcState, BuildState());

@@ -43,7 +43,7 @@ namespace ReignOfKings
             HasCastle = hasCastle;
             // The position is zeroed when there is no castle, so stale coordinates never remain.
             Position = hasCastle ? position : Vector3.zero;
-            CastleMapArea.Repaint(false);
+            CastleMapArea.Repaint();
         }
 
         internal static void ServerSet(bool hasCastle, Vector3 position)

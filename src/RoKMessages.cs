@@ -9,8 +9,8 @@ namespace ReignOfKings
     {
         internal static string Localize(string key, params string[] args)
         {
-            Localization instance = Localization.instance;
-            if (instance == null)
+            Localization localization = Localization.instance;
+            if (localization == null)
             {
                 return key;
             }
@@ -18,9 +18,9 @@ namespace ReignOfKings
             string[] arguments = new string[args.Length];
             for (int index = 0; index < args.Length; index++)
             {
-                arguments[index] = instance.Localize(args[index]);
+                arguments[index] = localization.Localize(args[index]);
             }
-            return instance.Localize(key, arguments);
+            return localization.Localize(key, arguments);
         }
 
         internal static string Colored(string text)
@@ -44,7 +44,7 @@ namespace ReignOfKings
             }
             if (MessageHud.instance != null)
             {
-                MessageHud.instance.ShowMessage(type, RoKMessages.Colored(text), 0, null, false, true);
+                MessageHud.instance.ShowMessage(type, RoKMessages.Colored(text));
             }
         }
 
@@ -85,10 +85,7 @@ namespace ReignOfKings
                 RoKMessages.Show(type, key, args);
                 return;
             }
-            rpc.Invoke("RoK_Notice", new object[]
-            {
-                RoKMessages.Pack(type, key, args)
-            });
+            rpc.Invoke(RpcNotice, RoKMessages.Pack(type, key, args));
         }
 
         internal static void Tell(ZRpc rpc, string key, params string[] args)
@@ -98,18 +95,14 @@ namespace ReignOfKings
 
         internal static void Broadcast(string key, params string[] args)
         {
-            ZNet instance = ZNet.instance;
-            if (instance == null || !instance.IsServer())
+            ZNet net = ZNet.instance;
+            if (net == null || !net.IsServer())
             {
                 return;
             }
-            ZPackage pkg = RoKMessages.Pack(MessageHud.MessageType.Center, key, args);
-            RoKNet.Broadcast("RoK_Notice", new object[]
-            {
-                pkg
-            });
+            RoKNet.Broadcast(RpcNotice, RoKMessages.Pack(MessageHud.MessageType.Center, key, args));
             // A dedicated server has no HUD, so the notice is only logged there.
-            if (!instance.IsDedicated())
+            if (!net.IsDedicated())
             {
                 RoKMessages.Show(MessageHud.MessageType.Center, key, args);
                 return;
@@ -136,27 +129,24 @@ namespace ReignOfKings
 
         internal static void LogRole(bool server)
         {
-            bool? loggedRole = RoKNet._loggedRole;
-            bool value = server;
             // Logs only when the role changes, so restarting the same role does not print the
             // banner again.
-            if (loggedRole.GetValueOrDefault() == value & loggedRole != null)
+            if (RoKNet._loggedRole == server)
             {
                 return;
             }
-            RoKNet._loggedRole = new bool?(server);
+            RoKNet._loggedRole = server;
             ReignOfKingsPlugin.Log.LogInfo(new RoKRoleLog(server));
         }
 
         internal static void Broadcast(string rpcName, params object[] args)
         {
-            ZNet instance = ZNet.instance;
-            if (instance == null)
+            ZNet net = ZNet.instance;
+            if (net == null)
             {
                 return;
             }
-            List<ZNetPeer> peers = instance.GetPeers();
-            foreach (ZNetPeer peer in peers)
+            foreach (ZNetPeer peer in net.GetPeers())
             {
                 // Peers still handshaking have no RPC registrations yet and are skipped.
                 if (peer.m_rpc != null && peer.IsReady())
@@ -168,16 +158,13 @@ namespace ReignOfKings
 
         internal static void Broadcast(string rpcName, ZPackage pkg, Action<ZPackage> local)
         {
-            ZNet instance = ZNet.instance;
-            if (instance == null)
+            ZNet net = ZNet.instance;
+            if (net == null)
             {
                 return;
             }
-            RoKNet.Broadcast(rpcName, new object[]
-            {
-                pkg
-            });
-            if (instance.IsDedicated())
+            RoKNet.Broadcast(rpcName, pkg);
+            if (net.IsDedicated())
             {
                 return;
             }
@@ -212,10 +199,7 @@ namespace ReignOfKings
         {
             if (rpc != null)
             {
-                rpc.Invoke(rpcName, new object[]
-                {
-                    pkg
-                });
+                rpc.Invoke(rpcName, pkg);
                 return;
             }
             // Rewound before local reading, as a package just written sits at its end.

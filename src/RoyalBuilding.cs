@@ -98,7 +98,7 @@ namespace ReignOfKings
         }
 
         internal static bool IsRoyal(ZNetView nview)
-            => nview != null && nview.IsValid() && nview.GetZDO().GetBool(ZdoHash, false);
+            => nview != null && nview.IsValid() && nview.GetZDO().GetBool(ZdoHash);
 
         internal static void BeginPlacing() => _placing = true;
         internal static void EndPlacing() => _placing = false;
@@ -248,7 +248,7 @@ namespace ReignOfKings
             if (!RoKNet.IsServer || ZDOMan.instance == null || ZNetScene.instance == null) return pieces;
             foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values)
             {
-                if (zdo == null || !zdo.IsValid() || !zdo.GetBool(ZdoHash, false)) continue;
+                if (zdo == null || !zdo.IsValid() || !zdo.GetBool(ZdoHash)) continue;
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
                 // A ZDO counts only if its prefab is still known and has a Piece. A flagged ZDO
                 // with an unknown prefab is left alone.

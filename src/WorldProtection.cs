@@ -13,8 +13,7 @@ namespace ReignOfKings
         /// </summary>
         internal static bool Blocked(Component target)
         {
-            Vector3 position = target.transform.position;
-            return CastleState.IsInside(position);
+            return CastleState.IsInside(target.transform.position);
         }
 
         /// <summary>
@@ -43,7 +42,7 @@ namespace ReignOfKings
         /// </summary>
         internal static void Register()
         {
-            ZRoutedRpc.instance?.Register(RpcHit, new System.Action<long>(_ => Show()));
+            ZRoutedRpc.instance?.Register(RpcHit, _ => Show());
         }
 
         internal static void Reset()

@@ -183,10 +183,9 @@ namespace ReignOfKings
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || string.IsNullOrWhiteSpace(url)) return;
 
-            System.Uri address;
             // Only absolute http/https links are accepted. Anything else is logged without the
             // URL.
-            if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out address) ||
+            if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out System.Uri address) ||
                 (address.Scheme != System.Uri.UriSchemeHttps && address.Scheme != System.Uri.UriSchemeHttp))
             {
                 ReignOfKingsPlugin.Log.LogWarning("[Webhook] URL is invalid."); return;
@@ -276,8 +275,7 @@ namespace ReignOfKings
                     using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token))
                     {
                         timeout.CancelAfter(5000);
-                        var cancellation = timeout.Token;
-                        using (cancellation.Register(request.Abort))
+                        using (timeout.Token.Register(request.Abort))
                         {
                             using (var stream = await request.GetRequestStreamAsync().ConfigureAwait(false))
                                 await stream.WriteAsync(data, 0, data.Length, timeout.Token).ConfigureAwait(false);
@@ -322,17 +320,15 @@ namespace ReignOfKings
 
         internal static double GetRetryDelay(string value)
         {
-            double seconds;
             // Retry-After is either seconds or an HTTP date. Numeric values are floored at 0.1 s;
             // e.g. "0" gives 0.1 and "1.5" gives 1.5. Negative, NaN or infinite values fall
             // through to the date parse.
-            if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds) &&
+            if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double seconds) &&
                 !double.IsNaN(seconds) && !double.IsInfinity(seconds) && seconds >= 0)
                 return System.Math.Max(0.1, seconds);
 
-            System.DateTimeOffset retryAt;
             return System.DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AssumeUniversal, out retryAt)
+                System.Globalization.DateTimeStyles.AssumeUniversal, out System.DateTimeOffset retryAt)
                 ? System.Math.Max(0.1, (retryAt - System.DateTimeOffset.UtcNow).TotalSeconds) : 2;
         }
 
